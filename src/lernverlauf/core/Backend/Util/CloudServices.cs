@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlTypes;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading;
+using lernverlauf.core.Backend.Database;
+using protokoll.backend.Backend.Util;
+
+namespace lernverlauf.core.Backend.Util
+{
+    /// <summary>
+    /// Class to upload and download data before and after the examination
+    /// </summary>
+    class CloudServices
+    {
+        /// <summary>
+        /// Timer to handle regulargy upload checks
+        /// </summary>
+        private static Timer CheckTimer { get; set; }
+
+        /// <summary>
+        /// Distributor identifier sent to the server
+        /// </summary>
+        public static string Distributor
+        {
+            get
+            {
+                return "arge";
+            }
+        }
+
+        /// <summary>
+        /// Upload exam data to the server
+        /// </summary>
+        /// <param name="candidateId">Id of the candidatye</param>
+        public static bool UploadData(int candidateId)
+        {
+            // The JSON is read before the try block, so a failure while building it is not caught
+            // here and reaches the caller instead of returning false.
+            string json = InterfaceDbServices.GetCandidateDataAsJson(candidateId);
+            try
+            {
+
+                HttpClient client = new HttpClient();
+                // The same credentials go both in the Basic auth header and as the "user" and
+                // "pass" form fields, so a change to one must be made to the other.
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
+                    "Basic", Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes("UPLOAD_USER" + ":" + "UPLOAD_PASSWORD")));
+
+                MultipartFormDataContent form = new MultipartFormDataContent();
+                form.Add(new StringContent(Distributor), "distributor");
+                form.Add(new StringContent(candidateId.ToString()), "id");
+                form.Add(new StringContent("UPLOAD_USER"), "user");
+                form.Add(new StringContent("UPLOAD_PASSWORD"), "pass");
+                form.Add(new StringContent(json), "data");
+                HttpResponseMessage test = client.PostAsync(new Uri("https://cloud.example/obvovik/cloudupload.php"), form).Result;
+
+                // Only a response body of exactly "ok" counts as success. Any other body,
+                // including an error page, marks the candidate with transfer state -1.
+                switch (test.Content.ReadAsStringAsync().Result)
+                {
+                    case "ok":
+                        LoggingServices.Log("Daten hochgeladen");
+                        InterfaceDbServices.SetCandidateTransferState(candidateId, 1);
+                        return true;
+                    default:
+                        InterfaceDbServices.SetCandidateTransferState(candidateId, -1);
+                        return false;
+                }
+            }
+            catch (Exception ex)
+            {
+                // A network or HTTP exception only logs and returns false. The transfer state is
+                // left unchanged, so the timer tries that candidate again.
+                LoggingServices.Log(ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Download candidate data from the server
+        /// </summary>
+        /// <param name="candidateId">Id of the candidate</param>
+        /// <returns>The data as a JSON string</returns>
+        public static string DownloadData(int candidateId)
+        {
+            try
+            {
+                HttpClient client = new HttpClient();
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
+                    "Basic", Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes("UPLOAD_USER" + ":" + "UPLOAD_PASSWORD")));
+
+                string urlAuthAll = "https://cloud.example/obvovik/cloudsearch.php" + "?id=" + candidateId.ToString() + "&distributor=" + Distributor + "&user=UPLOAD_USER&pass=UPLOAD_PASSWORD";
+                HttpResponseMessage response = client.GetAsync(new Uri(urlAuthAll)).Result;
+                string jsonResult = response.Content.ReadAsStringAsync().Result;
+
+                // This parse only checks the text. Its result is thrown away and the raw string is
+                // returned.
+                try
+                {
+                    Newtonsoft.Json.JsonConvert.DeserializeObject(jsonResult);
+                }
+                catch (Exception)
+                {
+                    // A body that is not valid JSON becomes an empty string, while a request
+                    // failure returns null, so callers can tell the two cases apart.
+                    jsonResult = "";
+                }
+
+                return jsonResult;
+            }
+            catch (Exception ex)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Start regulary upload timer
+        /// </summary>
+        public static void StartUploadCheckTimer()
+        {
+            // Every 5 seconds after a 5 second delay, each candidate pending transfer is uploaded
+            // one after another on a thread pool thread. Calling this again replaces the stored
+            // timer.
+            CheckTimer = new Timer((object o) =>
+            {
+                List<int> candidates = InterfaceDbServices.GetCandidateIdsToTransfer();
+                foreach (int i in candidates)
+                {
+                    UploadData(i);
+                }
+            },
+            null, 5000, 5000);
+        }
+    }
+}
