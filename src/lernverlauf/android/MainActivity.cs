@@ -24,8 +24,6 @@ using System.Threading.Tasks;
 
 using protokoll.backend.Backend.Util;
 using protokoll;
-using protokoll.backend.Backend.Database;
-using protokoll.backend.Backend.Data;
 using protokoll.backend.Backend.Webservice;
 
 namespace lernverlauf.android

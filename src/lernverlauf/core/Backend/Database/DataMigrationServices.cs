@@ -1,4 +1,3 @@
-using lernverlauf.Android.app.Backend.Webservice;
 using lernverlauf.core.Backend.Data;
 using lernverlauf.core.Backend.Util;
 
@@ -8,7 +7,6 @@ using Newtonsoft.Json;
 
 using protokoll.backend.Backend.Util;
 using protokoll.backend.Backend.Webservice;
-using protokoll.core.Backend.Data;
 
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using lernverlauf.core.Backend.Data;
 using protokoll.backend.Backend.Util;
 using protokoll.backend.Backend.Webservice;
-using lernverlauf.Android.app.Backend.Webservice;
 
 namespace lernverlauf.core.Backend.Database
 {

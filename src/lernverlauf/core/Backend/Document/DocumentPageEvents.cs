@@ -144,6 +144,6 @@ namespace lernverlauf.core.Backend.Document
         /// <summary>
         /// OBVOVIK content color
         /// </summary>
-        private iTextSharp.text.Color contentColor = new iTextSharp.text.Color(87, 98, 142);
+        private iTextSharp.text.BaseColor contentColor = new iTextSharp.text.BaseColor(87, 98, 142);
     }
 }

@@ -212,7 +212,7 @@ namespace lernverlauf.core.Backend.Document
             // encoded.
             SKImageInfo imageInfoOrigin = new SKImageInfo((int)(image1.Width * 0.3), (int)(image1.Height * 0.3), SKColorType.Bgra8888);
             SKImage imageResult = SKImage.Create(imageInfoOrigin);
-            image.ScalePixels(imageResult.PeekPixels(), SKFilterQuality.None);
+            image.ScalePixels(imageResult.PeekPixels(), new SKSamplingOptions(SKFilterMode.Nearest));
 
             SKData d = null;
             using (var wstream = new SKManagedWStream(result))
@@ -240,17 +240,16 @@ namespace lernverlauf.core.Backend.Document
                 canvas.Clear(SKColors.White);
                 canvas.DrawBitmap(image1, SKRect.Create(0, 0, image1.Width, image1.Height));
                 using (SKPaint paint = new SKPaint())
+                using (SKFont font = new SKFont(SKTypeface.Default, 18.0f))
                 {
-                    paint.TextSize = 18.0f;
                     paint.IsAntialias = true;
                     paint.Color = new SKColor(0, 0, 0);
                     paint.IsStroke = true;
                     paint.StrokeWidth = 1.5f;
-                    paint.TextAlign = SKTextAlign.Center;
                     // The text is centered horizontally, with its baseline at height divided by
                     // 1.4. Example: a 140-pixel image puts it at y=100. Null text draws an empty
                     // string.
-                    canvas.DrawText(text ?? "", image1.Width / 2f, image1.Height / 1.4f, paint);
+                    canvas.DrawText(text ?? "", image1.Width / 2f, image1.Height / 1.4f, SKTextAlign.Center, font, paint);
                 }
                 image = surface.Snapshot();
             }

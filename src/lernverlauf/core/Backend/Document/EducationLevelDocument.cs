@@ -103,7 +103,7 @@ namespace lernverlauf.core.Backend.Document
             // The writer must be bound to the document and stream before Open, or nothing is
             // written to ms.
             iTextSharp.text.pdf.PdfWriter writer = iTextSharp.text.pdf.PdfWriter.GetInstance(doc, ms);
-            writer.SetPdfVersion(PdfWriter.PDF_VERSION_1_5);
+            writer.SetPdfVersion(PdfWriter.PdfVersion15);
 
             // Page events are attached before Open so they also fire for the first page.
             writer.PageEvent = new DocumentPageEvents();
@@ -115,9 +115,9 @@ namespace lernverlauf.core.Backend.Document
             // document fonts
             BaseFont bfHelveticaCp1252Embedded = iTextSharp.text.pdf.BaseFont.CreateFont(iTextSharp.text.pdf.BaseFont.HELVETICA, iTextSharp.text.pdf.BaseFont.CP1252, iTextSharp.text.pdf.BaseFont.EMBEDDED);
 
-            iTextSharp.text.Color baseColorHeaderBackground = new iTextSharp.text.Color(87, 98, 142);
-            iTextSharp.text.Font fontColumnHeader = new iTextSharp.text.Font(bfHelveticaCp1252Embedded, 10, iTextSharp.text.Font.BOLD, new iTextSharp.text.Color(255, 255, 255));
-            iTextSharp.text.Font fontColumnHeaderSmall = new iTextSharp.text.Font(bfHelveticaCp1252Embedded, 8, iTextSharp.text.Font.BOLD, new iTextSharp.text.Color(255, 255, 255));
+            iTextSharp.text.BaseColor baseColorHeaderBackground = new iTextSharp.text.BaseColor(87, 98, 142);
+            iTextSharp.text.Font fontColumnHeader = new iTextSharp.text.Font(bfHelveticaCp1252Embedded, 10, iTextSharp.text.Font.BOLD, new iTextSharp.text.BaseColor(255, 255, 255));
+            iTextSharp.text.Font fontColumnHeaderSmall = new iTextSharp.text.Font(bfHelveticaCp1252Embedded, 8, iTextSharp.text.Font.BOLD, new iTextSharp.text.BaseColor(255, 255, 255));
             iTextSharp.text.Font documentFontH3B = new iTextSharp.text.Font(bfHelveticaCp1252Embedded, 10, iTextSharp.text.Font.BOLD);
             iTextSharp.text.Font documentFontSmall = new iTextSharp.text.Font(bfHelveticaCp1252Embedded, 10, iTextSharp.text.Font.NORMAL);
             iTextSharp.text.Font documentFontSmallB = new iTextSharp.text.Font(bfHelveticaCp1252Embedded, 10, iTextSharp.text.Font.BOLD);

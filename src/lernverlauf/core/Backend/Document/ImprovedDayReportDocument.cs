@@ -36,7 +36,7 @@ namespace lernverlauf.core.Backend.Document
 
             BaseFont baseFont = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, true);
 
-            Color headlineColor = new Color(87, 98, 142);
+            BaseColor headlineColor = new BaseColor(87, 98, 142);
             Font defaultFontMedim = new Font(baseFont, 12, Font.BOLD);
             Font defaultFontSmallBold = new Font(baseFont, 10, Font.BOLD);
             Font defaultFontSmall = new Font(baseFont, 10, Font.NORMAL);

@@ -150,7 +150,7 @@ namespace lernverlauf.core.Backend.Document
 			// A4 with 40pt margins on the left, right and bottom, and 80pt at the top.
 			iTextSharp.text.Document document = new iTextSharp.text.Document(PageSize.A4, 40, 40, 80, 40);
 			PdfWriter writer = PdfWriter.GetInstance(document, ms);
-			writer.SetPdfVersion(PdfWriter.PDF_VERSION_1_5);
+			writer.SetPdfVersion(PdfWriter.PdfVersion15);
 			// The page event gets the candidate's name for its page decorations.
 			writer.PageEvent = new DocumentPageEvents
 			{
@@ -160,7 +160,7 @@ namespace lernverlauf.core.Backend.Document
 			document.NewPage();
 			// CP1252 covers the German umlauts and ß used in the captions.
 			BaseFont bfColor = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, BaseFont.EMBEDDED);
-			Color helperColor = new Color(87, 98, 142);
+			BaseColor helperColor = new BaseColor(87, 98, 142);
 			Font fHeaderFooter = new Font(bfColor, 12, Font.BOLD);
 			Font fMessage = new Font(bfColor, 10, Font.BOLD);
 			Font fMessageNorm = new Font(bfColor, 10, Font.NORMAL);

@@ -91,14 +91,14 @@ namespace lernverlauf.core.Backend.Document
             // margin leaves room for whatever DocumentPageEvents draws in the header.
             iTextSharp.text.Document document = new iTextSharp.text.Document(PageSize.A4, 40, 40, 80, 40);
             PdfWriter writer = PdfWriter.GetInstance(document, m_memoryStream);
-            writer.SetPdfVersion(PdfWriter.PDF_VERSION_1_5);
+            writer.SetPdfVersion(PdfWriter.PdfVersion15);
             writer.PageEvent = new DocumentPageEvents();
             document.Open();
             document.NewPage();
             // CP1252 covers the German umlauts and ß used in the fixed captions.
             var baseFont = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, BaseFont.EMBEDDED);
-            var colorLV = new Color(87, 98, 142); // lernverlauf color
-            var fontCellHead = new Font(baseFont, 10, Font.BOLD, new Color(255, 255, 255));
+            var colorLV = new BaseColor(87, 98, 142); // lernverlauf color
+            var fontCellHead = new Font(baseFont, 10, Font.BOLD, new BaseColor(255, 255, 255));
             var fontCell = new Font(baseFont, 10, Font.BOLD);
             var font = new Font(baseFont, 10, Font.NORMAL);
             var fontChunk = new Font(baseFont, 10, Font.BOLD);

@@ -16,6 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using vtortola.WebSockets;
+using protokoll.backend.Backend.Webservice;
 
 namespace lernverlauf.core.Backend.Interface
 {

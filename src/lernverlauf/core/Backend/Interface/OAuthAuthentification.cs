@@ -65,7 +65,7 @@ namespace lernverlauf.core.Backend.Interface
                     ClientId = ClientId,
                     Scope = Scope,
                     Authority = LoginUrl,
-                    Browser = WebserviceHost.Instance.SystemUtilities.BrowserView,
+                    Browser = (IBrowser)WebserviceHost.Instance.SystemUtilities.BrowserView,
                     RedirectUri = "io.identitymodel.native://callback",
                     ClientSecret = ClientSecret,
                     RefreshTokenInnerHttpHandler = new HttpClientHandler()
@@ -227,7 +227,7 @@ namespace lernverlauf.core.Backend.Interface
                         ClientId = ClientId,
                         Scope = Scope,
                         Authority = LoginUrl,
-                        Browser = WebserviceHost.Instance.SystemUtilities.BrowserView,
+                        Browser = (IBrowser)WebserviceHost.Instance.SystemUtilities.BrowserView,
                         RedirectUri = "http://127.0.0.1/request/interface/logincallback",
                         ClientSecret = ClientSecret,
                         RefreshTokenInnerHttpHandler = new HttpClientHandler()
@@ -279,7 +279,7 @@ namespace lernverlauf.core.Backend.Interface
                         ClientId = ClientId,
                         Scope = Scope,
                         Authority = LoginUrl,
-                        Browser = WebserviceHost.Instance.SystemUtilities.BrowserView,
+                        Browser = (IBrowser)WebserviceHost.Instance.SystemUtilities.BrowserView,
                         ClientSecret = ClientSecret,
                         PostLogoutRedirectUri = "io.identitymodel.native://callback"
                     };

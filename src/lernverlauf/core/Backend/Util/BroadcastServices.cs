@@ -86,7 +86,7 @@ namespace lernverlauf.core.Backend.Util
                     Socket sendSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
                     // Send class name
-                    IPEndPoint bcastEndpoint = new IPEndPoint(IPAddress.Broadcast, BroadcastPort);
+                    IPEndPoint bcastEndpoint = new IPEndPoint(string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.broadcastaddress")) ? IPAddress.Broadcast : IPAddress.Parse(ConfigurationServices.GetConfigSetting("interface.broadcastaddress")), BroadcastPort);
                     String classname = Dns.GetHostName();
                     Byte[] sendBuf = System.Text.Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(new BroadCastInformation()
                     {

@@ -7,7 +7,7 @@ namespace lernverlauf.core.Backend.Util
 {
     public class StartupServices
     {
-        public const string WebserviceNamespace = "lernverlauf.core.Backend.Webservice.Request";
+        public const string WebserviceNamespace = "protokoll.backend.Backend.Webservice.Request";
 
 
         /// <summary>

@@ -1,0 +1,9 @@
+namespace lernverlauf.core.Backend.Data
+{
+    public class DriveFinish : DocumentationElement
+    {
+        public override string Identifier => "fahrtechnischerabschluss";
+
+        public bool IsTemplate => Caption.StartsWith("[");
+    }
+}

@@ -1,0 +1,9 @@
+namespace lernverlauf.core.Backend.Interface
+{
+    public interface IAuthentificationMethod
+    {
+        void Authenticate(string userName, string password);
+
+        void Logout();
+    }
+}

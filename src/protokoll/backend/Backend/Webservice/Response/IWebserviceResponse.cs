@@ -1,0 +1,11 @@
+namespace protokoll.backend.Backend.Webservice.Response
+{
+    public interface IWebserviceResponse
+    {
+        string GetResponse();
+
+        string GetMimeType();
+
+        int GetHttpResponseCode();
+    }
+}

@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace lernverlauf.tests
+{
+    /// <summary>
+    /// The app, started the way stubs/launcher starts it, in a home folder of its own, answering on
+    /// http://127.0.0.1:8001.
+    /// </summary>
+    public sealed class AppProcess : IDisposable
+    {
+        public const string BaseUrl = "http://127.0.0.1:8001";
+
+        private readonly Process process;
+        private readonly List<string> output = new List<string>();
+
+        public string Home { get; }
+
+        public HttpClient Http { get; } = new HttpClient { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromSeconds(60) };
+
+        public AppProcess() : this(new string[0])
+        {
+        }
+
+        private AppProcess(string[] launcherArgs)
+        {
+            Home = Path.Combine(Path.GetTempPath(), "lernverlauf-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Home);
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            info.ArgumentList.Add(LauncherPath());
+            foreach (var arg in launcherArgs)
+            {
+                info.ArgumentList.Add(arg);
+            }
+            info.Environment["HOME"] = Home;
+            process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            WaitForLog("WebView http://127.0.0.1:8001/html/");
+        }
+
+        /// <summary>Starts the app with these launcher options.</summary>
+        public static AppProcess Start(params string[] launcherArgs)
+        {
+            return new AppProcess(launcherArgs);
+        }
+
+        public List<string> Output
+        {
+            get { lock (output) return output.ToList(); }
+        }
+
+        public bool HasExited => process.HasExited;
+
+        /// <summary>Waits until a console line contains the text, and returns that line.</summary>
+        public string WaitForLog(string text, int seconds = 60)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < end)
+            {
+                var line = Output.FirstOrDefault(l => l.Contains(text));
+                if (line != null)
+                {
+                    return line;
+                }
+                if (process.HasExited && !Output.Any(l => l.Contains(text)))
+                {
+                    break;
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("no log line with '" + text + "':\n" + string.Join("\n", Output));
+        }
+
+        public string Get(string path)
+        {
+            var response = Http.GetAsync(path).Result;
+            Assert.True(response.IsSuccessStatusCode, path + " answered " + (int)response.StatusCode);
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        private static string LauncherPath()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            var configuration = dir.Parent.Name;
+            while (!File.Exists(Path.Combine(dir.FullName, "lernverlauf.sln")))
+            {
+                dir = dir.Parent;
+            }
+            return Path.Combine(dir.FullName, "stubs", "launcher", "bin", configuration, "net10.0", "launcher.dll");
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+            {
+                process.Kill(true);
+                process.WaitForExit();
+            }
+            Http.Dispose();
+            try
+            {
+                Directory.Delete(Home, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+
+    [CollectionDefinition("app")]
+    public class AppCollection : ICollectionFixture<AppProcess>
+    {
+    }
+}
