@@ -26,13 +26,16 @@ namespace lernverlauf.tests
 
         public HttpClient Http { get; } = new HttpClient { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromSeconds(60) };
 
-        public AppProcess() : this(new string[0])
+        private readonly bool ownsHome;
+
+        public AppProcess() : this(null, new string[0])
         {
         }
 
-        private AppProcess(string[] launcherArgs)
+        private AppProcess(string home, string[] launcherArgs)
         {
-            Home = Path.Combine(Path.GetTempPath(), "lernverlauf-test-" + Guid.NewGuid().ToString("N"));
+            ownsHome = home == null;
+            Home = home ?? Path.Combine(Path.GetTempPath(), "lernverlauf-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Home);
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             info.ArgumentList.Add(LauncherPath());
@@ -52,8 +55,17 @@ namespace lernverlauf.tests
         /// <summary>Starts the app with these launcher options.</summary>
         public static AppProcess Start(params string[] launcherArgs)
         {
-            return new AppProcess(launcherArgs);
+            return new AppProcess(null, launcherArgs);
         }
+
+        /// <summary>Starts the app again in the home folder of an earlier run, which it keeps.</summary>
+        public static AppProcess StartIn(string home, params string[] launcherArgs)
+        {
+            return new AppProcess(home, launcherArgs);
+        }
+
+        /// <summary>The installed database, in the app's internal storage.</summary>
+        public string DatabasePath => Path.Combine(Home, "Documents", "lernverlauf.s3db");
 
         public List<string> Output
         {
@@ -82,11 +94,43 @@ namespace lernverlauf.tests
             throw new TimeoutException("no log line with '" + text + "':\n" + string.Join("\n", Output));
         }
 
+        /// <summary>Sends the request; body is sent as the pages send it (form fields or JSON).</summary>
+        public HttpResponseMessage Send(HttpMethod method, string path, string body = null)
+        {
+            var request = new HttpRequestMessage(method, path);
+            if (body != null)
+            {
+                request.Content = new StringContent(body, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
+            }
+            return Http.SendAsync(request).Result;
+        }
+
         public string Get(string path)
         {
-            var response = Http.GetAsync(path).Result;
-            Assert.True(response.IsSuccessStatusCode, path + " answered " + (int)response.StatusCode);
-            return response.Content.ReadAsStringAsync().Result;
+            return Read(HttpMethod.Get, path, null);
+        }
+
+        public string Post(string path, string body)
+        {
+            return Read(HttpMethod.Post, path, body);
+        }
+
+        private string Read(HttpMethod method, string path, string body)
+        {
+            var response = Send(method, path, body);
+            var text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, method + " " + path + " answered " + (int)response.StatusCode + ": " + text);
+            return text;
+        }
+
+        /// <summary>Stops the app as the system would kill it.</summary>
+        public void Kill()
+        {
+            if (!process.HasExited)
+            {
+                process.Kill(true);
+                process.WaitForExit();
+            }
         }
 
         private static string LauncherPath()
@@ -102,18 +146,17 @@ namespace lernverlauf.tests
 
         public void Dispose()
         {
-            if (!process.HasExited)
-            {
-                process.Kill(true);
-                process.WaitForExit();
-            }
+            Kill();
             Http.Dispose();
-            try
+            if (ownsHome)
             {
-                Directory.Delete(Home, true);
-            }
-            catch (IOException)
-            {
+                try
+                {
+                    Directory.Delete(Home, true);
+                }
+                catch (IOException)
+                {
+                }
             }
         }
     }
