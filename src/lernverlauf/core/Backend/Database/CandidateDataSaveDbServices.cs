@@ -707,7 +707,8 @@ namespace lernverlauf.core.Backend.Database
 
                 var sessionTypeField = NumericLiteral(data.RequestParameter["dataField"].Substring(data.RequestParameter["dataField"].IndexOf(":") + 1));
 
-                var dataIdKey = "kompetenzbereich_id";
+                // a "row" rating goes into the row's id column, where LoadSummaryRatings reads it back as "bewertungreihe"
+                var dataIdKey = !data.RequestParameter["dataField"].StartsWith("row") ? "kompetenzbereich_id" : new Dictionary<string, string> { { "pruefungsvorbereitung", "teilfahraufgabe_id" }, { "ausbildungsfahrt", "ausbildungsfahrtenteil_id" }, { "fahraufgabe", "teilfahraufgabenaufgabe_id" }, { "basisausbildungaufgabe", "basisausbildungunteraufgabe_id" } }[data.RequestParameter["dataKey"]];
 
                 var educationLevelId = GetCurrentEducationLevelId(data);
 

@@ -1,0 +1,235 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace lernverlauf.tests
+{
+    /// <summary>/request/service/: examiner, import, export, delete.</summary>
+    [Collection("app")]
+    public class ServiceTests
+    {
+        private readonly AppProcess app;
+
+        public ServiceTests(AppProcess app)
+        {
+            this.app = app;
+        }
+
+        internal static string NewIdent() => "T" + Guid.NewGuid().ToString("N").Substring(0, 10);
+
+        internal static string Import(AppProcess app, string json)
+        {
+            var response = app.Send(HttpMethod.Post, "/request/service/import", json);
+            Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        internal static JArray Export(AppProcess app, string query)
+        {
+            return JArray.Parse(app.Get("/request/service/export" + query));
+        }
+
+        /// <summary>A learner whose import opens a lesson at the given start (the import needs data along with it).</summary>
+        private static string WithLesson(string ident, string start)
+        {
+            return "{\"Identifier\":\"" + ident + "\",\"PreName\":\"L\",\"SurName\":\"" + ident + "\",\"ExaminationClassId\":5,"
+                + "\"SerializedData\":\"{\\\"schueler_fahrstunden\\\":[]}\",\"SessionStartTime\":\"" + start + "\"}";
+        }
+
+        [Fact]
+        public void StoresAndUpdatesTheExaminer()
+        {
+            var post = app.Send(HttpMethod.Post, "/request/service/examiner", "examiner=" + WebUtility.UrlEncode("{\"Id\":0,\"PreName\":\"Erika\",\"SurName\":\"Muster\",\"Number\":\"FL-1\"}"));
+            Assert.Equal(HttpStatusCode.Created, post.StatusCode);
+            Assert.Equal("true", post.Content.ReadAsStringAsync().Result);
+            var current = JObject.Parse(app.Get("/request/persistance/currentexaminer"));
+            var id = (int)current["Id"];
+            Assert.Equal("Muster", (string)current["SurName"]);
+
+            // a known id is updated in place, and stays the current examiner
+            var count = JArray.Parse(app.Get("/request/persistance/examinerlist")).Count;
+            var put = app.Send(HttpMethod.Put, "/request/service/examiner", "examiner=" + WebUtility.UrlEncode("{\"Id\":" + id + ",\"PreName\":\"Erika\",\"SurName\":\"Neu\",\"Number\":\"FL-2\"}"));
+            Assert.Equal(HttpStatusCode.Created, put.StatusCode);
+            var list = JArray.Parse(app.Get("/request/persistance/examinerlist"));
+            Assert.Equal(count, list.Count);
+            Assert.Equal("FL-2", (string)list.Single(x => (int)x["Id"] == id)["Number"]);
+
+            // an unknown positive id is inserted with that id
+            Assert.Equal(HttpStatusCode.Created, app.Send(HttpMethod.Post, "/request/service/examiner", "examiner=" + WebUtility.UrlEncode("{\"Id\":" + (id + 50) + ",\"PreName\":\"O\",\"SurName\":\"Ober\"}")).StatusCode);
+            Assert.Equal(id + 50, (int)JObject.Parse(app.Get("/request/persistance/currentexaminer"))["Id"]);
+
+            // no examiner field
+            Assert.Equal(HttpStatusCode.InternalServerError, app.Send(HttpMethod.Post, "/request/service/examiner", "name=x").StatusCode);
+        }
+
+        [Fact]
+        public void ImportInsertsNewLearnersAndUpdatesKnownOnesByIdentifier()
+        {
+            var ident = NewIdent();
+            var name = NewIdent();
+            Assert.Equal("2", Import(app, "[{\"Identifier\":\"" + ident + "\",\"PreName\":\"Anna\",\"SurName\":\"Alt\",\"Birthday\":\"2006-05-04T00:00:00\",\"Classes\":\"B\"},"
+                + "{\"PreName\":\"" + name + "\",\"SurName\":\"Bau\",\"Classes\":\"B197\"}]"));
+            // without an identifier, the learner is known by the hash of the names (and birthday)
+            var hash = BitConverter.ToString(MD5.HashData(Encoding.UTF8.GetBytes(name + "Bau")));
+
+            Assert.Equal("0", Import(app, "[{\"Identifier\":\"" + ident + "\",\"PreName\":\"Anna\",\"SurName\":\"Neu\",\"Birthday\":\"2006-05-05T00:00:00\",\"Classes\":\"B,B197\"},"
+                + "{\"PreName\":\"" + name + "\",\"SurName\":\"Bau\",\"Classes\":\"B\"}]"));
+
+            var learners = Export(app, "?idents=" + ident + "," + hash);
+            Assert.Equal(2, learners.Count);
+            var anna = learners.Single(x => (string)x["Identifier"] == ident);
+            Assert.Equal("Neu", (string)anna["SurName"]);
+            Assert.Equal(new DateTime(2006, 5, 5), (DateTime)anna["Birthday"]);
+            Assert.Equal("B,B197", (string)anna["Classes"]);
+            Assert.Equal("B", (string)learners.Single(x => (string)x["Identifier"] == hash)["Classes"]);
+
+            // a body that is not a list of learners
+            Assert.Equal(HttpStatusCode.InternalServerError, app.Send(HttpMethod.Post, "/request/service/import", "{\"PreName\":\"x\"}").StatusCode);
+        }
+
+        [Fact]
+        public void ExportFiltersByIdentsAndLastUpdate()
+        {
+            string early = NewIdent(), late = NewIdent(), none = NewIdent();
+            Assert.Equal("3", Import(app, "[" + WithLesson(early, "2024-03-01T10:00:00") + "," + WithLesson(late, "2024-05-01T10:00:00")
+                + ",{\"Identifier\":\"" + none + "\",\"PreName\":\"L\",\"SurName\":\"" + none + "\",\"ExaminationClassId\":5}]"));
+            var idents = "?idents=" + early + "," + late + "," + none;
+
+            var all = Export(app, idents);
+            Assert.Equal(new[] { early, late, none }.OrderBy(x => x), all.Select(x => (string)x["Identifier"]).OrderBy(x => x));
+            // the last update is the start of a still open lesson, and the least date without one
+            Assert.Equal(new DateTime(2024, 3, 1, 10, 0, 0), (DateTime)all.Single(x => (string)x["Identifier"] == early)["LastUpdate"]);
+            Assert.Equal(DateTime.MinValue, (DateTime)all.Single(x => (string)x["Identifier"] == none)["LastUpdate"]);
+
+            Assert.Equal(new[] { late }, Export(app, idents + "&lastupdate=2024-04-01").Select(x => (string)x["Identifier"]));
+            Assert.Empty(Export(app, "?idents=" + NewIdent()));
+
+            // export answers GET only
+            Assert.Equal(HttpStatusCode.NoContent, app.Send(HttpMethod.Post, "/request/service/export", "").StatusCode);
+        }
+
+        [Fact]
+        public void DeleteRemovesTheLearner()
+        {
+            string keep = NewIdent(), gone = NewIdent();
+            Import(app, "[" + WithLesson(keep, "2024-03-01T10:00:00") + "," + WithLesson(gone, "2024-03-01T10:00:00") + "]");
+            var id = (int)Export(app, "?idents=" + gone).Single()["Id"];
+
+            var response = app.Send(HttpMethod.Delete, "/request/service/delete?id=" + id);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("true", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal(new[] { keep }, Export(app, "?idents=" + keep + "," + gone).Select(x => (string)x["Identifier"]));
+
+            // no id, and a method the service doesn't know
+            Assert.Equal(HttpStatusCode.InternalServerError, app.Send(HttpMethod.Post, "/request/service/delete", "ident=" + keep).StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, app.Send(HttpMethod.Get, "/request/service/nothing").StatusCode);
+        }
+    }
+
+    /// <summary>What the app does with its database at start, and deleting all learners.</summary>
+    [Collection("own app")]
+    public class DatabaseStartTests
+    {
+        /// <summary>Runs the sql with the sqlite3 command on the database file, and gives its output.</summary>
+        private static string Sqlite(string database, string sql)
+        {
+            var info = new ProcessStartInfo("sqlite3") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            info.ArgumentList.Add(database);
+            info.ArgumentList.Add(sql);
+            using var process = Process.Start(info);
+            var output = process.StandardOutput.ReadToEnd().Trim();
+            var error = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, error);
+            return output;
+        }
+
+        /// <summary>A home folder that outlives the first app, for a second start in it.</summary>
+        private static string NewHome() => Path.Combine(Path.GetTempPath(), "lernverlauf-test-" + Guid.NewGuid().ToString("N"));
+
+        private static void AssertNoErrors(AppProcess app)
+        {
+            Assert.DoesNotContain(app.Output, line => line.StartsWith("   at ") || line.Contains("[ERROR]") || line.Contains("error DatabaseServices"));
+        }
+
+        [Fact]
+        public void AnOlderDatabaseIsKeptAndItsLearnersMigrated()
+        {
+            var home = NewHome();
+            try
+            {
+                using (var first = AppProcess.StartIn(home))
+                {
+                    first.WaitForLog("installing database");
+                    first.Send(HttpMethod.Post, "/request/service/examiner", "examiner=" + WebUtility.UrlEncode("{\"Id\":0,\"PreName\":\"E\",\"SurName\":\"Muster\"}"));
+                    Assert.Equal("1", ServiceTests.Import(first, "[{\"Identifier\":\"M1\",\"PreName\":\"Mia\",\"SurName\":\"Mig\",\"ExaminerId\":1,\"ExaminationClassId\":18,\"Classes\":\"B197\","
+                        + "\"SerializedData\":\"{\\\"schueler_fahrstunden\\\":[]}\",\"SessionStartTime\":\"2024-03-01T10:00:00\"}]"));
+                    first.Kill();
+                    Sqlite(first.DatabasePath, "update metadata set value = '0' where key = 'dbversion'");
+                }
+                using var app = AppProcess.StartIn(home);
+                app.WaitForLog("Backend initialized");
+                // the bundled database is installed, and the old file kept under the bundled version's number
+                var version = Sqlite(app.DatabasePath, "select value from metadata where key = 'dbversion'");
+                Assert.NotEqual("0", version);
+                Assert.Contains(app.Output, line => line.Contains("updating database to version " + version));
+                Assert.Equal("0", Sqlite(app.DatabasePath + "." + version, "select value from metadata where key = 'dbversion'"));
+
+                var mia = ServiceTests.Export(app, "?idents=M1").Single();
+                Assert.Equal("B197", (string)mia["Classes"]);
+                Assert.Equal(new DateTime(2024, 3, 1, 10, 0, 0), (DateTime)mia["Sessions"].Single()["StartTime"]);
+                Assert.Equal("Muster", (string)JObject.Parse(app.Get("/request/persistance/currentexaminer"))["SurName"]);
+                AssertNoErrors(app);
+            }
+            finally
+            {
+                Directory.Delete(home, true);
+            }
+        }
+
+        [Fact]
+        public void AStartRenumbersTheLearnersAndGivesEachAClass()
+        {
+            var home = NewHome();
+            try
+            {
+                using (var first = AppProcess.StartIn(home))
+                {
+                    ServiceTests.Import(first, "[{\"Identifier\":\"A\",\"PreName\":\"A\",\"SurName\":\"A\",\"ExaminationClassId\":5},"
+                        + "{\"Identifier\":\"B\",\"PreName\":\"B\",\"SurName\":\"B\",\"ExaminationClassId\":5},"
+                        + "{\"Identifier\":\"C\",\"PreName\":\"C\",\"SurName\":\"C\",\"ExaminationClassId\":18,"
+                        + "\"SerializedData\":\"{\\\"schueler_fahrstunden\\\":[]}\",\"SessionStartTime\":\"2024-03-01T10:00:00\"}]");
+                    first.Send(HttpMethod.Delete, "/request/service/delete?id=2");
+                    first.Kill();
+                    // a learner that lost its class link
+                    Sqlite(first.DatabasePath, "delete from schueler_klassen where schueler_id = 3");
+                }
+                using var app = AppProcess.StartIn(home);
+                app.WaitForLog("Backend initialized");
+                var learners = ServiceTests.Export(app, "");
+                Assert.Equal(new[] { "1 A", "2 C" }, learners.Select(x => x["Id"] + " " + x["Identifier"]));
+                var c = learners.Single(x => (string)x["Identifier"] == "C");
+                Assert.Equal("B197", (string)c["Classes"]);
+                Assert.Equal(18, (int)c["Sessions"].Single()["ExaminationClassId"]);
+                Assert.Equal("2|18", Sqlite(app.DatabasePath, "select schueler_id || '|' || klasse_id from schueler_klassen where schueler_id = 2"));
+                AssertNoErrors(app);
+
+                var response = app.Send(HttpMethod.Post, "/request/service/delete", "deleteall=1");
+                Assert.Equal("true", response.Content.ReadAsStringAsync().Result);
+                Assert.Empty(ServiceTests.Export(app, ""));
+                Assert.Equal("0", Sqlite(app.DatabasePath, "select count(*) from schueler_fahrstunden"));
+            }
+            finally
+            {
+                Directory.Delete(home, true);
+            }
+        }
+    }
+}
