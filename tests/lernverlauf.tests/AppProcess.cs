@@ -135,13 +135,23 @@ namespace lernverlauf.tests
 
         private static string LauncherPath()
         {
+            return Path.Combine(RepositoryPath(), "stubs", "launcher", "bin", Configuration(), "net10.0", "launcher.dll");
+        }
+
+        /// <summary>The build configuration the tests were built with (Debug or Release).</summary>
+        public static string Configuration()
+        {
+            return new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+        }
+
+        public static string RepositoryPath()
+        {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            var configuration = dir.Parent.Name;
             while (!File.Exists(Path.Combine(dir.FullName, "lernverlauf.sln")))
             {
                 dir = dir.Parent;
             }
-            return Path.Combine(dir.FullName, "stubs", "launcher", "bin", configuration, "net10.0", "launcher.dll");
+            return dir.FullName;
         }
 
         public void Dispose()

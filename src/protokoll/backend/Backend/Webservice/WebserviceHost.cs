@@ -96,6 +96,7 @@ namespace protokoll.backend.Backend.Webservice
                     var data = response is ImageResponse image ? image.Response
                         : response is PdfDocumentResponse pdf ? pdf.Response
                         : Encoding.UTF8.GetBytes(response.GetResponse() ?? "");
+                    data = data ?? new byte[0];
                     Reply(context, response.GetHttpResponseCode(), response.GetMimeType(), data);
                     return;
                 }
