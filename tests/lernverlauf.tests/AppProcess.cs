@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -28,14 +29,14 @@ namespace lernverlauf.tests
 
         private readonly bool ownsHome;
 
-        public AppProcess() : this(null, new string[0])
+        public AppProcess() : this(NewHome(), true, new string[0])
         {
         }
 
-        private AppProcess(string home, string[] launcherArgs)
+        private AppProcess(string home, bool ownsHome, string[] launcherArgs)
         {
-            ownsHome = home == null;
-            Home = home ?? Path.Combine(Path.GetTempPath(), "lernverlauf-test-" + Guid.NewGuid().ToString("N"));
+            this.ownsHome = ownsHome;
+            Home = home;
             Directory.CreateDirectory(Home);
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             info.ArgumentList.Add(LauncherPath());
@@ -55,13 +56,37 @@ namespace lernverlauf.tests
         /// <summary>Starts the app with these launcher options.</summary>
         public static AppProcess Start(params string[] launcherArgs)
         {
-            return new AppProcess(null, launcherArgs);
+            return new AppProcess(NewHome(), true, launcherArgs);
+        }
+
+        /// <summary>
+        /// Starts the app with a config.xml in its home: the base config (the plain Assets/config.xml
+        /// when none is given) with these settings, XML elements that add to it or replace its value.
+        /// </summary>
+        public static AppProcess StartWithSettings(string settings, string baseConfig = null, params string[] launcherArgs)
+        {
+            var home = NewHome();
+            Directory.CreateDirectory(home);
+            var config = XElement.Load(baseConfig ?? Path.Combine(RepositoryPath(), "src", "lernverlauf", "android", "Assets", "config.xml"));
+            foreach (var setting in XElement.Parse("<settings>" + settings + "</settings>").Elements())
+            {
+                config.SetElementValue(setting.Name, setting.Value);
+            }
+            var file = Path.Combine(home, "config.xml");
+            config.Save(file);
+            return new AppProcess(home, true, launcherArgs.Concat(new[] { "--config", file }).ToArray());
+        }
+
+        /// <summary>A home folder of its own, for apps started one after another in it.</summary>
+        public static string NewHome()
+        {
+            return Path.Combine(Path.GetTempPath(), "lernverlauf-test-" + Guid.NewGuid().ToString("N"));
         }
 
         /// <summary>Starts the app again in the home folder of an earlier run, which it keeps.</summary>
         public static AppProcess StartIn(string home, params string[] launcherArgs)
         {
-            return new AppProcess(home, launcherArgs);
+            return new AppProcess(home, false, launcherArgs);
         }
 
         /// <summary>The installed database, in the app's internal storage.</summary>
@@ -73,6 +98,12 @@ namespace lernverlauf.tests
         }
 
         public bool HasExited => process.HasExited;
+
+        /// <summary>Waits up to 30 seconds for the app to end, and tells whether it did.</summary>
+        public bool Exits()
+        {
+            return process.WaitForExit(30000);
+        }
 
         /// <summary>Waits until a console line contains the text, and returns that line.</summary>
         public string WaitForLog(string text, int seconds = 60)

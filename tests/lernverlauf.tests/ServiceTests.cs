@@ -151,9 +151,6 @@ namespace lernverlauf.tests
             return output;
         }
 
-        /// <summary>A home folder that outlives the first app, for a second start in it.</summary>
-        private static string NewHome() => Path.Combine(Path.GetTempPath(), "lernverlauf-test-" + Guid.NewGuid().ToString("N"));
-
         private static void AssertNoErrors(AppProcess app)
         {
             Assert.DoesNotContain(app.Output, line => line.StartsWith("   at ") || line.Contains("[ERROR]") || line.Contains("error DatabaseServices"));
@@ -162,7 +159,7 @@ namespace lernverlauf.tests
         [Fact]
         public void AnOlderDatabaseIsKeptAndItsLearnersMigrated()
         {
-            var home = NewHome();
+            var home = AppProcess.NewHome();
             try
             {
                 using (var first = AppProcess.StartIn(home))
@@ -197,7 +194,7 @@ namespace lernverlauf.tests
         [Fact]
         public void AStartRenumbersTheLearnersAndGivesEachAClass()
         {
-            var home = NewHome();
+            var home = AppProcess.NewHome();
             try
             {
                 using (var first = AppProcess.StartIn(home))

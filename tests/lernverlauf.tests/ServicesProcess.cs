@@ -18,10 +18,16 @@ namespace lernverlauf.tests
 
         public HttpClient Http { get; } = new HttpClient { BaseAddress = new Uri(BaseUrl) };
 
-        public ServicesProcess()
+        /// <summary>The stand-in for this machine, seeded from seed.json beside it or the given file.</summary>
+        public ServicesProcess(string seed = null)
         {
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            info.ArgumentList.Add(Path.Combine(AppProcess.RepositoryPath(), "stubs", "services", "bin", AppProcess.Configuration(), "net10.0", "services.dll"));
+            info.ArgumentList.Add(Path.Combine(Folder, "services.dll"));
+            if (seed != null)
+            {
+                info.ArgumentList.Add("--seed");
+                info.ArgumentList.Add(seed);
+            }
             process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { };
             process.ErrorDataReceived += (s, e) => { };
@@ -43,6 +49,9 @@ namespace lernverlauf.tests
                 Thread.Sleep(100);
             }
         }
+
+        /// <summary>The stand-in's build output, with its seed.json.</summary>
+        public static string Folder => Path.Combine(AppProcess.RepositoryPath(), "stubs", "services", "bin", AppProcess.Configuration(), "net10.0");
 
         /// <summary>What arrived so far (GET /_state).</summary>
         public JObject State => JObject.Parse(Http.GetStringAsync("/_state").Result);

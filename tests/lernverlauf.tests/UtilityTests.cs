@@ -71,28 +71,9 @@ namespace lernverlauf.tests
     {
         private static AppProcess StartWithConfig(string settings)
         {
-            var file = Path.Combine(Path.GetTempPath(), "lernverlauf-config-" + Guid.NewGuid().ToString("N") + ".xml");
-            File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<config>\n  <interface.broadcastaddress>127.0.0.1</interface.broadcastaddress>\n" + settings + "\n</config>\n");
-            try
-            {
-                var app = AppProcess.Start("--config", file);
-                app.WaitForLog("Backend initialized");
-                return app;
-            }
-            finally
-            {
-                File.Delete(file);
-            }
-        }
-
-        private static bool Exits(AppProcess app)
-        {
-            var end = DateTime.Now.AddSeconds(30);
-            while (!app.HasExited && DateTime.Now < end)
-            {
-                Thread.Sleep(100);
-            }
-            return app.HasExited;
+            var app = AppProcess.StartWithSettings(settings);
+            app.WaitForLog("Backend initialized");
+            return app;
         }
 
         [Fact]
@@ -112,7 +93,7 @@ namespace lernverlauf.tests
             // closewithinterface comes before windowmode, which alone would keep the app open
             using var app = StartWithConfig("  <closewithinterface>true</closewithinterface>\n  <windowmode>true</windowmode>");
             Assert.Equal(HttpStatusCode.NoContent, app.Send(HttpMethod.Get, "/request/utility/quit").StatusCode);
-            Assert.True(Exits(app));
+            Assert.True(app.Exits());
             Assert.Contains(app.Output, line => line.Contains("task removed: the app quits"));
         }
 
@@ -123,7 +104,7 @@ namespace lernverlauf.tests
             // the app ends before it answers
             var error = Assert.Throws<AggregateException>(() => app.Send(HttpMethod.Get, "/request/utility/quit"));
             Assert.IsType<HttpRequestException>(error.InnerException);
-            Assert.True(Exits(app));
+            Assert.True(app.Exits());
         }
     }
 }
