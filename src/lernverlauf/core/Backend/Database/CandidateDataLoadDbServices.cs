@@ -405,6 +405,10 @@ namespace lernverlauf.core.Backend.Database
                         ExaminationClass = Convert.ToString(reader["klasse"]),
                         EndTime = reader["ende"] != DBNull.Value ? (DateTime?)Convert.ToDateTime(reader["ende"]) : null,
                         StartTime = Convert.ToDateTime(reader["start"]),
+                        // The day report's header shows the lesson's hours: the time of day of its
+                        // start and end (empty while it is open), the window its entries come from.
+                        CustomStartTime = Convert.ToDateTime(reader["start"]).ToString("HH:mm"),
+                        CustomEndTime = reader["ende"] != DBNull.Value ? Convert.ToDateTime(reader["ende"]).ToString("HH:mm") : "",
                         Reminder = Convert.ToString(reader["erinnerung"]),
                         Date = reader["datum"] != DBNull.Value ? (DateTime?)Convert.ToDateTime(reader["datum"]) : null,
                         CustomEndTimeExhibition = reader["uebungzeitbis"] == DBNull.Value

@@ -21,7 +21,7 @@ namespace lernverlauf.core.Backend.Document
             // also throws.
             var session = sessionId == -1 ? candidate.Sessions[candidate.Sessions.Count - 1] : candidate.Sessions.First(x => x.Id == sessionId);
             var classId = session.ExaminationClassId;
-            var examiner = CandidateDataLoadDbServices.LoadExaminerOverCandidateSessionId(sessionId);
+            var examiner = CandidateDataLoadDbServices.LoadExaminerOverCandidateSessionId(session.Id);
             var examinationClass = ContentDbServices.LoadClassCaptionFromClassId(classId);
             // Classes 1 to 4 get the suffix "A", which selects a separate folder or file variant
             // for the rating images further down; all other classes use the plain asset paths.
