@@ -56,7 +56,7 @@ namespace lernverlauf.core.Backend.Util
                 form.Add(new StringContent("UPLOAD_USER"), "user");
                 form.Add(new StringContent("UPLOAD_PASSWORD"), "pass");
                 form.Add(new StringContent(json), "data");
-                HttpResponseMessage test = client.PostAsync(new Uri("https://cloud.example/obvovik/cloudupload.php"), form).Result;
+                HttpResponseMessage test = client.PostAsync(new Uri((string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.cloudurl")) ? "https://cloud.example/obvovik/" : ConfigurationServices.GetConfigSetting("interface.cloudurl")) + "cloudupload.php"), form).Result;
 
                 // Only a response body of exactly "ok" counts as success. Any other body,
                 // including an error page, marks the candidate with transfer state -1.
@@ -93,7 +93,7 @@ namespace lernverlauf.core.Backend.Util
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
                     "Basic", Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes("UPLOAD_USER" + ":" + "UPLOAD_PASSWORD")));
 
-                string urlAuthAll = "https://cloud.example/obvovik/cloudsearch.php" + "?id=" + candidateId.ToString() + "&distributor=" + Distributor + "&user=UPLOAD_USER&pass=UPLOAD_PASSWORD";
+                string urlAuthAll = (string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.cloudurl")) ? "https://cloud.example/obvovik/" : ConfigurationServices.GetConfigSetting("interface.cloudurl")) + "cloudsearch.php" + "?id=" + candidateId.ToString() + "&distributor=" + Distributor + "&user=UPLOAD_USER&pass=UPLOAD_PASSWORD";
                 HttpResponseMessage response = client.GetAsync(new Uri(urlAuthAll)).Result;
                 string jsonResult = response.Content.ReadAsStringAsync().Result;
 

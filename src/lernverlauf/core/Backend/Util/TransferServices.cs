@@ -95,7 +95,7 @@ namespace lernverlauf.core.Backend.Util
                     form.Add(new StringContent("<upload-password>"), "pass");
 
                     // Send Data to WS1
-                    var response1 = client.PostAsync(new Uri("https://upload.example/obvovik/upload.php"), form).Result;
+                    var response1 = client.PostAsync(new Uri(string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.uploadurl")) ? "https://upload.example/obvovik/upload.php" : ConfigurationServices.GetConfigSetting("interface.uploadurl")), form).Result;
 
                     // Delete Temp
                     System.IO.File.Delete(tempFile);
@@ -163,7 +163,7 @@ namespace lernverlauf.core.Backend.Util
 
 
                 // Send Data to WS1
-                var response1 = client.PostAsync(new Uri("https://upload.example/obvovik/upload.php"), form).Result;
+                var response1 = client.PostAsync(new Uri(string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.uploadurl")) ? "https://upload.example/obvovik/upload.php" : ConfigurationServices.GetConfigSetting("interface.uploadurl")), form).Result;
 
                 // Delete Temp
                 System.IO.File.Delete(tempFile);
