@@ -112,6 +112,9 @@ namespace StandIn
         internal static void StartActivity(Intent intent)
         {
             if (intent == null) throw new ArgumentNullException(nameof(intent));
+            // An intent for another package goes to the system at once, as on Android: it still
+            // arrives when the app ends right after sending it (Environment.Exit).
+            if (intent.Component == null) { Deliver(intent); return; }
             Post(() => Launch(intent));
         }
 

@@ -23,8 +23,8 @@ namespace Android.Content
         public AssetManager Assets => AssetManager.Instance;
         public ContentResolver ContentResolver => ContentResolver.Instance;
 
-        /// <summary>Posted to the main thread: an activity of the app is started, an intent for
-        /// another package is delivered to that app.</summary>
+        /// <summary>An activity of the app is started (posted to the main thread); an intent for
+        /// another package is delivered to that app at once.</summary>
         public void StartActivity(Intent intent) => AndroidDevice.StartActivity(intent);
 
         public Java.Lang.Object GetSystemService(string name) =>

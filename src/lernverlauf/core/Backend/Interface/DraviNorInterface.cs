@@ -164,7 +164,7 @@ namespace lernverlauf.core.Backend.Interface
                         Birthday = intCand.Geburtstag,
                         PreName = intCand.Vorname,
                         SurName = intCand.Name,
-                        Classes = string.Join(" ", intCand.Klassen),
+                        Classes = string.Join(",", intCand.Klassen),
                         ExaminerId = (intCand.IstZugeordnet == true ? currentExaminer : 0)
                     });
                 }

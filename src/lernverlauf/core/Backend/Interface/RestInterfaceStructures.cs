@@ -14,6 +14,9 @@ namespace lernverlauf.core.Backend.Interface
             SurName = candidate.SurName;
             Birthday = candidate.Birthday;
             DateCount = candidate.DateCount;
+            ExaminationClassId = candidate.ExaminationClassId;
+            ExaminationClass = candidate.ExaminationClass;
+            ExaminationClasses = candidate.ExaminationClasses;
             Classes = candidate.Classes;
             Sessions = candidate.Sessions;
             DrivingLessons = candidate.Sessions;

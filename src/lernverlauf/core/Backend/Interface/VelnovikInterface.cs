@@ -96,7 +96,7 @@ namespace lernverlauf.core.Backend.Interface
 
                 PersistanceDbServices.StoreSetting("interfacetype", InterfaceType);
                 
-                InterfaceDbServices.StoreExaminer(new Examiner { Id = Convert.ToInt32(jsonObject.Payload["id"]), SurName = jsonObject.Payload["vorname"].ToString(), PreName = jsonObject.Payload["nachname"].ToString() });
+                InterfaceDbServices.StoreExaminer(new Examiner { Id = Convert.ToInt32(jsonObject.Payload["id"]), SurName = jsonObject.Payload["nachname"].ToString(), PreName = jsonObject.Payload["vorname"].ToString() });
             }
         }
 
@@ -120,6 +120,9 @@ namespace lernverlauf.core.Backend.Interface
 
         public JsonResponse CallInterfaceFunction(protokoll.backend.Backend.Webservice.DecodedRequestData data)
         {
+            // The app reloads its config when it shows the start page, after this interface was
+            // made, which drops the setting the constructor chose by the stored interface type.
+            ConfigurationServices.SetConfigSetting(InterfaceType == "rest" ? "useinterface" : "hidedayreport", "true");
             switch (data.RequestParameter["function"])
             {
                 case "sendcandidate":

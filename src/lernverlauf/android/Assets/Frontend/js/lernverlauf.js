@@ -19,5 +19,42 @@ var lernverlauf = {
         list.appendChild(item);
       });
     });
+  },
+
+  // The sign-in button of an interface that signs in through the browser: hidden while signed in;
+  // the app shows the start page again once the sign-in has ended.
+  signInButton: function (button) {
+    lernverlauf.request('interface/gui?function=checklogin', function (signedIn) { button.hidden = signedIn === true; });
+    button.onclick = function () { lernverlauf.request('interface/login', function () { }); };
+  },
+
+  // The sign-in form (fields "user" and "pass") of an interface that signs in with user and
+  // password: hidden while signed in; calls done() once signed in.
+  signInForm: function (form, done) {
+    lernverlauf.request('interface/gui?function=checklogin', function (signedIn) {
+      form.hidden = signedIn === true;
+      if (signedIn === true) done();
+    });
+    form.onsubmit = function (event) {
+      event.preventDefault();
+      var xhr = new XMLHttpRequest();
+      xhr.open('POST', '/request/interface/gui?function=login');
+      xhr.setRequestHeader('Content-Type', 'application/x-www-form-urlencoded');
+      xhr.onload = function () {
+        var signedIn = xhr.status == 200 && JSON.parse(xhr.responseText) === true;
+        form.hidden = signedIn;
+        form.elements.message.value = signedIn ? '' : 'Anmeldung fehlgeschlagen';
+        if (signedIn) done();
+      };
+      xhr.send('user=' + encodeURIComponent(form.elements.user.value) + '&pass=' + encodeURIComponent(form.elements.pass.value));
+    };
+  },
+
+  // The button that hands the learner back to the other app: calls the page's ?callback= URL (a
+  // /request/ path); hidden when the page has none.
+  callbackButton: function (button) {
+    var callback = new URLSearchParams(window.location.search).get('callback');
+    button.hidden = !callback;
+    button.onclick = function () { lernverlauf.request(callback.replace(/^\/request\//, ''), function () { }); };
   }
 };
