@@ -107,6 +107,24 @@ namespace lernverlauf.tests
         }
 
         [Fact]
+        public void MergesSeveralDocumentsIntoOne()
+        {
+            var id = NewLearner(app, out var name);
+            CloseLesson(app, id, "B");
+            Assert.Equal("true", app.Get("/request/document/dayreport?candidateId=" + id + "&sessionId=-1"));
+            var report = app.Send(HttpMethod.Get, "/request/document/showdocument").Content.ReadAsByteArrayAsync().Result;
+            Assert.Equal("true", app.Get("/request/document/manual"));
+            var manual = app.Send(HttpMethod.Get, "/request/document/showdocument").Content.ReadAsByteArrayAsync().Result;
+
+            var merged = Read(lernverlauf.core.Backend.Document.DocumentServices.MergePdfs(new System.Collections.Generic.List<byte[]> { report, manual, report }));
+            Assert.Equal(2 * Read(report).Pages + 1, merged.Pages);
+            AssertContains(merged.Text, name, "Begleitheft");
+            // one document comes back as it is, none as an empty one
+            Assert.Equal(manual, lernverlauf.core.Backend.Document.DocumentServices.MergePdfs(new System.Collections.Generic.List<byte[]> { manual }));
+            Assert.Empty(lernverlauf.core.Backend.Document.DocumentServices.MergePdfs(new System.Collections.Generic.List<byte[]>()));
+        }
+
+        [Fact]
         public void DayReportShowsTheLessonWithItsEntries()
         {
             var id = NewLearner(app, out var name);
