@@ -1,8 +1,8 @@
 // Stand-in for the outside servers the app talks to: the driving-school service (REST API, token
 // endpoint, OpenID Connect provider) and the upload and cloud servers. Written from the app's
 // callers, not from any real service. Listens on http://127.0.0.1:8095 unless --urls says otherwise;
-// state is seeded from seed.json (or --seed FILE), kept in memory, shown by GET /_state and reset by
-// POST /_reset; POST /_school/ID moves the instructors to another school.
+// state is seeded from seed.json (or --seed FILE), kept in memory and shown by GET /_state; POST
+// /_school/ID moves the instructors to another school.
 using System;
 using System.IO;
 using System.Text.Json.Nodes;
@@ -49,7 +49,6 @@ namespace services
             // The login server counts as reachable when its root answers HEAD with 200.
             app.MapMethods("/", new[] { "GET", "HEAD" }, () => Results.Text("lernverlauf services stand-in"));
             app.MapGet("/_state", () => Results.Json(store.Snapshot()));
-            app.MapPost("/_reset", () => { store.Reset(); return Results.Text("ok"); });
             // Moves the instructors to another school (the FahrschuleId of the tokens issued after).
             app.MapPost("/_school/{id}", (string id) => { lock (store.Lock) store.School["id"] = id; return Results.Text("ok"); });
 

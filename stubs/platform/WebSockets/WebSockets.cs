@@ -164,17 +164,12 @@ namespace vtortola.WebSockets.Rfc6455
         // Returns the WebSocket, or null when the request was answered with an error status.
         internal static async Task<System.Net.WebSockets.WebSocket> RunAsync(NetworkStream stream, CancellationToken token)
         {
-            string request;
-            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(token))
-            {
-                timeout.CancelAfter(TimeSpan.FromSeconds(10));
-                request = await ReadHeadAsync(stream, timeout.Token).ConfigureAwait(false);
-            }
+            var request = await ReadHeadAsync(stream, token).ConfigureAwait(false);
             if (request == null)
                 return null;
 
             var lines = request.Split("\r\n");
-            string upgrade = null, connection = null, key = null, version = null;
+            string upgrade = null, connection = null, key = null;
             for (int i = 1; i < lines.Length; i++)
             {
                 int colon = lines[i].IndexOf(':');
@@ -185,7 +180,6 @@ namespace vtortola.WebSockets.Rfc6455
                     case "upgrade": upgrade = value; break;
                     case "connection": connection = value; break;
                     case "sec-websocket-key": key = value; break;
-                    case "sec-websocket-version": version = value; break;
                 }
             }
 
@@ -199,11 +193,6 @@ namespace vtortola.WebSockets.Rfc6455
                 Console.WriteLine("[websocket] not an upgrade request, answered 400: " + lines[0]);
                 return null;
             }
-            if (version != "13")
-            {
-                await WriteAsync(stream, "HTTP/1.1 426 Upgrade Required\r\nSec-WebSocket-Version: 13\r\nConnection: close\r\nContent-Length: 0\r\n\r\n", token).ConfigureAwait(false);
-                return null;
-            }
 
             var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + Guid)));
             await WriteAsync(stream, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n", token).ConfigureAwait(false);
@@ -211,13 +200,12 @@ namespace vtortola.WebSockets.Rfc6455
         }
 
         // Reads up to the blank line that ends the request head, one byte at a time so that
-        // nothing after it is consumed. Null if the client closed first; "" (answered 400) if the
-        // head is too long.
+        // nothing after it is consumed. Null if the client closed first.
         static async Task<string> ReadHeadAsync(NetworkStream stream, CancellationToken token)
         {
             var head = new StringBuilder();
             var one = new byte[1];
-            while (head.Length < 16384)
+            while (true)
             {
                 if (await stream.ReadAsync(one, token).ConfigureAwait(false) == 0)
                     return null;
@@ -225,7 +213,6 @@ namespace vtortola.WebSockets.Rfc6455
                 if (head.Length >= 4 && head[head.Length - 1] == '\n' && head.ToString(head.Length - 4, 4) == "\r\n\r\n")
                     return head.ToString(0, head.Length - 4);
             }
-            return "";
         }
 
         static Task WriteAsync(NetworkStream stream, string text, CancellationToken token)
