@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -138,7 +139,10 @@ namespace lernverlauf.tests
         {
             var surName = ServiceTests.NewIdent();
             var id = Learner(app, surName);
-            Assert.Equal("true", app.Get("/request/utility/transfercandidate?candidateId=" + id + "&client=127.0.0.1:8001"));
+            // the other tablet is reached through this machine's network address, not through loopback
+            var address = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses).First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address;
+            Assert.Equal("true", app.Get("/request/utility/transfercandidate?candidateId=" + id + "&client=" + address + ":8001"));
 
             var demo = Candidate(app, c => (string)c["SurName"] == surName + " Demo");
             Assert.NotNull(demo);

@@ -54,7 +54,7 @@ namespace protokoll.backend.Backend.Webservice
             }
 
             Listener = new HttpListener();
-            Listener.Prefixes.Add("http://127.0.0.1:" + HttpPort + "/");
+            Listener.Prefixes.Add("http://*:" + HttpPort + "/");
             Listener.Start();
             new Thread(Listen) { IsBackground = true, Name = "webservice" }.Start();
             LoggingServices.Log("webservice listening on http://127.0.0.1:" + HttpPort + "/");
