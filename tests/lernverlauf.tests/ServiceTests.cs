@@ -131,6 +131,17 @@ namespace lernverlauf.tests
             Assert.Equal(HttpStatusCode.InternalServerError, app.Send(HttpMethod.Post, "/request/service/delete", "ident=" + keep).StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, app.Send(HttpMethod.Get, "/request/service/nothing").StatusCode);
         }
+
+        [Fact]
+        public void ABrowsersPreflightDeletesNoLearner()
+        {
+            var ident = NewIdent();
+            Import(app, "[" + WithLesson(ident, "2024-03-01T10:00:00") + "]");
+            var id = (int)Export(app, "?idents=" + ident).Single()["Id"];
+
+            app.Send(HttpMethod.Options, "/request/service/delete?id=" + id);
+            Assert.Equal(new[] { ident }, Export(app, "?idents=" + ident).Select(x => (string)x["Identifier"]));
+        }
     }
 
     /// <summary>What the app does with its database at start, and deleting all learners.</summary>

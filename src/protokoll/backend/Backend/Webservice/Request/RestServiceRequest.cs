@@ -74,7 +74,7 @@ namespace protokoll.backend.Backend.Webservice.Request
 					}
 					break;
 				case "delete":
-					if (requestMethod == "DELETE" || requestMethod == "OPTIONS" || requestMethod == "POST")
+					if (requestMethod == "DELETE" || requestMethod == "POST")
 					{
 						try
 						{
