@@ -201,6 +201,8 @@ namespace protokoll.backend.Backend.Util
             }
             catch (Exception ex)
             {
+                // cached before logging, because logging reads settings and would read the file again
+                SettingsMap = settingsMap;
                 LoggingServices.Log("no config found " + ex.Message);
                 Console.WriteLine("no config found: " + ex);
             }
