@@ -65,7 +65,7 @@ namespace protokoll.backend.Backend.Webservice.Response
 
         public string GetResponse()
         {
-            return System.Text.Encoding.UTF8.GetString(Response);
+            return System.Text.Encoding.Latin1.GetString(Response);
         }
 
         public string GetMimeType()
@@ -130,7 +130,7 @@ namespace protokoll.backend.Backend.Webservice.Response
         public string GetResponse()
         {
             // Response must be set, because GetString throws on null.
-            return System.Text.Encoding.UTF8.GetString(Response);
+            return System.Text.Encoding.Latin1.GetString(Response);
         }
 
         public string GetMimeType()
