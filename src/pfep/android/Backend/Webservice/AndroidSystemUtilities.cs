@@ -103,7 +103,7 @@ namespace pfep.android.Backend.Webservice
 
 		public void InvokeOnGuiThread(Action action)
 		{
-			action.Invoke();
+			MainThread.BeginInvokeOnMainThread(action);
 		}
 	}
 }
