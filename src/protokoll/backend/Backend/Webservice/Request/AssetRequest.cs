@@ -86,7 +86,7 @@ namespace protokoll.backend.Backend.Webservice.Request
                             }
                             return new CssResponse { CssContent = this.LessContent };
                         case "pdf":
-                            string tempFileName = System.IO.Path.GetTempFileName().Replace(".tmp", ".pdf");
+                            string tempFileName = System.IO.Path.ChangeExtension(System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName()), ".pdf");
                             System.IO.File.WriteAllBytes(tempFileName, WebserviceHost.Instance.RessourceLoader.ReadRessource(ToFrontendPath(requestData.RequestParameter["path"])));
                             System.Diagnostics.Process.Start(tempFileName);
                             break;

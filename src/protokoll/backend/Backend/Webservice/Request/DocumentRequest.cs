@@ -23,7 +23,7 @@ namespace protokoll.backend.Backend.Webservice.Request
         {
             var requestData = WebserviceUtilities.DecodeRequestData(url, parameterData);
 
-            var filePath = Path.GetTempFileName().Replace(".tmp", ".pdf");
+            var filePath = Path.ChangeExtension(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), ".pdf");
 
             switch (requestData.RequestedMethod)
             {
