@@ -19,8 +19,8 @@ namespace pfep.android.Backend.Webservice
 		{
 			try
 			{
-				Stream input = this.Assets.Open(url);
-				var ms = new MemoryStream();
+				using Stream input = this.Assets.Open(url);
+				using var ms = new MemoryStream();
 				input.CopyTo(ms);
 				return ms.ToArray();
 			}
@@ -34,8 +34,8 @@ namespace pfep.android.Backend.Webservice
 		{
 			try
 			{
-				Stream input = this.Assets.Open(url);
-				var reader = new StreamReader(input);
+				using Stream input = this.Assets.Open(url);
+				using var reader = new StreamReader(input);
 				return reader.ReadToEnd();
 			}
 			catch (Exception ex)
