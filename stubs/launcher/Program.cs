@@ -12,7 +12,7 @@ namespace Launcher
 {
     public static class Program
     {
-        private const string Usage = "usage: launcher [--data JSON] [--data-uri URI] [--package NAME]... [--config FILE]";
+        private const string Usage = "usage: launcher [--data JSON] [--data-uri URI] [--package NAME]... [--deny PERMISSION]... [--config FILE]";
 
         public static int Main(string[] args)
         {
@@ -25,6 +25,7 @@ namespace Launcher
                     case "--data": intent.PutExtra("data", value); break;
                     case "--data-uri": intent.SetData(Android.Net.Uri.Parse(value)); break;
                     case "--package": AndroidDevice.InstalledPackages.Add(value); break;
+                    case "--deny": AndroidDevice.DeniedPermissions.Add(value); break;
                     case "--config": AndroidDevice.AssetOverrides["config.xml"] = Path.GetFullPath(value); break;
                     default:
                         Console.Error.WriteLine(Usage);

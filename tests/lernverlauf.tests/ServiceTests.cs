@@ -144,7 +144,7 @@ namespace lernverlauf.tests
         }
     }
 
-    /// <summary>What the app does with its database at start, and deleting all learners.</summary>
+    /// <summary>What the app does at start (its database, a storage permission denied), and deleting all learners.</summary>
     [Collection("own app")]
     public class DatabaseStartTests
     {
@@ -165,6 +165,15 @@ namespace lernverlauf.tests
         private static void AssertNoErrors(AppProcess app)
         {
             Assert.DoesNotContain(app.Output, line => line.StartsWith("   at ") || line.Contains("[ERROR]") || line.Contains("error DatabaseServices"));
+        }
+
+        [Fact]
+        public void AStartWithTheStoragePermissionDeniedStillOpensTheStartPage()
+        {
+            using var app = AppProcess.Start("--deny", "android.permission.WRITE_EXTERNAL_STORAGE");
+            app.WaitForLog("snackbar: keine Berechtigung zum Speichern von Dateien erfolgt");
+            Assert.Contains("HTTP 200", app.WaitForLog("WebView http://127.0.0.1:8001/html/schueler.html"));
+            Assert.Equal("Anfrage verarbeitet", app.Get("/request/test"));
         }
 
         [Fact]

@@ -73,6 +73,7 @@ namespace lernverlauf.android
                     Snackbar
                          .Make(FindViewById<ImageView>(Resource.Id.img_splash), "keine Berechtigung zum Speichern von Dateien erfolgt", Snackbar.LengthShort)
                          .Show();
+                    InitApplication();
                 }
             }
             else

@@ -35,6 +35,9 @@ namespace StandIn
         /// <summary>Packages of other apps the launcher was told are installed.</summary>
         public static HashSet<string> InstalledPackages { get; } = new HashSet<string>();
 
+        /// <summary>Permissions the user denies when the app asks for them (the launcher's --deny).</summary>
+        public static HashSet<string> DeniedPermissions { get; } = new HashSet<string>();
+
         /// <summary>Asset name -> file on disk, used by AssetManager.Open before the output Assets/.</summary>
         public static Dictionary<string, string> AssetOverrides { get; } = new Dictionary<string, string>();
 
@@ -246,9 +249,9 @@ namespace StandIn
         {
             Post(() =>
             {
-                lock (granted) granted.UnionWith(permissions);
-                Log("permission granted by the user: " + string.Join(", ", permissions));
-                activity.OnRequestPermissionsResult(requestCode, permissions, permissions.Select(_ => Permission.Granted).ToArray());
+                lock (granted) granted.UnionWith(permissions.Except(DeniedPermissions));
+                Log("permission " + (permissions.Any(DeniedPermissions.Contains) ? "denied" : "granted") + " by the user: " + string.Join(", ", permissions));
+                activity.OnRequestPermissionsResult(requestCode, permissions, permissions.Select(p => DeniedPermissions.Contains(p) ? Permission.Denied : Permission.Granted).ToArray());
             });
         }
 

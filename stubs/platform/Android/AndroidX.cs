@@ -15,7 +15,7 @@ namespace AndroidX.Core.App
     {
         public static bool ShouldShowRequestPermissionRationale(Activity activity, string permission) => false;
 
-        /// <summary>The user grants them: OnRequestPermissionsResult (all Granted) is posted.</summary>
+        /// <summary>The user grants them, but those the launcher's --deny names: OnRequestPermissionsResult is posted.</summary>
         public static void RequestPermissions(Activity activity, string[] permissions, int requestCode) =>
             AndroidDevice.RequestPermissions(activity, permissions, requestCode);
     }
