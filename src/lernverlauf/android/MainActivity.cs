@@ -245,7 +245,8 @@ namespace lernverlauf.android
                 intent.SetAction("ACTION_SEND");
                 intent.PutExtra("EXTRA_STREAM", "de.evvino.lernverlauf.android.InterfaceContentProvider");
                 intent.PutExtra("DataId", dataId);
-                intent.SetType("text/json");
+                intent.SetDataAndType(Android.Net.Uri.Parse("content://" + InterfaceContentProvider.AUTHORITYURL), "text/json");
+                intent.AddFlags(ActivityFlags.GrantReadUriPermission);
                 Android.App.Application.Context.StartActivity(intent);
 
             }

@@ -191,7 +191,7 @@ namespace StandIn
         private static string Name(Activity activity) => activity.GetType().Name;
 
         /// <summary>An intent for another package: that app receives it and reads the app's content
-        /// provider if an extra names its authority.</summary>
+        /// provider if an extra names its authority (one not exported: if the intent grants it).</summary>
         private static void Deliver(Intent intent)
         {
             string extras = string.Join(", ", intent.Extras.Select(e => e.Key + "=" + e.Value));
@@ -204,6 +204,13 @@ namespace StandIn
             foreach (string authority in intent.Extras.Values.OfType<string>().Where(v => Provider(v) != null))
             {
                 var uri = Android.Net.Uri.Parse("content://" + authority);
+                // a provider that is not exported is read only through the intent's read grant on its URI
+                if (!Provider(authority).GetType().GetCustomAttribute<ContentProviderAttribute>().Exported
+                    && ((intent.Flags & ActivityFlags.GrantReadUriPermission) == 0 || intent.DataString != uri.ToString()))
+                {
+                    Log($"{intent.Package} can't read {uri}: Permission Denial, the provider is not exported");
+                    continue;
+                }
                 Android.Database.ICursor cursor = ContentResolver.Instance.Query(uri, null, null, null, null);
                 int column = cursor?.GetColumnIndex("data") ?? -1;
                 string data = column >= 0 && cursor.MoveToNext() ? cursor.GetString(column) : null;

@@ -86,6 +86,8 @@ namespace Android.Content
         /// <summary>As on Android, setting the type clears the data.</summary>
         public Intent SetType(string type) { MimeType = type; Data = null; return this; }
 
+        public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; MimeType = type; return this; }
+
         public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
 
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
@@ -103,6 +105,7 @@ namespace Android.Content
     [Flags]
     public enum ActivityFlags
     {
+        GrantReadUriPermission = 0x00000001,
         ClearTop = 0x04000000,
         NewTask = 0x10000000,
         SingleTop = 0x20000000,

@@ -13,7 +13,7 @@ using Xamarin.Essentials;
 
 namespace lernverlauf.android.Backend.Interface
 {
-    [ContentProvider(new string[] { AUTHORITYURL }, Exported = true, GrantUriPermissions = true)]
+    [ContentProvider(new string[] { AUTHORITYURL }, Exported = false, GrantUriPermissions = true)]
     class InterfaceContentProvider : ContentProvider
     {
         public const string AUTHORITYURL = "de.evvino.lernverlauf.android.InterfaceContentProvider";
