@@ -44,7 +44,9 @@ namespace lernverlauf.android
         protected override void OnCreate(Bundle bundle)
         {
 
+#if DEBUG
             WebView.SetWebContentsDebuggingEnabled(true);
+#endif
 
             base.OnCreate(bundle);
             Instance = this;
