@@ -95,7 +95,7 @@ namespace lernverlauf.android
                 // single candidate. Otherwise the startup string itself is parsed.
                 if (!string.IsNullOrEmpty(intentDataString))
                 {
-                    Stream stream = ContentResolver.OpenInputStream(Android.Net.Uri.Parse(intentDataString));
+                    using Stream stream = ContentResolver.OpenInputStream(Android.Net.Uri.Parse(intentDataString));
                     MemoryStream memoryStream = new MemoryStream();
                     stream.CopyTo(memoryStream);
                     // The whole stream is buffered in memory and decoded as UTF-8 before parsing.
