@@ -69,7 +69,7 @@ namespace lernverlauf.android
 
             if (bundle != null)
             {
-                view.SaveState(bundle);
+                view.RestoreState(bundle);
             }
 
             var inputMethodManager = GetSystemService(Context.InputMethodService) as Android.Views.InputMethods.InputMethodManager;

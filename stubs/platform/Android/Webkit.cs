@@ -25,7 +25,7 @@ namespace Android.Webkit
 
         public void SetWebViewClient(WebViewClient client) { this.client = client; }
 
-        public void SaveState(Bundle outState) { }
+        public void RestoreState(Bundle inState) { }
 
         /// <summary>Fetches the page on a background task and logs status and title; a failed fetch
         /// goes to the WebViewClient's OnReceivedError on the main thread.</summary>
