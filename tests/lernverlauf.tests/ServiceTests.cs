@@ -95,6 +95,25 @@ namespace lernverlauf.tests
         }
 
         [Fact]
+        public void AFailedImportLeavesTheDatabaseWritable()
+        {
+            // two learners of the same name, without identifier and birthday, get the same identifier
+            var name = NewIdent();
+            Assert.Equal("2", Import(app, "[{\"PreName\":\"Zwilling\",\"SurName\":\"" + name + "\",\"ExaminationClassId\":5},{\"PreName\":\"Zwilling\",\"SurName\":\"" + name + "\",\"ExaminationClassId\":5}]"));
+            var twins = JArray.Parse(app.Get("/request/persistance/candidatelist")).Where(c => (string)c["SurName"] == name).Select(c => (int)c["Id"]).ToList();
+            try
+            {
+                // so the next import can't match learners by identifier and fails, and other jobs still write
+                Assert.Equal(HttpStatusCode.InternalServerError, app.Send(HttpMethod.Post, "/request/service/import", "[{\"Identifier\":\"" + NewIdent() + "\",\"PreName\":\"N\",\"SurName\":\"N\",\"ExaminationClassId\":5}]").StatusCode);
+                Assert.Equal("true", app.Post("/request/persistance/storecandidate", "PreName=Lena&SurName=" + NewIdent() + "&Classes=B"));
+            }
+            finally
+            {
+                twins.ForEach(id => app.Send(HttpMethod.Delete, "/request/service/delete?id=" + id));
+            }
+        }
+
+        [Fact]
         public void ExportFiltersByIdentsAndLastUpdate()
         {
             string early = NewIdent(), late = NewIdent(), none = NewIdent();

@@ -26,12 +26,7 @@ namespace lernverlauf.core.Backend.Database
             // the commit still covers all the others.
             var dbConnection = DatabaseServices.GetDbConnection();
             var dbCommand = dbConnection.CreateCommand();
-            var dbTransaction = dbConnection.BeginTransaction();
-            dbCommand.Transaction = dbTransaction;
             var newCandidatesInserted = 0;
-            // This is the next free id in schueler. It is handed out locally and incremented for
-            // each new candidate, so ids in the batch stay consecutive.
-            int candidateId = DatabaseServices.GetInsertId("schueler");
             // Maps identifier to local id. Candidates without an identifier are left out because
             // they cannot be matched. Two local candidates with the same identifier would make
             // ToDictionary throw before any import starts.
@@ -42,6 +37,12 @@ namespace lernverlauf.core.Backend.Database
             // read ExaminationClasses[0]. An empty class list throws inside the try, and that
             // candidate is skipped.
             candidates.ForEach(x => Interface.InterfaceDataServices.MapCandidateClassesFromString(x));
+
+            var dbTransaction = dbConnection.BeginTransaction();
+            dbCommand.Transaction = dbTransaction;
+            // This is the next free id in schueler. It is handed out locally and incremented for
+            // each new candidate, so ids in the batch stay consecutive.
+            int candidateId = DatabaseServices.GetInsertId("schueler");
 
             foreach (Data.Candidate candidate in candidates)
             {
