@@ -96,6 +96,10 @@ namespace lernverlauf.core.Backend.Database
                     AddParameter(dbCommand, "@vorname", candidate.PreName);
                     AddParameter(dbCommand, "@nachname", candidate.SurName);
 
+                    // This runs before storedSessions.Add. If the statement fails, the candidate is
+                    // not merged after the commit, so no data lands under an id without a row.
+                    dbCommand.ExecuteNonQuery();
+
                     //Session-speicherung verzögern, wenn neue Daten zu laden sind
                     if(!string.IsNullOrEmpty(candidate.SerializedData))
                     {
@@ -105,9 +109,6 @@ namespace lernverlauf.core.Backend.Database
                         storedSessions.Add(candidate);
                     }
 
-                    // This runs after storedSessions.Add. If the statement fails, the candidate is
-                    // still merged after the commit, using the id assigned above.
-                    dbCommand.ExecuteNonQuery();
                     dbCommand.Parameters.Clear();
 
                     // The class list is replaced in full: existing links are deleted, then every
