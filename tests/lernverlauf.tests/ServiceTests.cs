@@ -95,6 +95,19 @@ namespace lernverlauf.tests
         }
 
         [Fact]
+        public void ImportKeepsTheLessonWhenARowOfAnotherTableDoesNotFit()
+        {
+            var ident = NewIdent();
+            // the documentation row has a column this database doesn't know (as from another app version)
+            var data = "{\"schueler_fahrstunden\":[{\"id\":\"1\",\"schueler_id\":\"1\",\"klasse_id\":\"5\",\"start\":\"2025-01-10 10:00:00\",\"ende\":\"2025-01-10 11:00:00\"}],"
+                + "\"schueler_fahraufgabe_dokumentation\":[{\"id\":\"1\",\"schueler_id\":\"1\",\"zeit\":\"2025-01-10 10:30:00\",\"spalte\":\"x\"}]}";
+            var learner = new JObject { ["Identifier"] = ident, ["PreName"] = "L", ["SurName"] = ident, ["ExaminationClassId"] = 5, ["SerializedData"] = data };
+            Assert.Equal("1", Import(app, new JArray(learner).ToString()));
+            var lesson = Export(app, "?idents=" + ident).Single()["Sessions"].Single();
+            Assert.Equal(new DateTime(2025, 1, 10, 11, 0, 0), (DateTime)lesson["EndTime"]);
+        }
+
+        [Fact]
         public void AFailedImportLeavesTheDatabaseWritable()
         {
             // two learners of the same name, without identifier and birthday, get the same identifier

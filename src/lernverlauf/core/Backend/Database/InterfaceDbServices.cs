@@ -572,6 +572,9 @@ namespace lernverlauf.core.Backend.Database
                     LoggingServices.Log("inserting data for table " + key);
 
                     var table = candidateData[key];
+                    // A savepoint per table: a failing table is rolled back to here alone.
+                    dbCommand.CommandText = "savepoint tabelle";
+                    dbCommand.ExecuteNonQuery();
                     // Existing rows for this candidate are deleted, so the incoming data replaces
                     // them. The delete is done outside the try.
                     dbCommand.CommandText = "delete from " + key + " where schueler_id = " + candidateId.ToString();
@@ -662,9 +665,10 @@ namespace lernverlauf.core.Backend.Database
                     }
                     catch (Exception ex)
                     {
-                        // Rolls back the whole transaction, including tables already processed,
+                        // Rolls back this table's delete and inserts, so it keeps its old rows,
                         // then goes on with the next table.
-                        dbTransaction.Rollback();
+                        dbCommand.CommandText = "rollback to tabelle";
+                        dbCommand.ExecuteNonQuery();
                         LoggingServices.Log(ex.Message + "\n" + ex.StackTrace);
                         continue;
                     }
@@ -675,6 +679,8 @@ namespace lernverlauf.core.Backend.Database
             if (candidateData.ContainsKey("eigeneelemente"))
             {
                 LoggingServices.Log("inserting data for table eigeneelemente");
+                dbCommand.CommandText = "savepoint tabelle";
+                dbCommand.ExecuteNonQuery();
 
                 try
                 {
@@ -694,7 +700,8 @@ namespace lernverlauf.core.Backend.Database
                 }
                 catch (Exception ex)
                 {
-                    dbTransaction.Rollback();
+                    dbCommand.CommandText = "rollback to tabelle";
+                    dbCommand.ExecuteNonQuery();
                     LoggingServices.Log(ex.Message + "\n" + ex.StackTrace);
                 }
             }
