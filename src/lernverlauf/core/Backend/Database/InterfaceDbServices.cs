@@ -762,8 +762,8 @@ namespace lernverlauf.core.Backend.Database
         }
         
         /// <summary>
-        /// Exports every custom element. NULL values become the text "null", and apostrophes in the
-        /// other values are already doubled.
+        /// Exports every custom element. NULL values become a JSON null, and the other values are
+        /// written as stored.
         /// </summary>
         public static string GetExaminerCustomElementsAsJson()
         {
@@ -782,7 +782,7 @@ namespace lernverlauf.core.Backend.Database
                     string columnValue;
                     if (dbReader[i] == DBNull.Value)
                     {
-                        columnValue = "null";
+                        columnValue = null;
                     }
                     else
                     {
@@ -799,7 +799,7 @@ namespace lernverlauf.core.Backend.Database
                                 columnValue = Convert.ToDateTime(dbReader[i]).ToString("yyyy-MM-dd HH:mm:ss");
                                 break;
                             default:
-                                columnValue = Convert.ToString(dbReader[i]).Replace("'", "''");
+                                columnValue = Convert.ToString(dbReader[i]);
                                 break;
                         }
                     }
