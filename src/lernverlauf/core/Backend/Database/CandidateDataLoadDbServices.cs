@@ -504,6 +504,7 @@ namespace lernverlauf.core.Backend.Database
                 // other instead of throwing.
                 additionalData[Convert.ToString(reader["feld"])] = Convert.ToString(reader["wert"]);
             }
+            reader.Close();
             return additionalData;
         }
 
@@ -1471,6 +1472,8 @@ namespace lernverlauf.core.Backend.Database
                     Time = Convert.ToDateTime(reader["zeit"])
                 });
             }
+
+            reader.Close();
 
             return deactivations;
         }
