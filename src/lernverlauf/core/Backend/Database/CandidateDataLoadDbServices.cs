@@ -889,6 +889,8 @@ namespace lernverlauf.core.Backend.Database
                     break;
                 case "grundfahraufgabe":
                     dataIdField = "grundfahraufgabe_id";
+                    // No fault catalogue to join, so TypeId is 0 here as well.
+                    typeField = "0 as typ_id";
                     break;
                 case "basisausbildungaufgabe":
                     dataIdField = "basisausbildungunteraufgabe_id";
@@ -902,11 +904,12 @@ namespace lernverlauf.core.Backend.Database
 
             var dbCommand = DatabaseServices.GetDbConnection().CreateCommand();
             // Each row of the student's beurteilung_fehler table is joined to its catalogue entry
-            // by fehler_id. The left join keeps rows whose fault is missing from the catalogue.
+            // by fehler_id, where the key has a catalogue. The left join keeps rows whose fault is
+            // missing from the catalogue.
             dbCommand.CommandText =
                 "select schueler_" + dataKey + "beurteilung_fehler.*, " + typeField + " from schueler_" + dataKey +
-                "beurteilung_fehler left join " + faultTable + " on " + faultTable +
-                ".id = fehler_id where schueler_id = " + candidateId + " and klasse_id = " + classId +
+                "beurteilung_fehler" + (faultTable == "" ? "" : " left join " + faultTable + " on " + faultTable +
+                ".id = fehler_id") + " where schueler_id = " + candidateId + " and klasse_id = " + classId +
                 (loadHistory ? "" :
                     " and lernstand_id in (select id from schueler_" + dataKey + "beurteilung_lernstand" +
                     " where abgeschlossen is null and fahrstunde_id = " +
