@@ -684,6 +684,7 @@ namespace lernverlauf.core.Backend.Database
             }
             catch (Exception)
             {
+                return false;
             }
 
             return true;
@@ -1455,6 +1456,7 @@ namespace lernverlauf.core.Backend.Database
                 {
                     LoggingServices.Log(ex.Message + "\n" + ex.StackTrace);
                     transaction.Rollback();
+                    updateRows = 0;
                 }
             }
 
