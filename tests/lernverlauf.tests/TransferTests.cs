@@ -154,6 +154,15 @@ namespace lernverlauf.tests
         }
 
         [Fact]
+        public void TransferCandidateToAServerThatAnswersWithAnErrorIsNoTransfer()
+        {
+            // the services stand-in has no /request/service/import: it answers 404
+            using var services = new ServicesProcess();
+            var id = Learner(app, ServiceTests.NewIdent());
+            Assert.Equal("false", app.Get("/request/utility/transfercandidate?candidateId=" + id + "&client=127.0.0.1:8095"));
+        }
+
+        [Fact]
         public void TransferClientListShowsAnotherTabletUntilItFallsSilent()
         {
             // from 127.0.0.2: the app's own datagrams come from 127.0.0.1, and a client is known by its address

@@ -224,7 +224,7 @@ namespace lernverlauf.core.Backend.Util
 
             LoggingServices.Log("transfer completed - " + result.StatusCode.ToString() + " - " + result.Content.ReadAsStringAsync().Result);
 
-            return true;
+            return result.IsSuccessStatusCode;
         }
 
         /// <summary>
