@@ -163,6 +163,18 @@ namespace lernverlauf.tests
         }
 
         [Fact]
+        public void TransferClientListStillTakesTabletsAfterADatagramThatIsNoAnnouncement()
+        {
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.3"), 0));
+            foreach (var text in new[] { "hallo", "null", "{\"ClientName\":\"tablet-c\",\"ClientVersion\":\"9.9\",\"ClientPort\":8001}" })
+            {
+                var datagram = Encoding.ASCII.GetBytes(text);
+                udp.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, 10000));
+            }
+            Until(() => JArray.Parse(app.Get("/request/utility/transferclientlist")).Any(c => (string)c["ClientIp"] == "127.0.0.3"), 5);
+        }
+
+        [Fact]
         public void TransferClientListShowsAnotherTabletUntilItFallsSilent()
         {
             // from 127.0.0.2: the app's own datagrams come from 127.0.0.1, and a client is known by its address

@@ -47,7 +47,19 @@ namespace lernverlauf.core.Backend.Util
                     {
                         byte[] recieveBytes = broadcastListener.Receive(ref broadcastEndpoint);
 
-                        var clientInfo = JsonConvert.DeserializeObject<BroadCastInformation>(System.Text.Encoding.ASCII.GetString(recieveBytes, 0, recieveBytes.Length));
+                        BroadCastInformation clientInfo;
+                        try
+                        {
+                            clientInfo = JsonConvert.DeserializeObject<BroadCastInformation>(System.Text.Encoding.ASCII.GetString(recieveBytes, 0, recieveBytes.Length));
+                        }
+                        catch (JsonException)
+                        {
+                            continue;
+                        }
+                        if (clientInfo == null)
+                        {
+                            continue;
+                        }
                         clientInfo.ClientIp = broadcastEndpoint.Address.ToString();
                         clientInfo.ClientTicks = 3;
 
