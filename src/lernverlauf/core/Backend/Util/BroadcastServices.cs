@@ -63,13 +63,16 @@ namespace lernverlauf.core.Backend.Util
                         clientInfo.ClientIp = broadcastEndpoint.Address.ToString();
                         clientInfo.ClientTicks = 3;
 
-                        if (AvailableClients.Find(x => x.ClientIp == clientInfo.ClientIp) == null && Dns.GetHostName() != clientInfo.ClientName)
+                        lock (AvailableClients)
                         {
-                            AvailableClients.Add(clientInfo);
-                        }
-                        else if (AvailableClients.Find(x => x.ClientIp == clientInfo.ClientIp) != null)
-                        {
-                            AvailableClients.Find(x => x.ClientIp == clientInfo.ClientIp).ClientTicks = 3;
+                            if (AvailableClients.Find(x => x.ClientIp == clientInfo.ClientIp) == null && Dns.GetHostName() != clientInfo.ClientName)
+                            {
+                                AvailableClients.Add(clientInfo);
+                            }
+                            else if (AvailableClients.Find(x => x.ClientIp == clientInfo.ClientIp) != null)
+                            {
+                                AvailableClients.Find(x => x.ClientIp == clientInfo.ClientIp).ClientTicks = 3;
+                            }
                         }
 
                     }
@@ -120,11 +123,14 @@ namespace lernverlauf.core.Backend.Util
         public static void StartClientCheckTimer()
         {
             CheckTimer = new Timer((a) => {
-                foreach (var client in AvailableClients)
+                lock (AvailableClients)
                 {
-                    client.ClientTicks -= 1;
+                    foreach (var client in AvailableClients)
+                    {
+                        client.ClientTicks -= 1;
+                    }
+                    AvailableClients.RemoveAll(x => x.ClientTicks == 0);
                 }
-                AvailableClients.RemoveAll(x => x.ClientTicks == 0);
             }, null, 5000, 5000);
 
         }
