@@ -38,11 +38,9 @@ namespace lernverlauf.core.Backend.Util
         /// <param name="candidateId">Id of the candidatye</param>
         public static bool UploadData(int candidateId)
         {
-            // The JSON is read before the try block, so a failure while building it is not caught
-            // here and reaches the caller instead of returning false.
-            string json = InterfaceDbServices.GetCandidateDataAsJson(candidateId);
             try
             {
+                string json = InterfaceDbServices.GetCandidateDataAsJson(candidateId);
 
                 HttpClient client = new HttpClient();
                 // The same credentials go both in the Basic auth header and as the "user" and
@@ -73,8 +71,8 @@ namespace lernverlauf.core.Backend.Util
             }
             catch (Exception ex)
             {
-                // A network or HTTP exception only logs and returns false. The transfer state is
-                // left unchanged, so the timer tries that candidate again.
+                // A database, network or HTTP exception only logs and returns false. The transfer
+                // state is left unchanged, so the timer tries that candidate again.
                 LoggingServices.Log(ex.Message);
                 return false;
             }
