@@ -253,5 +253,30 @@ namespace lernverlauf.tests
             Assert.Equal(done.ToString(), (string)Assert.Single((JArray)services.State["cloud"])["id"]);
             Assert.Equal(3, TransferTests.SyncState(app, open));
         }
+
+        [Fact]
+        public void CloudTimerWaitsForASlowUploadBeforeItTriesAgain()
+        {
+            // a cloud server that takes the upload's connection and has not answered yet
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            try
+            {
+                using var app = StartWithConfig("http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/", "  <interface.usecloud>true</interface.usecloud>\n  <useinterface>true</useinterface>");
+                var id = TransferTests.Learner(app, ServiceTests.NewIdent());
+                Assert.Equal("true", app.Post("/request/persistance/closesession", "id=" + id + "&examinationClass=B&erinnerung=&unterschriftschueler=S&unterschriftlehrer=L&datum=2025-03-02&uebung=1&uebungzeitvon=10:00&uebungdauer=45"));
+                var upload = server.AcceptTcpClientAsync();
+                Assert.True(upload.Wait(20000), "no upload");
+                using var first = upload.Result;
+
+                // more than a period of the timer: no second upload of the same learner
+                Thread.Sleep(8000);
+                Assert.False(server.Pending());
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
     }
 }

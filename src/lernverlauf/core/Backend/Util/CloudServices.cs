@@ -121,9 +121,9 @@ namespace lernverlauf.core.Backend.Util
         /// </summary>
         public static void StartUploadCheckTimer()
         {
-            // Every 5 seconds after a 5 second delay, each candidate pending transfer is uploaded
-            // one after another on a thread pool thread. Calling this again replaces the stored
-            // timer.
+            // After a 5 second delay, and then 5 seconds after each run has ended, each candidate
+            // pending transfer is uploaded one after another on a thread pool thread, so runs never
+            // overlap. Calling this again replaces the stored timer.
             CheckTimer = new Timer((object o) =>
             {
                 List<int> candidates = InterfaceDbServices.GetCandidateIdsToTransfer();
@@ -131,8 +131,9 @@ namespace lernverlauf.core.Backend.Util
                 {
                     UploadData(i);
                 }
+                CheckTimer.Change(5000, Timeout.Infinite);
             },
-            null, 5000, 5000);
+            null, 5000, Timeout.Infinite);
         }
     }
 }
