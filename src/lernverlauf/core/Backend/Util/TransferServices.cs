@@ -174,7 +174,10 @@ namespace lernverlauf.core.Backend.Util
                 {
                     case "ok":
                         {
-                            System.IO.File.Delete(logFile);
+                            if (System.IO.File.Exists(logFile))
+                            {
+                                System.IO.File.Delete(logFile);
+                            }
                             LoggingServices.Log("Daten hochgeladen");
                             return true;
                         }
