@@ -43,16 +43,16 @@ namespace lernverlauf.core.Backend.Util
                 string json = InterfaceDbServices.GetCandidateDataAsJson(candidateId);
 
                 HttpClient client = new HttpClient();
-                // The same credentials go both in the Basic auth header and as the "user" and
-                // "pass" form fields, so a change to one must be made to the other.
+                // The same credentials (settings interface.clouduser and interface.cloudpassword) go
+                // both in the Basic auth header and as the "user" and "pass" form fields.
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
-                    "Basic", Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes("UPLOAD_USER" + ":" + "UPLOAD_PASSWORD")));
+                    "Basic", Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes(ConfigurationServices.GetConfigSetting("interface.clouduser") + ":" + ConfigurationServices.GetConfigSetting("interface.cloudpassword"))));
 
                 MultipartFormDataContent form = new MultipartFormDataContent();
                 form.Add(new StringContent(Distributor), "distributor");
                 form.Add(new StringContent(candidateId.ToString()), "id");
-                form.Add(new StringContent("UPLOAD_USER"), "user");
-                form.Add(new StringContent("UPLOAD_PASSWORD"), "pass");
+                form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.clouduser")), "user");
+                form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.cloudpassword")), "pass");
                 form.Add(new StringContent(json), "data");
                 HttpResponseMessage test = client.PostAsync(new Uri((string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.cloudurl")) ? "https://cloud.example/obvovik/" : ConfigurationServices.GetConfigSetting("interface.cloudurl")) + "cloudupload.php"), form).Result;
 
@@ -89,9 +89,9 @@ namespace lernverlauf.core.Backend.Util
             {
                 HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
-                    "Basic", Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes("UPLOAD_USER" + ":" + "UPLOAD_PASSWORD")));
+                    "Basic", Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes(ConfigurationServices.GetConfigSetting("interface.clouduser") + ":" + ConfigurationServices.GetConfigSetting("interface.cloudpassword"))));
 
-                string urlAuthAll = (string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.cloudurl")) ? "https://cloud.example/obvovik/" : ConfigurationServices.GetConfigSetting("interface.cloudurl")) + "cloudsearch.php" + "?id=" + candidateId.ToString() + "&distributor=" + Distributor + "&user=UPLOAD_USER&pass=UPLOAD_PASSWORD";
+                string urlAuthAll = (string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.cloudurl")) ? "https://cloud.example/obvovik/" : ConfigurationServices.GetConfigSetting("interface.cloudurl")) + "cloudsearch.php" + "?id=" + candidateId.ToString() + "&distributor=" + Distributor + "&user=" + Uri.EscapeDataString(ConfigurationServices.GetConfigSetting("interface.clouduser")) + "&pass=" + Uri.EscapeDataString(ConfigurationServices.GetConfigSetting("interface.cloudpassword"));
                 HttpResponseMessage response = client.GetAsync(new Uri(urlAuthAll)).Result;
                 string jsonResult = response.Content.ReadAsStringAsync().Result;
 

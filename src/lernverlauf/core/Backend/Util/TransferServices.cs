@@ -72,7 +72,7 @@ namespace lernverlauf.core.Backend.Util
 
                 // (UN)Common Basic Auth
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes("<upload-user>" + ":" + "<upload-password>")));
+                Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes(ConfigurationServices.GetConfigSetting("interface.uploaduser") + ":" + ConfigurationServices.GetConfigSetting("interface.uploadpassword"))));
 
                 // quick stop for database
                 DatabaseServices.CloseConnection();
@@ -91,8 +91,8 @@ namespace lernverlauf.core.Backend.Util
                     form.Add(new ByteArrayContent(bytes, 0, bytes.Count()), "datenbank", fileName);
                     form.Add(new ByteArrayContent(bytesLogfile, 0, bytesLogfile.Count()), "log", "log.txt");
                     form.Add(new StringContent(Environment.MachineName), "computer");
-                    form.Add(new StringContent("<upload-user>"), "user");
-                    form.Add(new StringContent("<upload-password>"), "pass");
+                    form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.uploaduser")), "user");
+                    form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.uploadpassword")), "pass");
 
                     // Send Data to WS1
                     var response1 = client.PostAsync(new Uri(string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.uploadurl")) ? "https://upload.example/obvovik/upload.php" : ConfigurationServices.GetConfigSetting("interface.uploadurl")), form).Result;
@@ -135,7 +135,7 @@ namespace lernverlauf.core.Backend.Util
 
                 // (UN)Common Basic Auth
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes("<upload-user>" + ":" + "<upload-password>")));
+                Convert.ToBase64String(new System.Text.UTF8Encoding().GetBytes(ConfigurationServices.GetConfigSetting("interface.uploaduser") + ":" + ConfigurationServices.GetConfigSetting("interface.uploadpassword"))));
 
                 // Get File Location
                 var file = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "lernverlauf.s3db");
@@ -158,8 +158,8 @@ namespace lernverlauf.core.Backend.Util
                 form.Add(new ByteArrayContent(bytes, 0, bytes.Count()), "datenbank", "lernverlauf.s3db");
                 form.Add(new ByteArrayContent(bytesLogfile, 0, bytesLogfile.Count()), "log", "log.txt");
                 form.Add(new StringContent(Environment.MachineName), "computer");
-                form.Add(new StringContent("<upload-user>"), "user");
-                form.Add(new StringContent("<upload-password>"), "pass");
+                form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.uploaduser")), "user");
+                form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.uploadpassword")), "pass");
 
 
                 // Send Data to WS1
