@@ -98,7 +98,7 @@ namespace lernverlauf.core.Backend.Util
                 try
                 {
                     // Create UDP client
-                    Socket sendSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    using Socket sendSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
                     // Send class name
                     IPEndPoint bcastEndpoint = new IPEndPoint(string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.broadcastaddress")) ? IPAddress.Broadcast : IPAddress.Parse(ConfigurationServices.GetConfigSetting("interface.broadcastaddress")), BroadcastPort);
