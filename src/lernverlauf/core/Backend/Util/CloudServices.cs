@@ -42,7 +42,7 @@ namespace lernverlauf.core.Backend.Util
             {
                 string json = InterfaceDbServices.GetCandidateDataAsJson(candidateId);
 
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 // The same credentials (settings interface.clouduser and interface.cloudpassword) go
                 // both in the Basic auth header and as the "user" and "pass" form fields.
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
@@ -54,7 +54,7 @@ namespace lernverlauf.core.Backend.Util
                 form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.clouduser")), "user");
                 form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.cloudpassword")), "pass");
                 form.Add(new StringContent(json), "data");
-                HttpResponseMessage test = client.PostAsync(new Uri((string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.cloudurl")) ? "https://cloud.example/obvovik/" : ConfigurationServices.GetConfigSetting("interface.cloudurl")) + "cloudupload.php"), form).Result;
+                using HttpResponseMessage test = client.PostAsync(new Uri((string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.cloudurl")) ? "https://cloud.example/obvovik/" : ConfigurationServices.GetConfigSetting("interface.cloudurl")) + "cloudupload.php"), form).Result;
 
                 // Only a response body of exactly "ok" counts as success. Any other body,
                 // including an error page, marks the candidate with transfer state -1.
