@@ -572,8 +572,8 @@ namespace lernverlauf.core.Backend.Document
 
 			LoggingServices.Log("finished generate overview for " + candidateId.ToString());
 
-			// GetBuffer returns the stream's internal array as it stands.
-			return ms.GetBuffer();
+			// ToArray returns only the written bytes, not the stream's unused capacity.
+			return ms.ToArray();
 		}
 
 		/// <summary>
