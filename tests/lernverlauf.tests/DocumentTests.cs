@@ -173,6 +173,8 @@ namespace lernverlauf.tests
             Assert.Equal(3, overview.Pages);
             AssertContains(overview.Text, name, "03.02.2006", "Gesamtübersicht Klasse B", "1 Übungsfahrt: 1 x 45 min", "1 Nachtfahrt: 1 x 90 min", "0 Autobahnfahrten:",
                 "Basisausbildung", "Vor der Fahrt", "Kreuzungen und Einmündungen", "Einparken", "Überland", "Beurteilung 'Überland'", "Prüfungsreifefeststellung", "Seite 3 von 3");
+            // one driving task and one basic driving task area leave the assessment's caption on a row of its own
+            AssertContains(overview.Text, "Beurteilung 'Fahraufgaben und Grundfahraufgaben'");
             // the PDF ends with its trailer, with nothing after it
             var pdf = app.Send(HttpMethod.Get, "/request/document/showdocument").Content.ReadAsByteArrayAsync().Result;
             Assert.EndsWith("%%EOF", System.Text.Encoding.ASCII.GetString(pdf).TrimEnd());

@@ -374,7 +374,8 @@ namespace lernverlauf.core.Backend.Document
 			tmpEndRatings.Add("Beurteilung 'Basisausbildung'");
 
 			// A count of 1 means the end rating opens a new row with nothing pending. Two empty
-			// cells complete that icon row, and its caption starts the next one. A count of 2
+			// cells complete that icon row, and its caption starts the next one, which
+			// CompleteRow fills up, as a table drops an incomplete last row. A count of 2
 			// means one caption was still pending from an odd number of tasks, so both captions
 			// share the caption row.
 			if (tmpEndRatings.Count == 1)
@@ -382,6 +383,7 @@ namespace lernverlauf.core.Backend.Document
 				baseTable.AddCell("");
 				baseTable.AddCell("");
 				baseTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+				baseTable.CompleteRow();
 			}
 			else
 			{
@@ -455,6 +457,7 @@ namespace lernverlauf.core.Backend.Document
 				drivingTable.AddCell("");
 				drivingTable.AddCell("");
 				drivingTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+				drivingTable.CompleteRow();
 			}
 			else
 			{
