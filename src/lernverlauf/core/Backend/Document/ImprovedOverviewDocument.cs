@@ -296,8 +296,9 @@ namespace lernverlauf.core.Backend.Document
 
 				docTable.AddCell(new Paragraph(count.ToString(), fMessageNorm));
 				// The plural suffix is left off only when the count is exactly 1, so 0 and 2 both
-				// get "en".
-				docTable.AddCell(new Paragraph(p.Key + (count == 1 ? "" : "en") + ":", fMessageNorm));
+				// get "en". It goes after the drive's name, before a " (inkl. Grundfahraufgaben)" note.
+				int nameLength = p.Key.Contains(" (") ? p.Key.IndexOf(" (") : p.Key.Length;
+				docTable.AddCell(new Paragraph(p.Key.Insert(nameLength, count == 1 ? "" : "en") + ":", fMessageNorm));
 				docTable.AddCell(new Paragraph(string.Join(",", tags), fMessageNorm));
 			}
 
