@@ -452,10 +452,8 @@ namespace lernverlauf.core.Backend.Document
             writer.Flush();
 
             LoggingServices.Log("finished generate testdrive document for " + candidateId.ToString() + " - " + driveId.ToString());
-            // GetBuffer returns the stream's whole internal buffer, which can be longer than the
-            // written PDF, so the array may carry trailing zero bytes past the end of the
-            // document.
-            return m_memoryStream.GetBuffer();
+            // ToArray returns only the written PDF, without the stream's unused capacity.
+            return m_memoryStream.ToArray();
         }
     }
 }
