@@ -4,6 +4,7 @@ using lernverlauf.core.Backend.Database;
 using protokoll.backend.Backend.Util;
 using protokoll.backend.Backend.Webservice;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -32,10 +33,11 @@ namespace lernverlauf.core.Backend.Document
         private const int OverlayOffsetY = 7;
 
         /// <summary>
-        /// Resized images keyed by resource path. This static cache is shared and has no lock, so
-        /// concurrent calls may resize the same asset twice.
+        /// Resized images keyed by resource path. This static cache is shared by the requests,
+        /// which run on several threads at once, so it is a concurrent dictionary; concurrent calls
+        /// may still resize the same asset twice.
         /// </summary>
-        public static Dictionary<string, byte[]> AssetCache = new Dictionary<string, byte[]>();
+        public static ConcurrentDictionary<string, byte[]> AssetCache = new ConcurrentDictionary<string, byte[]>();
 
         public static byte[] GenerateDayReport(DecodedRequestData data)
         {
