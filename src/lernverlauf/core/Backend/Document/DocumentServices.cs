@@ -290,8 +290,8 @@ namespace lernverlauf.core.Backend.Document
                 Stream icon = new MemoryStream(asset);
                 SKBitmap bitmap = SKBitmap.Decode(icon);
 
-                // If encoding fails, nothing is cached, and the lookup below then throws
-                // KeyNotFoundException.
+                // If resizing or encoding fails, nothing is cached, and the error goes on to the
+                // caller.
                 try
                 {
                     int tmpWidth = (int)(bitmap.Width * factor);
@@ -318,6 +318,7 @@ namespace lernverlauf.core.Backend.Document
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
                 finally
                 {
