@@ -150,14 +150,15 @@ namespace lernverlauf.core.Backend.Document
             if (documentContents.Count > 1)
             {
                 MemoryStream ms = new MemoryStream();
-                // This first reader is replaced inside the loop without being closed. Only the
-                // last reader is closed after the loop.
+                // Each reader, this first one too, is closed when the loop replaces it. The last
+                // reader is closed after the loop.
                 PdfReader reader = new PdfReader(documentContents[0]);
                 iTextSharp.text.Document document = new iTextSharp.text.Document();
                 PdfWriter writer = new PdfSmartCopy(document, ms);
                 document.Open();
                 for (int i = 0; i < documentContents.Count; i++)
                 {
+                    reader.Close();
                     reader = new PdfReader(documentContents[i]);
                     for (int j = 1; j < reader.NumberOfPages + 1; j++)
                     {
