@@ -189,8 +189,8 @@ namespace lernverlauf.core.Backend.Document
             System.IO.Stream stream1 = new System.IO.MemoryStream(source1);
             System.IO.Stream stream2 = source2 != null ? new System.IO.MemoryStream(source2) : null;
 
-            SKBitmap image1 = SKBitmap.Decode(stream1);
-            SKBitmap image2 = source2 != null ? SKBitmap.Decode(stream2) : null;
+            using SKBitmap image1 = SKBitmap.Decode(stream1);
+            using SKBitmap image2 = source2 != null ? SKBitmap.Decode(stream2) : null;
 
             System.IO.MemoryStream result = new System.IO.MemoryStream();
             SKImage image = null;
@@ -214,10 +214,11 @@ namespace lernverlauf.core.Backend.Document
             // This 30% scaled copy is computed but not used. The full-size snapshot is what gets
             // encoded.
             SKImageInfo imageInfoOrigin = new SKImageInfo((int)(image1.Width * 0.3), (int)(image1.Height * 0.3), SKColorType.Bgra8888);
-            SKImage imageResult = SKImage.Create(imageInfoOrigin);
+            using SKImage imageResult = SKImage.Create(imageInfoOrigin);
             image.ScalePixels(imageResult.PeekPixels(), new SKSamplingOptions(SKFilterMode.Nearest));
 
             SKData d = null;
+            using (image)
             using (var wstream = new SKManagedWStream(result))
             {
                 // JPEG at quality 60. The stream passed to SKManagedWStream is never written to,
@@ -225,7 +226,10 @@ namespace lernverlauf.core.Backend.Document
                 d = image.Encode(SKEncodedImageFormat.Jpeg, 60);
             }
 
-            return d.ToArray();
+            using (d)
+            {
+                return d.ToArray();
+            }
         }
 
         public static byte[] WriteTextOnImage(byte[] source, string text)
