@@ -554,8 +554,9 @@ namespace lernverlauf.core.Backend.Document
                                 }
                             }
 
-                            // In the fault block a failed lookup is swallowed and the paragraph is
-                            // not added. The icon cell before it has already been added.
+                            // In the fault block a failed lookup is swallowed, and the paragraph is
+                            // added as far as it got, as the icon cell before it has already been
+                            // added and the row must stay whole.
                             try
                             {
                                 taskParagraph.Add(new Chunk(observationCategories.First(x => x.Id == faultElem.ColumnId).Caption + ": ", documentFontSmallB));
@@ -581,7 +582,7 @@ namespace lernverlauf.core.Backend.Document
                             }
                             catch
                             {
-
+                                taskFaultTable.AddCell(taskParagraph);
                             }
                         }
                     }
