@@ -241,6 +241,38 @@ namespace lernverlauf.tests
         }
 
         [Fact]
+        public void EditElementWithTheSameCaptionKeepsUsedElements()
+        {
+            var learner = StoreCandidate(Unique("Nutzt"));
+            var otherLearner = StoreCandidate(Unique("Anderer"));
+            var fault = Unique("Fehler ");
+            var used = Unique("Benutzt ");
+            Post("createelement", "type=fault&dataKey=pruefungsvorbereitung&DataId=1&Caption=" + E(fault) + "&Template=" + E("{\"ObservationCategoryId\":4}"));
+            Post("createelement", "type=documentation&dataKey=basisausbildungaufgabe&Caption=" + E(used) + "&Template=" + E("{\"TaskId\":1}"));
+            var content = Content(learner);
+            var faultId = IdOf(content, fault);
+            var usedId = IdOf(content, used);
+            app.Get(P + "load?candidateId=" + learner + "&examinationClass=B");
+            Assert.True((bool)Post("store", "dataField=executed&dataKey=basisausbildungaufgabe&candidateId=" + learner + "&dataId=" + usedId));
+            Assert.True((bool)Post("store", "dataField=cell&dataKey=pruefungsvorbereitung&candidateId=" + learner + "&dataId=1:4:" + faultId + ":1&value=1"));
+
+            Assert.True((bool)Post("editelement", "type=fault&dataKey=pruefungsvorbereitung&id=" + faultId + "&caption=" + E(fault)));
+            Assert.True((bool)Post("editelement", "type=documentation&dataKey=basisausbildungaufgabe&id=" + usedId + "&caption=" + E(used)));
+
+            // the copies are the elements themselves, so both stay for every learner
+            foreach (var id in new[] { learner, otherLearner })
+            {
+                content = Content(id);
+                Assert.Equal(faultId, IdOf(content, fault));
+                Assert.Equal(usedId, IdOf(content, used));
+            }
+            DeleteCandidates(learner, otherLearner);
+            Post("deleteelement", "id=" + faultId);
+            Post("deleteelement", "id=" + usedId);
+            ResetContent();
+        }
+
+        [Fact]
         public void DeleteElementRemovesUnusedElementsAndHidesUsedOnes()
         {
             var learner = StoreCandidate(Unique("Nutzt"));

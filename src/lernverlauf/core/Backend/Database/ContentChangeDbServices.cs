@@ -228,10 +228,11 @@ namespace lernverlauf.core.Backend.Database
             if (IsUserItemInUse(data.RequestParameter["id"]))
             {
                 //nutzerdefiniertes Element in Benutzung -> Neues Element wird mit neuer ID erstellt, alter Datensatz wird auf deleted = 1 gesetzt
-                CopyUserItem(data.RequestParameter["dataKey"], data.RequestParameter["id"], data.RequestParameter["caption"], false);
                 // DeleteUserItem re-checks usage and, since the item is in use, sets geloescht = 1
-                // rather than removing the row.
+                // rather than removing the row. It runs before the copy, so a copy that gets the
+                // same id (unchanged content) replaces the flagged row and stays in the list.
                 DeleteUserItem(data);
+                CopyUserItem(data.RequestParameter["dataKey"], data.RequestParameter["id"], data.RequestParameter["caption"], false);
             } else
             {
                 var db = DatabaseServices.GetDbConnection();
@@ -277,13 +278,13 @@ namespace lernverlauf.core.Backend.Database
 
         public static bool EditFaultElement(DecodedRequestData data)
         {
-            // Same copy-then-flag rule as for documentation items, so records already using the
+            // Same flag-then-copy rule as for documentation items, so records already using the
             // fault template keep the old wording.
             if (IsUserItemInUse(data.RequestParameter["id"]))
             {
                 //nutzerdefiniertes Element in Benutzung -> Neues Element wird mit neuer ID erstellt, alter Datensatz wird auf deleted = 1 gesetzt
-                CopyUserItem(data.RequestParameter["dataKey"], data.RequestParameter["id"], data.RequestParameter["caption"], true);
                 DeleteUserItem(data);
+                CopyUserItem(data.RequestParameter["dataKey"], data.RequestParameter["id"], data.RequestParameter["caption"], true);
             }
             else
             {
