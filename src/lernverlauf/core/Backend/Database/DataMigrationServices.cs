@@ -44,7 +44,7 @@ namespace lernverlauf.core.Backend.Database
 
             // The left joins give one row per linked sub-task, so a fault used under several
             // sub-tasks is added once for each link. A fault with no link gets NULL ids here,
-            // which Convert.ToInt32 turns into 0.
+            // which are read as 0.
             dbCommand.CommandText = $"select fahraufgabenfehler.*, teilfahraufgabe_id, fahraufgabe_id from fahraufgabenfehler left join fahraufgabenbeurteilung_teilfahraufgabe_fehler on fehler_id = fahraufgabenfehler.id left join teilfahraufgaben on teilfahraufgabe_id = teilfahraufgaben.id where fahraufgabenfehler.standard <= 0";
             System.Data.Common.DbDataReader reader = dbCommand.ExecuteReader();
             while (reader.Read())
@@ -56,8 +56,8 @@ namespace lernverlauf.core.Backend.Database
                     TypeId = Convert.ToInt32(reader["typ_id"]),
                     IsDeleted = (Convert.ToInt32(reader["standard"]) == -1),
                     ObservationCategoryId = Convert.ToInt32(reader["kompetenzbereich_id"]),
-                    DrivingTaskId = Convert.ToInt32(reader["fahraufgabe_id"]),
-                    DrivingSubTaskId = Convert.ToInt32(reader["teilfahraufgabe_id"])
+                    DrivingTaskId = reader["fahraufgabe_id"] == DBNull.Value ? 0 : Convert.ToInt32(reader["fahraufgabe_id"]),
+                    DrivingSubTaskId = reader["teilfahraufgabe_id"] == DBNull.Value ? 0 : Convert.ToInt32(reader["teilfahraufgabe_id"])
                 });
             }
             reader.Close();
@@ -90,8 +90,8 @@ namespace lernverlauf.core.Backend.Database
                     TypeId = Convert.ToInt32(reader["typ_id"]),
                     IsDeleted = (Convert.ToInt32(reader["standard"]) == -1),
                     ObservationCategoryId = Convert.ToInt32(reader["kompetenzbereich_id"]),
-                    EducationDrivePartId = Convert.ToInt32(reader["ausbildungsfahrtenteil_id"]),
-                    EducationDriveId = Convert.ToInt32(reader["ausbildungsfahrt_id"])
+                    EducationDrivePartId = reader["ausbildungsfahrtenteil_id"] == DBNull.Value ? 0 : Convert.ToInt32(reader["ausbildungsfahrtenteil_id"]),
+                    EducationDriveId = reader["ausbildungsfahrt_id"] == DBNull.Value ? 0 : Convert.ToInt32(reader["ausbildungsfahrt_id"])
                 });
             }
             reader.Close();
@@ -107,8 +107,8 @@ namespace lernverlauf.core.Backend.Database
                     TypeId = Convert.ToInt32(reader["typ_id"]),
                     IsDeleted = (Convert.ToInt32(reader["standard"]) == -1),
                     ObservationCategoryId = Convert.ToInt32(reader["kompetenzbereich_id"]),
-                    DrivingSubTaskId = Convert.ToInt32(reader["teilfahraufgabe_id"]),
-                    DrivingTaskId = Convert.ToInt32(reader["fahraufgabe_id"])
+                    DrivingSubTaskId = reader["teilfahraufgabe_id"] == DBNull.Value ? 0 : Convert.ToInt32(reader["teilfahraufgabe_id"]),
+                    DrivingTaskId = reader["fahraufgabe_id"] == DBNull.Value ? 0 : Convert.ToInt32(reader["fahraufgabe_id"])
                 });
             }
             reader.Close();
@@ -151,10 +151,11 @@ namespace lernverlauf.core.Backend.Database
                 }
 
                 // Reads come from the old connection, so the rows copied are the old learner
-                // results.
+                // results. A fault listed once per linked sub-task has its rows moved with its
+                // first entry only; the later entries find it among the deleted ones.
                 dbCommand.CommandText = $"select * from " + resultTable + " where fehler_id = " + faultElement.Id.ToString();
                 reader = dbCommand.ExecuteReader();
-                while (reader.Read())
+                while (!deletedCustomFaultElements.Contains(resultTable + faultElement.Id) && reader.Read())
                 {
                     currentCommand.CommandText = $"insert into schueler_eigeneelemente(id, lernstand_id, schueler_id, element_id, anzahl, zeit) values(" + (nextId++).ToString() + "," + reader["lernstand_id"]?.ToString() + "," + reader["schueler_id"]?.ToString() + ",'" + faultElement.CustomElementId + "'," + reader["anzahl"]?.ToString() + ",'" + Convert.ToDateTime(reader["zeit"]).ToString("yyyy-MM-dd HH:mm:ss") + "')";
                     currentCommand.ExecuteNonQuery();
@@ -166,6 +167,7 @@ namespace lernverlauf.core.Backend.Database
                 // there.
                 currentCommand.CommandText = $"delete from " + resultTable + " where fehler_id = " + faultElement.Id.ToString();
                 currentCommand.ExecuteNonQuery();
+                deletedCustomFaultElements.Add(resultTable + faultElement.Id);
             }
 
             // The documentation items follow the same order as the faults, and nextId keeps
