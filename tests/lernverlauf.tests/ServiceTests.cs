@@ -244,6 +244,44 @@ namespace lernverlauf.tests
         }
 
         [Fact]
+        public void AnOlderDottedVersionMovesItsOwnFaultsIntoOwnElements()
+        {
+            var home = AppProcess.NewHome();
+            try
+            {
+                using (var first = AppProcess.StartIn(home))
+                {
+                    first.WaitForLog("installing database");
+                    first.Kill();
+                    // the older layout: own faults (standard 0) linked to no sub-task or to two, one
+                    // of them counted for a learner
+                    Sqlite(first.DatabasePath, "update metadata set value = '0.9' where key = 'dbversion';"
+                        + "create table fahraufgabenbeurteilung_teilfahraufgabe_fehler (fehler_id INTEGER, teilfahraufgabe_id INTEGER);"
+                        + "create table ausbildungsfahrtbeurteilung_ausbildungsfahrtenteil_fehler (fehler_id INTEGER, ausbildungsfahrtenteil_id INTEGER);"
+                        + "create table pruefungsvorbereitungteilfahraufgabe_fehler (fehler_id INTEGER, teilfahraufgabe_id INTEGER);"
+                        + "insert into fahraufgabenfehler values (900, 'Ohne', 1, 4, 0, 0), (901, 'Zweimal', 1, 4, 0, 0);"
+                        + "insert into fahraufgabenbeurteilung_teilfahraufgabe_fehler values (901, 1), (901, 2);"
+                        + "insert into ausbildungsfahrtenfehler values (900, 'Fahrt', 1, 4, 0, 0);"
+                        + "insert into pruefungsvorbereitungfehler values (900, 'Pruefung', 1, 4, 0, 0);"
+                        + "insert into schueler (id, identifier, vorname, nachname) values (1, 'F1', 'F', 'F'); insert into schueler_klassen values (1, 5);"
+                        + "insert into schueler_fahraufgabebeurteilung_lernstand (id, schueler_id, klasse_id) values (1, 1, 5);"
+                        + "insert into schueler_fahraufgabebeurteilung_fehler (schueler_id, klasse_id, lernstand_id, fehler_id, anzahl, zeit) values (1, 5, 1, 901, 2, '2024-03-01 10:00:00');");
+                }
+                using var app = AppProcess.StartIn(home);
+                app.WaitForLog("Backend initialized");
+                Assert.Equal("1", Sqlite(app.DatabasePath, "select value from metadata where key = 'dbversion'"));
+                // one own element per fault and sub-task, and the learner's count once
+                Assert.Equal("ausbildungsfahrt_fehler|1\nfahraufgabe_fehler|3\npruefungsvorbereitung_fehler|1", Sqlite(app.DatabasePath, "select art, count(*) from eigeneelemente group by art"));
+                Assert.Equal("1|2", Sqlite(app.DatabasePath, "select count(*), sum(anzahl) from schueler_eigeneelemente"));
+                AssertNoErrors(app);
+            }
+            finally
+            {
+                Directory.Delete(home, true);
+            }
+        }
+
+        [Fact]
         public void AStartRenumbersTheLearnersAndGivesEachAClass()
         {
             var home = AppProcess.NewHome();

@@ -124,11 +124,11 @@ public class DatabaseServices {
             command.Dispose();
             reader.Close();
 
-            // Both versions are parsed with the current culture after turning "." into ",", so the
-            // comparison only reads them as decimals where the culture uses a comma separator. Any
-            // exception in this block, including a parse failure on an empty version string, also
-            // leads to the migration path below.
-            if (Convert.ToDouble(newVersion.Replace(".", ",")) < Convert.ToDouble(oldVersion.Replace(".", ","))) {
+            // Both versions are compared part by part as version numbers, whatever the culture
+            // ("1" reads as "1.0", and "1.10" is newer than "1.9"). Any exception in this block,
+            // including a parse failure on an empty version string, also leads to the migration
+            // path below.
+            if (Version.Parse(newVersion.Contains(".") ? newVersion : newVersion + ".0") < Version.Parse(oldVersion.Contains(".") ? oldVersion : oldVersion + ".0")) {
                 throw new Exception();
             }
         } catch (Exception) {
