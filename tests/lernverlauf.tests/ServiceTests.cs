@@ -282,6 +282,32 @@ namespace lernverlauf.tests
         }
 
         [Fact]
+        public void AFailedMigrationPutsTheInstalledDatabaseBack()
+        {
+            var home = AppProcess.NewHome();
+            try
+            {
+                using (var first = AppProcess.StartIn(home))
+                {
+                    first.WaitForLog("installing database");
+                    first.Kill();
+                    // an older learner table with a column the bundled one no longer has
+                    Sqlite(first.DatabasePath, "update metadata set value = '0' where key = 'dbversion'; alter table schueler add column alt TEXT;"
+                        + "insert into schueler (id, identifier, vorname, nachname) values (1, 'K1', 'K', 'K'); insert into schueler_klassen values (1, 5);");
+                }
+                using var app = AppProcess.StartIn(home);
+                app.WaitForLog("Backend initialized");
+                Assert.Contains(app.Output, line => line.Contains("no column named alt"));
+                Assert.Equal("K1", (string)ServiceTests.Export(app, "").Single()["Identifier"]);
+                Assert.Equal("0", Sqlite(app.DatabasePath, "select value from metadata where key = 'dbversion'"));
+            }
+            finally
+            {
+                Directory.Delete(home, true);
+            }
+        }
+
+        [Fact]
         public void AStartRenumbersTheLearnersAndGivesEachAClass()
         {
             var home = AppProcess.NewHome();

@@ -327,6 +327,10 @@ public class DatabaseServices {
 
         } catch (Exception exc) {
             LoggingServices.Log(exc.Message + "\n" + exc.StackTrace);
+            // The installed file was deleted before the migration; a failed migration puts it back
+            // from its kept copy, so the app goes on with the learners' data as it was.
+            CloseConnection();
+            File.Copy(oldDatabaseFile, GetDbPath(), true);
         }
     }
 
