@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -111,6 +112,18 @@ namespace lernverlauf.tests
             AssertFails(P + "finishcandidate?id=" + E(id + " or 1=1"), "");
             Assert.False((bool)Json(P + "candidate?candidateId=" + id)["IsFinished"]);
             DeleteCandidates(id);
+        }
+
+        [Fact]
+        public void RepeatedCallsOpenTheDatabaseOnlyOnceAThread()
+        {
+            var before = OpenDatabaseFiles();
+            for (var i = 0; i < 100; i++)
+            {
+                Json(P + "candidatelist");
+            }
+            var after = OpenDatabaseFiles();
+            Assert.True(after - before < 20, before + " open database files before 100 requests, " + after + " after");
         }
 
         [Fact]
@@ -385,6 +398,22 @@ namespace lernverlauf.tests
             var response = app.Send(HttpMethod.Get, path);
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Contains(message, response.Content.ReadAsStringAsync().Result);
+        }
+
+        /// <summary>How many file descriptors of this machine's processes point at the app's database.</summary>
+        private int OpenDatabaseFiles()
+        {
+            return Directory.GetDirectories("/proc").Sum(dir =>
+            {
+                try
+                {
+                    return Directory.GetFiles(Path.Combine(dir, "fd")).Count(fd => new FileInfo(fd).LinkTarget == app.DatabasePath);
+                }
+                catch (Exception)
+                {
+                    return 0;
+                }
+            });
         }
 
         /// <summary>Stores a new learner and returns its id, found by its (unique) surname.</summary>

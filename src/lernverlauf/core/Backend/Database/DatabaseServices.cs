@@ -24,6 +24,8 @@ public class DatabaseServices {
 
     #region private properties
 
+    // One connection for each thread: the web server answers requests on several threads at once.
+    [field: ThreadStatic]
     static SqliteConnection _dbConnection {
         get;
         set;
@@ -61,8 +63,9 @@ public class DatabaseServices {
     #region public functions
 
     /// <summary>
-    /// Every call opens a new connection and replaces the stored one. In unit testing mode the
-    /// method returns null, so callers that use the result directly fail there.
+    /// Every call on a thread returns that thread's open connection; it is opened on the first call
+    /// and after CloseConnection. In unit testing mode the method returns null, so callers that use
+    /// the result directly fail there.
     /// </summary>
     public static SqliteConnection GetDbConnection() {
         if (isUnitTesting) {
@@ -80,8 +83,10 @@ public class DatabaseServices {
             File.WriteAllBytes(dbPath, WebserviceHost.Instance.RessourceLoader.ReadRessource("lernverlauf.s3db"));
             LoggingServices.Log("installing database", LoggingServices.LogLevel.AppCenter);
         }
-        _dbConnection = new SqliteConnection("Data Source=" + dbPath + ";Version=3;");
-        _dbConnection.Open();
+        if (_dbConnection == null) {
+            _dbConnection = new SqliteConnection("Data Source=" + dbPath + ";Version=3;");
+            _dbConnection.Open();
+        }
         return _dbConnection;
     }
 
