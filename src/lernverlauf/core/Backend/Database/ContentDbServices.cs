@@ -1744,6 +1744,7 @@ namespace lernverlauf.core.Backend.Database
 			{
 				ret = System.Convert.ToString(reader["bezeichnung"]);
 			}
+			reader.Close();
 
 			return ret;
 		}
