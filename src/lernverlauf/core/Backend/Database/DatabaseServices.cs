@@ -260,14 +260,16 @@ public class DatabaseServices {
     }
 
     public static void CopyDevelopmentDatabaseFileToAppDatabaseAndroid(string devDb) {
-        // The app database is deleted before the read, so it is gone even if the source file
-        // cannot be read.
-        File.Delete(GetDbPath());
+        // The app database is deleted only after the source file was read, so a missing or
+        // unreadable source leaves it in place. The connection is closed first, as the file is
+        // replaced.
         var downloadDirPath =
             Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads).
             AbsolutePath;
         String path = Path.Combine(downloadDirPath, devDb);
         byte[] bytes = File.ReadAllBytes(path);
+        CloseConnection();
+        File.Delete(GetDbPath());
         File.WriteAllBytes(GetDbPath(), bytes);
     }
 
