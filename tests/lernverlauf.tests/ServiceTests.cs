@@ -220,6 +220,7 @@ namespace lernverlauf.tests
                     first.Send(HttpMethod.Post, "/request/service/examiner", "examiner=" + WebUtility.UrlEncode("{\"Id\":0,\"PreName\":\"E\",\"SurName\":\"Muster\"}"));
                     Assert.Equal("1", ServiceTests.Import(first, "[{\"Identifier\":\"M1\",\"PreName\":\"Mia\",\"SurName\":\"Mig\",\"ExaminerId\":1,\"ExaminationClassId\":18,\"Classes\":\"B197\","
                         + "\"SerializedData\":\"{\\\"schueler_fahrstunden\\\":[]}\",\"SessionStartTime\":\"2024-03-01T10:00:00\"}]"));
+                    first.Post("/request/persistance/createelement", "type=documentation&dataKey=fahrtechnischerabschluss&Caption=Eigener");
                     first.Kill();
                     Sqlite(first.DatabasePath, "update metadata set value = '0' where key = 'dbversion'");
                 }
@@ -235,6 +236,7 @@ namespace lernverlauf.tests
                 Assert.Equal("B197", (string)mia["Classes"]);
                 Assert.Equal(new DateTime(2024, 3, 1, 10, 0, 0), (DateTime)mia["Sessions"].Single()["StartTime"]);
                 Assert.Equal("Muster", (string)JObject.Parse(app.Get("/request/persistance/currentexaminer"))["SurName"]);
+                Assert.Contains(JObject.Parse(app.Get("/request/frontenddata?reload=1"))["DriveFinishes"], x => (string)x["Caption"] == "Eigener");
                 AssertNoErrors(app);
             }
             finally

@@ -274,9 +274,9 @@ public class DatabaseServices {
     }
 
     /// <summary>
-    /// Copies the rows of the learner, settings, instructor and remark tables from the attached old
-    /// file into the current database. The current database must already have every column the old
-    /// table has.
+    /// Copies the rows of the learner, settings, instructor, remark and own element tables from the
+    /// attached old file into the current database. The current database must already have every
+    /// column the old table has.
     /// </summary>
     public static void MigrateDatabase(string oldDatabaseFile, string oldVersion, string newVersion) {
         try {
@@ -285,7 +285,7 @@ public class DatabaseServices {
             command.CommandText = "attach database '" + oldDatabaseFile + "' as olddb";
             command.ExecuteNonQuery();
             command.CommandText =
-                "select name from olddb.sqlite_master where type = 'table' and (name like 'schueler%' or name = 'einstellungen' or name = 'fahrlehrer' or name = 'bemerkungen')";
+                "select name from olddb.sqlite_master where type = 'table' and (name like 'schueler%' or name = 'einstellungen' or name = 'fahrlehrer' or name = 'bemerkungen' or name = 'eigeneelemente')";
             var reader = command.ExecuteReader();
             var tables = new List<string>();
             while (reader.Read()) {
