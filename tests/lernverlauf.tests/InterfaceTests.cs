@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -279,6 +281,18 @@ namespace lernverlauf.tests
             Gui(app, "sendcandidate&id=" + id);
             Assert.Equal("uploaded|" + id, Receive(latest));
             Assert.Null(Receive(earlier, 2));
+        }
+
+        [Fact]
+        public void MessageChannelTakesNoClientFromTheNetwork()
+        {
+            using var app = StartProfile("velnovik");
+            // this machine's network address, as another host reaches it
+            var address = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses).First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address;
+            using var stranger = new ClientWebSocket();
+            Assert.ThrowsAny<Exception>(() => stranger.ConnectAsync(new Uri("ws://" + address + ":8002/"), CancellationToken.None).Wait());
+            using var gui = Connect(app, 8002);
         }
 
         [Fact]

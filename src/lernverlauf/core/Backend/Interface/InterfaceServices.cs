@@ -110,7 +110,8 @@ namespace lernverlauf.core.Backend.Interface
 			{
 				// The port comes from "interface.messageport". If it is missing or not numeric,
 				// the exception is swallowed and no channel is started.
-				var server = new WebSocketListener(new IPEndPoint(IPAddress.Any, int.Parse(ConfigurationServices.GetConfigSetting("interface.messageport"))));
+				// Only the GUI on this device connects to it, so it listens on loopback alone.
+				var server = new WebSocketListener(new IPEndPoint(IPAddress.Loopback, int.Parse(ConfigurationServices.GetConfigSetting("interface.messageport"))));
 				var rfc6455 = new WebSocketFactoryRfc6455();
 				server.Standards.RegisterStandard(rfc6455);
 				server.StartAsync();
