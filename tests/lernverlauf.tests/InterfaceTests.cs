@@ -269,6 +269,38 @@ namespace lernverlauf.tests
         }
 
         [Fact]
+        public void VelnovikSendsARefusedUploadAgainAfterTheNextSignIn()
+        {
+            // access tokens that live 8 seconds
+            var seed = Path.Combine(Path.GetTempPath(), "lernverlauf-seed-" + Guid.NewGuid().ToString("N") + ".json");
+            var text = File.ReadAllText(Path.Combine(ServicesProcess.Folder, "seed.json")).Replace("\"access_token_lifetime\": 3600", "\"access_token_lifetime\": 8");
+            Assert.Contains("\"access_token_lifetime\": 8", text);
+            File.WriteAllText(seed, text);
+            try
+            {
+                using var services = new ServicesProcess(seed);
+                using var app = StartProfile("velnovik");
+                Assert.True((bool)Gui(app, SignIn));
+                var id = IdOf(app, "103");
+                Thread.Sleep(9000);
+                HoldLesson(app, id);
+                Gui(app, "sendcandidate&id=" + id);
+                // the upload is refused (401) and tried once more as the same request
+                Func<IEnumerable<JToken>> uploads = () => services.State["requests"].Where(r => ((string)r["path"]).EndsWith("/lernstand"));
+                WaitFor(() => uploads().Count() >= 2, "the upload and its retry");
+                Assert.All(uploads(), r => Assert.Equal("PUT 401", r["method"] + " " + r["status"]));
+                // it waits, and the upload timer sends it once signed in again
+                WaitFor(() => (int)JObject.Parse(app.Get("/request/persistance/candidate?candidateId=" + id))["SyncState"] == -1, "transfer state -1");
+                Assert.True((bool)Gui(app, SignIn));
+                WaitFor(() => Learner(services, 103)["lernstand"].Type == JTokenType.Object, "the upload of learner 103");
+            }
+            finally
+            {
+                File.Delete(seed);
+            }
+        }
+
+        [Fact]
         public void MessagesGoToTheLatestClientOnly()
         {
             using var services = new ServicesProcess();

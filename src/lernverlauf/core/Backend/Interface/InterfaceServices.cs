@@ -290,6 +290,20 @@ namespace lernverlauf.core.Backend.Interface
                         case "post":
                             r = client.PostAsync(reUrl, new FormUrlEncodedContent(parameter ?? new Dictionary<string, string>())).Result;
                             break;
+                        case "put":
+                        case "postbody":
+                            r = client.SendAsync(new HttpRequestMessage(method == "put" ? HttpMethod.Put : HttpMethod.Post, reUrl) { Content = new StringContent(parameter["body"], Encoding.UTF8, "application/json") }).Result;
+                            break;
+                        case "putform":
+                            r = client.PutAsync(reUrl, new FormUrlEncodedContent(parameter ?? new Dictionary<string, string>())).Result;
+                            break;
+                        case "file":
+                            var fileRetry = new MultipartFormDataContent();
+                            var fileRetryContent = new ByteArrayContent(Convert.FromBase64String(parameter["content"]));
+                            fileRetryContent.Headers.ContentType = MediaTypeHeaderValue.Parse("application/pdf");
+                            fileRetry.Add(fileRetryContent, parameter["parameter"], parameter["filename"]);
+                            r = client.PutAsync(reUrl, fileRetry).Result;
+                            break;
                         default:
                             r = client.GetAsync(reUrl).Result;
                             break;

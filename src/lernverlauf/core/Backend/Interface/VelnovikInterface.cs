@@ -308,6 +308,10 @@ namespace lernverlauf.core.Backend.Interface
                             WebserviceHost.Instance.SystemUtilities.InvokeOnGuiThread(async () => { InterfaceDbServices.SetCandidateTransferState(candidateId, 1); });
                             InterfaceServices.SendInterfaceMessageToGui("uploaded|" + candidateId);
                         }
+                        else
+                        {
+                            InterfaceDbServices.SetCandidateTransferState(candidateId, -1);
+                        }
                     }
                     catch (Exception ex)
                     {
