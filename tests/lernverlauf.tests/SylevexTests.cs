@@ -207,5 +207,41 @@ namespace lernverlauf.tests
             Assert.Equal("true", Setting(app, "resetuserentries"));
             Assert.Empty(JArray.Parse(app.Get("/request/persistance/candidatelist")));
         }
+
+        [Fact]
+        public void NotesTheFirstSchoolIdAfterSignInsWithoutOne()
+        {
+            // a school whose tokens carry no school id yet
+            var seed = Path.Combine(Path.GetTempPath(), "lernverlauf-seed-" + Guid.NewGuid().ToString("N") + ".json");
+            var text = File.ReadAllText(Path.Combine(ServicesProcess.Folder, "seed.json")).Replace("\"id\": \"4711\"", "\"id\": \"\"");
+            Assert.Contains("\"id\": \"\"", text);
+            File.WriteAllText(seed, text);
+            try
+            {
+                using var services = new ServicesProcess(seed);
+                using var app = AppProcess.Start("--config", Config);
+                SignIn(app);
+                Assert.Equal("", Setting(app, "fahrschuleid"));
+                Assert.Equal("false", Setting(app, "resetuserentries"));
+
+                // the school gets its id: the local data is wiped once and the id is noted
+                SignOut(app);
+                Assert.Equal("ok", services.Http.PostAsync("/_school/4711", null).Result.Content.ReadAsStringAsync().Result);
+                SignIn(app);
+                Assert.Equal("true", Setting(app, "resetuserentries"));
+                Assert.Equal("4711", Setting(app, "fahrschuleid"));
+                Assert.Equal(3, ((JArray)Gui(app, "candidatelist")).Count);
+
+                // the same school again: the learners stay
+                SignOut(app);
+                SignIn(app);
+                Assert.Equal("false", Setting(app, "resetuserentries"));
+                Assert.Equal(3, JArray.Parse(app.Get("/request/persistance/candidatelist")).Count);
+            }
+            finally
+            {
+                File.Delete(seed);
+            }
+        }
     }
 }

@@ -171,11 +171,12 @@ namespace lernverlauf.core.Backend.Interface
                     return;
                 }
                 // Stored id is empty but a flag already exists, so the device has logged in before
-                // without a school id. Local data is wiped, but the received id is not stored
-                // here, so every later login with this claim takes this branch again.
+                // without a school id. Local data is wiped and the received id is stored, so a
+                // later login of the same school keeps its data.
                 if (string.IsNullOrEmpty(currentId) && !string.IsNullOrEmpty(resetFlag))
                 {
                     DatabaseServices.DeleteAllUserData();
+                    PersistanceDbServices.StoreSetting("fahrschuleid", receivedOrganisationId);
                     PersistanceDbServices.StoreSetting("resetuserentries", "true");
                 }
                 return;
