@@ -207,11 +207,11 @@ namespace lernverlauf.core.Backend.Interface
                 return;
             }
             // Refreshes only once the access token has expired; the expiry check uses
-            // DateTime.Now. A token that cannot be decoded (null) always goes on to a refresh
-            // attempt.
+            // DateTime.UtcNow, as ValidTo is in UTC. A token that cannot be decoded (null) always
+            // goes on to a refresh attempt.
             JwtSecurityToken decodedToken = InterfaceServices.DecodeJwtToken(AuthentificationToken);
             if (decodedToken != null)
-                if (decodedToken.ValidTo > DateTime.Now)
+                if (decodedToken.ValidTo > DateTime.UtcNow)
                     return;
             WebserviceHost.Instance?.SystemUtilities?.InvokeOnGuiThread(() => {
                 // Checked on the GUI thread, so overlapping refresh requests that are queued there
