@@ -268,8 +268,10 @@ namespace lernverlauf.core.Backend.Interface
                                         }
                                         childentry["id"] = nextInsertId[child].ToString();
                                         childentry["lernstand_id"] = nextLessonLearningId;
-                                        // This assumes returnValue already holds the child table;
-                                        // if the local data has no such table, the Add throws.
+                                        // The child table is made here when the local data has
+                                        // none and the loop has not reached it yet.
+                                        if (!returnValue.ContainsKey(child))
+                                            returnValue[child] = new List<Dictionary<string, string>>();
                                         returnValue[child].Add(childentry);
                                     }
                                 }
