@@ -513,12 +513,12 @@ namespace lernverlauf.core.Backend.Interface
         /// <returns></returns>
         public static string FindAdditionalRemoteExaminerCustomElements(string localCustomElementsJson, string remoteCustomElementsJson)
         {
-            // An empty side returns the other side unchanged, so when local is empty the whole
-            // remote list comes back, not a difference.
+            // When local is empty the whole remote list comes back, not a difference; an empty
+            // remote side has no additional elements, so an empty list comes back.
             if (string.IsNullOrEmpty(localCustomElementsJson))
                 return remoteCustomElementsJson;
             if (string.IsNullOrEmpty(remoteCustomElementsJson))
-                return localCustomElementsJson;
+                return "[]";
 
             // we do not expect there to be that many custom elements, so the search can simply be an iterative
             try {
