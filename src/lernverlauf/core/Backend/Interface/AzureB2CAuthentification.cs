@@ -51,10 +51,13 @@ namespace lernverlauf.core.Backend.Interface
 
         /// <summary>
         /// The user name and password are not used. This blocks on the async flow through .Result.
+        /// A failed or cancelled sign-in throws, so the caller does not go on as if signed in.
         /// </summary>
         public void Authenticate(string userName, string password)
         {
             AuthenticationResult result = Authenticate().Result;
+            if (result == null)
+                throw new UnauthorizedAccessException("sign-in failed or was cancelled");
         }
 
         /// <summary>
