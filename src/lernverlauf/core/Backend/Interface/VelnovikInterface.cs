@@ -375,6 +375,9 @@ namespace lernverlauf.core.Backend.Interface
                 }
                 catch (Exception)
                 {
+                    // A failed accept (e.g. the listener could not start) is tried again after a
+                    // pause, so that the loop does not spin.
+                    await Task.Delay(1000).ConfigureAwait(false);
                 }
             }
         }
