@@ -295,6 +295,7 @@ namespace lernverlauf.core.Backend.Interface
                 var educationLevelWithoutAreas = new RestEducationLevel { Fahrstunden = educationLevel.Fahrstunden, Beurteilungen = educationLevel.Beurteilungen };
                 if (!Authentification.IsLoggedIn || string.IsNullOrEmpty(candidate.Identifier))
                 {
+                    InterfaceDbServices.SetCandidateTransferState(candidateId, -1);
                     return;
                 }
 
