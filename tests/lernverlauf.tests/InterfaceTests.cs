@@ -194,6 +194,57 @@ namespace lernverlauf.tests
         }
 
         [Fact]
+        public void DraviNorMergeKeepsEachRatingWithItsOwnLearningState()
+        {
+            using var services = new ServicesProcess();
+            using var app = StartProfile("dravinor");
+            Assert.True((bool)Gui(app, SignIn));
+            var id = IdOf(app, "101");
+            HoldLesson(app, id);
+
+            // another tablet's lesson at the service: two learning states, numbered 1 and 2, with a rating each
+            JObject Row(string rowId, string zeit, params (string, string)[] fields)
+            {
+                var row = new JObject { ["id"] = rowId, ["schueler_id"] = "1", ["klasse_id"] = "5", ["zeit"] = zeit };
+                foreach (var (key, value) in fields)
+                    row[key] = value;
+                return row;
+            }
+            var data = new JObject
+            {
+                ["schueler_fahrstunden"] = new JArray(new JObject { ["id"] = "1", ["schueler_id"] = "1", ["klasse_id"] = "5", ["start"] = "2024-03-01 10:00:00", ["ende"] = "2024-03-01 11:00:00" }),
+                ["schueler_fahraufgabebeurteilung_lernstand"] = new JArray(
+                    Row("1", "2024-03-01 10:10:00", ("fahrstunde_id", "1"), ("abgeschlossen", "0")),
+                    Row("2", "2024-03-01 10:20:00", ("fahrstunde_id", "1"), ("abgeschlossen", "0"))),
+                ["schueler_fahraufgabebeurteilung_fahrtechnischerabschluss"] = new JArray(
+                    Row("1", "2024-03-01 10:10:00", ("lernstand_id", "1"), ("fahrtechnischerabschluss_id", "1"), ("bewertung", "1")),
+                    Row("2", "2024-03-01 10:20:00", ("lernstand_id", "2"), ("fahrtechnischerabschluss_id", "1"), ("bewertung", "2")))
+            };
+            var token = JObject.Parse(services.Http.PostAsync("/connect/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "password", ["username"] = "mlehrer", ["password"] = "geheim123", ["client_id"] = "lernverlauf", ["client_secret"] = "lernverlauf-secret"
+            })).Result.Content.ReadAsStringAsync().Result)["access_token"];
+            var put = new HttpRequestMessage(HttpMethod.Put, "/api/fahrschueler/101")
+            {
+                Content = new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["lernstand"] = new JObject { ["Beurteilungen"] = new JArray(new JObject { ["Key"] = "data", ["Value"] = data.ToString() }) }.ToString()
+                })
+            };
+            put.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", (string)token);
+            Assert.True(services.Http.SendAsync(put).Result.IsSuccessStatusCode);
+
+            // merged in by the detail, and sent back with this tablet's lesson
+            Assert.Equal(2, ((JArray)Gui(app, "candidatedetail&id=" + id)["Sessions"]).Count);
+            Gui(app, "sendcandidate&id=" + id);
+            var sent = JObject.Parse((string)Learner(services, 101)["lernstand"]["Beurteilungen"].Single(b => (string)b["Key"] == "data")["Value"]);
+            var ratings = sent["schueler_fahraufgabebeurteilung_fahrtechnischerabschluss"].Where(r => ((string)r["zeit"]).StartsWith("2024-03-01")).ToList();
+            Assert.Equal(2, ratings.Count);
+            foreach (var rating in ratings)
+                Assert.Equal((string)rating["zeit"], (string)sent["schueler_fahraufgabebeurteilung_lernstand"].Single(l => (string)l["id"] == (string)rating["lernstand_id"])["zeit"]);
+        }
+
+        [Fact]
         public void VelnovikSignsInListsCreatesSendsAndTellsItsClients()
         {
             using var services = new ServicesProcess();

@@ -254,8 +254,10 @@ namespace lernverlauf.core.Backend.Interface
                                 foreach (var child in children)
                                 {
                                     // Both ids are compared as strings, so this must run before
-                                    // the parent row's "id" is overwritten below.
-                                    var relevantEntries = remoteData[child].Where(x => x["lernstand_id"] == rowToAdd["id"]);
+                                    // the parent row's "id" is overwritten below. Rows already moved
+                                    // to a new parent carry its new id, which may equal this old
+                                    // one, so they are left out.
+                                    var relevantEntries = remoteData[child].Where(x => x["lernstand_id"] == rowToAdd["id"] && !(returnValue.ContainsKey(child) && returnValue[child].Contains(x)));
                                     foreach (var childentry in relevantEntries)
                                     {
                                         if (nextInsertId.ContainsKey(child))
