@@ -58,3 +58,40 @@ namespace lernverlauf.tests
         }
     }
 }
+
+namespace lernverlauf.tests
+{
+    /// <summary>The desktop start (StartupServices.InitializeBackend), in this process, on a port of its own.</summary>
+    public class DesktopStartTests
+    {
+        [Fact]
+        public void ADesktopStartWithoutItsResourcesStillStartsTheWebservice()
+        {
+            var folder = AppProcess.NewHome();
+            System.IO.Directory.CreateDirectory(folder);
+            var before = System.IO.Directory.GetCurrentDirectory();
+            var storage = System.Environment.GetEnvironmentVariable("ANDROID_EXTERNAL_STORAGE");
+            var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            protokoll.backend.Backend.Webservice.WebserviceHost.HttpPort = ((IPEndPoint)port.LocalEndpoint).Port;
+            port.Stop();
+            System.Environment.SetEnvironmentVariable("ANDROID_EXTERNAL_STORAGE", folder);
+            try
+            {
+                // no lernverlauf.resources.dll in this folder: its loader logs the failed read of config.xml
+                System.IO.Directory.SetCurrentDirectory(folder);
+                var utilities = typeof(lernverlauf.core.Backend.Util.StartupServices).Assembly.GetType("pfep.android.Backend.Webservice.AndroidSystemUtilities");
+                lernverlauf.core.Backend.Util.StartupServices.InitializeBackend((protokoll.backend.Backend.Webservice.ISystemUtilities)System.Activator.CreateInstance(utilities, true));
+            }
+            finally
+            {
+                System.IO.Directory.SetCurrentDirectory(before);
+                System.Environment.SetEnvironmentVariable("ANDROID_EXTERNAL_STORAGE", storage);
+            }
+            Assert.Equal("", protokoll.backend.Backend.Util.ConfigurationServices.GetConfigSetting("baseurl"));
+            var log = System.IO.File.ReadAllText(System.IO.Path.Combine(folder, "Download", "obvovik_log.txt"));
+            Assert.Contains("no config found", log);
+            Assert.Contains("webservice listening on http://127.0.0.1:" + protokoll.backend.Backend.Webservice.WebserviceHost.HttpPort + "/", log);
+        }
+    }
+}

@@ -164,6 +164,9 @@ namespace protokoll.backend.Backend.Util
                     return null;
                 }
 
+                // cached before reading, because a loader that logs a failed read makes logging
+                // read settings, which would read the file again
+                SettingsMap = settingsMap;
                 var configContent = WebserviceHost.Instance.RessourceLoader.ReadText("config.xml");
 
 
@@ -201,8 +204,6 @@ namespace protokoll.backend.Backend.Util
             }
             catch (Exception ex)
             {
-                // cached before logging, because logging reads settings and would read the file again
-                SettingsMap = settingsMap;
                 LoggingServices.Log("no config found " + ex.Message);
                 Console.WriteLine("no config found: " + ex);
             }
