@@ -26,7 +26,7 @@ namespace pfep.android.Backend.Webservice
 			try
 			{
 				using (var filter = new Android.Content.IntentFilter(Android.Content.Intent.ActionBatteryChanged))
-				using (var battery = global::Android.App.Application.Context.RegisterReceiver((Android.Content.BroadcastReceiver)null, filter))
+				using (var battery = global::Android.App.Application.Context.RegisterReceiver(null, filter))
 				{
 					var level = battery.GetIntExtra("level", -1);
 					var scale = battery.GetIntExtra("scale", -1);
@@ -98,7 +98,7 @@ namespace pfep.android.Backend.Webservice
 
 		public void Quit()
 		{
-			((Android.App.Activity)lernverlauf.android.MainActivity.Instance).FinishAndRemoveTask();
+			lernverlauf.android.MainActivity.Instance.FinishAndRemoveTask();
 		}
 
 		public void InvokeOnGuiThread(Action action)
