@@ -24,8 +24,8 @@ namespace protokoll.backend.Backend.Webservice.Request
 						var examiner = TransformationServices.GetExaminerFromRequest(requestData);
 						if (examiner == null)
 						{
-							var shortAccessResponse = new JsonResponse { Response = null, HttpResponseCode = 500 };
-							return shortAccessResponse;
+							var errorResponse = new JsonResponse { Response = null, HttpResponseCode = 500 };
+							return errorResponse;
 						}
 						var result = InterfaceDbServices.StoreExaminer(examiner);
 						WebserviceHost.Instance.SystemUtilities.ShowStartPage();
@@ -39,8 +39,8 @@ namespace protokoll.backend.Backend.Webservice.Request
 						var candidateList = TransformationServices.GetCandidateListFromRequest(requestData);
 						if (candidateList == null)
 						{
-							var shortAccessResponse = new JsonResponse() { Response = null, HttpResponseCode = 500 };
-							return shortAccessResponse;
+							var errorResponse = new JsonResponse() { Response = null, HttpResponseCode = 500 };
+							return errorResponse;
 						}
 						var result = InterfaceDbServices.ImportCandidates(candidateList);
 						WebserviceHost.Instance.SystemUtilities.ShowStartPage();
