@@ -71,7 +71,7 @@ namespace protokoll.backend.Backend.Webservice.Request
                     WebserviceHost.Instance.SystemUtilities.ToTray();
                     return new Response.JsonResponse() { Response = true };
                 case "logginginfomessage":
-                    LoggingServices.Log("### Frontend: " + Convert.ToString(requestData.RequestParameter["msg"]));
+                    LoggingServices.Log("### Frontend: " + requestData.RequestParameter["msg"]);
                     return new Response.JsonResponse() { Response = true };
             }
             return null;
