@@ -23,12 +23,12 @@ namespace lernverlauf.core.Backend.Interface
 
         private Timer CheckTimer { get; set; }
 
-        private string BaseUrl => protokoll.backend.Backend.Util.ConfigurationServices.GetConfigSetting("baseurl");
+        private string BaseUrl => ConfigurationServices.GetConfigSetting("baseurl");
         /// <summary>
         /// Deserialization errors are logged only while a debugger is attached; in every case
         /// Newtonsoft's default handling of the error applies.
         /// </summary>
-        public Newtonsoft.Json.JsonSerializerSettings SerializerSettings = new Newtonsoft.Json.JsonSerializerSettings()
+        public JsonSerializerSettings SerializerSettings = new JsonSerializerSettings()
         {
             Error = (sender, args) =>
             {
@@ -69,12 +69,12 @@ namespace lernverlauf.core.Backend.Interface
                         Database.PersistanceDbServices.LoadSetting("currentexaminer"))
                         ? Convert.ToInt32(Database.PersistanceDbServices.LoadSetting("currentexaminer"))
                         : 0;
-                    var candiates = CandidateDataLoadDbServices.LoadCandidateList(true);
+                    var candidates = CandidateDataLoadDbServices.LoadCandidateList(true);
                     return new JsonResponse()
                     {
                         Response = data.RequestParameter.ContainsKey("assigned")
-                            ? candiates.Where(x => x.ExaminerId == examinerId)
-                            : candiates
+                            ? candidates.Where(x => x.ExaminerId == examinerId)
+                            : candidates
                     };
                 case "candidatedetail":
                     LoadCandidateDetail(Convert.ToInt32(data.RequestParameter["id"]));
@@ -150,34 +150,34 @@ namespace lernverlauf.core.Backend.Interface
                     InterfaceServices.SendInterfaceRequest(BaseUrl + "/fahrschueler", "get",
                         new Dictionary<string, string>(),
                         Authentification.AuthentificationToken);
-                var deserializeObject =
+                var remoteCandidates =
                     JsonConvert.DeserializeObject<List<RestInterfaceCandidate>>(response.Body, SerializerSettings);
-                var insertejElements = new List<Candidate>();
+                var candidates = new List<Candidate>();
                 // Convert.ToInt32 turns an empty or absent setting into 0 when it is null, but
                 // throws FormatException on "", which the catch below logs.
                 var currentExaminer = Convert.ToInt32(Database.PersistanceDbServices.LoadSetting("currentexaminer"));
-                foreach (var intCand in deserializeObject)
+                foreach (var remoteCandidate in remoteCandidates)
                 {
-                    insertejElements.Add(new Candidate()
+                    candidates.Add(new Candidate()
                     {
-                        Identifier = intCand.Id.ToString(),
-                        Birthday = intCand.Geburtstag,
-                        PreName = intCand.Vorname,
-                        SurName = intCand.Name,
-                        Classes = string.Join(",", intCand.Klassen),
-                        ExaminerId = (intCand.IstZugeordnet == true ? currentExaminer : 0)
+                        Identifier = remoteCandidate.Id.ToString(),
+                        Birthday = remoteCandidate.Geburtstag,
+                        PreName = remoteCandidate.Vorname,
+                        SurName = remoteCandidate.Name,
+                        Classes = string.Join(",", remoteCandidate.Klassen),
+                        ExaminerId = (remoteCandidate.IstZugeordnet == true ? currentExaminer : 0)
                     });
                 }
 
-                var syncedElements = InterfaceDbServices.GetLocalSyncedCandidateIdents();
+                var syncedIdents = InterfaceDbServices.GetLocalSyncedCandidateIdents();
                 var idsToDelete = new List<int>();
                 // Learners synced earlier that the server no longer lists are deleted locally
                 // before the import, so local data follows the server list.
-                foreach (var candSyned in syncedElements)
+                foreach (var syncedIdent in syncedIdents)
                 {
-                    if (insertejElements.Count(x => x.Identifier == candSyned) == 0)
+                    if (candidates.Count(x => x.Identifier == syncedIdent) == 0)
                     {
-                        idsToDelete.Add(InterfaceDbServices.GetCandidateIdFromIdent(candSyned));
+                        idsToDelete.Add(InterfaceDbServices.GetCandidateIdFromIdent(syncedIdent));
                     }
                 }
 
@@ -186,9 +186,9 @@ namespace lernverlauf.core.Backend.Interface
                     CandidateDataSaveDbServices.DeleteCandidates(idsToDelete);
                 }
 
-                var inser =
-                    InterfaceDbServices.ImportCandidates(insertejElements);
-                LoggingServices.Log("inserted " + inser + " elems from interface");
+                var insertCount =
+                    InterfaceDbServices.ImportCandidates(candidates);
+                LoggingServices.Log("inserted " + insertCount + " elems from interface");
             }
             catch (Exception e)
             {
@@ -203,23 +203,23 @@ namespace lernverlauf.core.Backend.Interface
             {
                 if (!Authentification.IsLoggedIn)
                     return;
-                var cand = CandidateDataLoadDbServices.LoadCandidate(candidateId);
+                var candidate = CandidateDataLoadDbServices.LoadCandidate(candidateId);
                 var response =
-                    InterfaceServices.SendInterfaceRequest(BaseUrl + "/fahrschueler/" + cand.Identifier, "get",
+                    InterfaceServices.SendInterfaceRequest(BaseUrl + "/fahrschueler/" + candidate.Identifier, "get",
                         new Dictionary<string, string>(),
                         Authentification.AuthentificationToken);
-                var deserializeObject =
+                var remoteCandidate =
                     JsonConvert.DeserializeObject<RestInterfaceCandidate>(response.Body, SerializerSettings);
 
                 // Only the "data" entry of the assessments is merged with the local data; the
                 // first match wins if there are duplicates.
-                if (deserializeObject.Lernstand != null && deserializeObject.Lernstand.Beurteilungen.Count(x=>x.Key == "data") > 0)
+                if (remoteCandidate.Lernstand != null && remoteCandidate.Lernstand.Beurteilungen.Count(x=>x.Key == "data") > 0)
                 {
                     Database.InterfaceDbServices.InsertCandidateTableDataJson(
                         candidateId,
                         InterfaceDataServices.MergeCandidateData(
                             Database.InterfaceDbServices.GetCandidateDataAsJson(candidateId),
-                            deserializeObject.Lernstand.Beurteilungen.First(x=>x.Key == "data").Value));
+                            remoteCandidate.Lernstand.Beurteilungen.First(x=>x.Key == "data").Value));
                 }
 
                 // Transfer state 2 is set even when no assessment data was merged.
@@ -239,16 +239,16 @@ namespace lernverlauf.core.Backend.Interface
                 // Marked -1 before any other step, so a failure or a signed-out state leaves the
                 // learner in that state. Only a 200 reply moves it to 1.
                 InterfaceDbServices.SetCandidateTransferState(candidateId, -1);
-                var cand = CandidateDataLoadDbServices.LoadCandidate(candidateId);
-                var test = InterfaceDataServices.LoadEducationLevel(candidateId, cand.ExaminationClassId);
+                var candidate = CandidateDataLoadDbServices.LoadCandidate(candidateId);
+                var educationLevel = InterfaceDataServices.LoadEducationLevel(candidateId, candidate.ExaminationClassId);
                 if (!Authentification.IsLoggedIn)
                     return;
                 var response =
-                    InterfaceServices.SendInterfaceRequest(BaseUrl + "/fahrschueler/" + cand.Identifier, "putform",
+                    InterfaceServices.SendInterfaceRequest(BaseUrl + "/fahrschueler/" + candidate.Identifier, "putform",
                         new Dictionary<string, string>()
                         {
                             {
-                                "lernstand", JsonConvert.SerializeObject(test)
+                                "lernstand", JsonConvert.SerializeObject(educationLevel)
                             }
                         }, Authentification.AuthentificationToken);
                 // A null response throws here; the catch logs it and the state stays -1.
@@ -272,11 +272,11 @@ namespace lernverlauf.core.Backend.Interface
                 InterfaceServices.SendInterfaceRequest(BaseUrl + "/fahrlehrer", "get",
                     new Dictionary<string, string>(),
                     Authentification.AuthentificationToken);
-            var deserializeObject =
+            var instructors =
                 JsonConvert.DeserializeObject<List<RestInterfaceInstructor>>(response.Body, SerializerSettings);
             // First throws if no instructor in the list is flagged as the one signed in; Login
             // does not catch this exception.
-            var currentInstructor = deserializeObject.First(x => x.isLoggedInDrivingInstructor);
+            var currentInstructor = instructors.First(x => x.isLoggedInDrivingInstructor);
             Database.InterfaceDbServices.StoreExaminer(
                 new Examiner()
                 {
