@@ -53,7 +53,7 @@ namespace lernverlauf.core.Backend.Interface
                 var fields = new Dictionary<string, RestEducationField>();
                 if (educationAreaData.ContainsKey("dokumentationbewertung"))
                 {
-                    var assesments = (List<CandidateDocumentation>)educationAreaData["dokumentationbewertung"];
+                    var assessments = (List<CandidateDocumentation>)educationAreaData["dokumentationbewertung"];
                     var completedElems = PersistanceDbServices.GetCompletedElems(candidateId, classId, item.Key, "groupid");
                     // Basic training also carries the two driving-technique sections as their own
                     // fields, each marked completed once any element of that section is completed.
@@ -66,7 +66,7 @@ namespace lernverlauf.core.Backend.Interface
                         var myCompletedElemsFahrtechnischerAbschluss = PersistanceDbServices.GetCompletedElems(candidateId, classId, "fahrtechnischerabschluss", "groupid");
                         var isFahrtechnischerAbschlussCompleted = myCompletedElemsFahrtechnischerAbschluss.Count > 0;
 
-                        foreach (var fahrtechnischeVoebereitungAssessment in (List<CandidateDocumentation>)fahrtechnischeVorbereitung["dokumentationbewertung"])
+                        foreach (var fahrtechnischeVorbereitungAssessment in (List<CandidateDocumentation>)fahrtechnischeVorbereitung["dokumentationbewertung"])
                         {
                             var fieldname = "Fahrtechnische Vorbereitung";
                             if (!fields.ContainsKey(fieldname))
@@ -76,7 +76,7 @@ namespace lernverlauf.core.Backend.Interface
                                     Name = fieldname
                                 };
                             }
-                            fields[fieldname].Verlauf.Add(fahrtechnischeVoebereitungAssessment.Rating);
+                            fields[fieldname].Verlauf.Add(fahrtechnischeVorbereitungAssessment.Rating);
                             fields[fieldname].Abgeschlossen = isFahrtechnischeVorbereitungCompleted;
                         }
                         foreach (var fahrtechnischerAbschlussAssessment in (List<CandidateDocumentation>)fahrtechnischerAbschluss["dokumentationbewertung"])
@@ -94,7 +94,7 @@ namespace lernverlauf.core.Backend.Interface
                         }
 
                     }
-                    foreach (var assesement in assesments)
+                    foreach (var assessment in assessments)
                     {
 
                         // "pruefungsvorbereitung" matches no case, so all its ratings gather under
@@ -105,16 +105,16 @@ namespace lernverlauf.core.Backend.Interface
                             case "fahraufgabe":
                                 // First throws if a rating refers to a task that is missing from
                                 // the content data.
-                                fieldname = drivingTasks.First(x => x.Id == assesement.DataId).Caption;
+                                fieldname = drivingTasks.First(x => x.Id == assessment.DataId).Caption;
                                 break;
                             case "grundfahraufgabe":
-                                fieldname = basicDrivingTaskAreas.First(x => x.Id == assesement.DataId).Caption;
+                                fieldname = basicDrivingTaskAreas.First(x => x.Id == assessment.DataId).Caption;
                                 break;
                             case "basisausbildungaufgabe":
-                                fieldname = baseEducationTask.First(x => x.Id == assesement.DataId).Caption;
+                                fieldname = baseEducationTask.First(x => x.Id == assessment.DataId).Caption;
                                 break;
                             case "ausbildungsfahrt":
-                                fieldname = educationDriveAreas.First(x => x.Id == assesement.DataId).Caption;
+                                fieldname = educationDriveAreas.First(x => x.Id == assessment.DataId).Caption;
                                 break;
                         }
                         if (!fields.ContainsKey(fieldname))
@@ -127,8 +127,8 @@ namespace lernverlauf.core.Backend.Interface
                         // Ratings are appended in the order they are stored, giving the field's
                         // history; the completed flag is the same for every rating of a field, so
                         // the last write holds.
-                        fields[fieldname].Verlauf.Add(assesement.Rating);
-                        fields[fieldname].Abgeschlossen = completedElems.Contains(assesement.DataId);
+                        fields[fieldname].Verlauf.Add(assessment.Rating);
+                        fields[fieldname].Abgeschlossen = completedElems.Contains(assessment.DataId);
                     }
                 }
                 returnValue.Lernbereiche.Add(new RestEducationArea
@@ -350,7 +350,7 @@ namespace lernverlauf.core.Backend.Interface
 
             // Completion marks are deduplicated the same way as custom elements, by the full
             // joined row text.
-            var targetedExaminerComments = new Dictionary<string, bool>();
+            var existingCompletionMarks = new Dictionary<string, bool>();
             if (!returnValue.ContainsKey("schueler_abschlussmarkierungen"))
             {
                 returnValue["schueler_abschlussmarkierungen"] = new List<Dictionary<string, string>>();
@@ -359,14 +359,14 @@ namespace lernverlauf.core.Backend.Interface
             {
                 foreach (var entry in localData["schueler_abschlussmarkierungen"])
                 {
-                    targetedExaminerComments[string.Join("|", entry)] = true;
+                    existingCompletionMarks[string.Join("|", entry)] = true;
                 }
             }
             if (remoteData.ContainsKey("schueler_abschlussmarkierungen"))
             {
                 foreach (var remoteAbschlussmarkierung in remoteData["schueler_abschlussmarkierungen"])
                 {
-                    if (!targetedExaminerComments.ContainsKey(string.Join("|", remoteAbschlussmarkierung)))
+                    if (!existingCompletionMarks.ContainsKey(string.Join("|", remoteAbschlussmarkierung)))
                     {
                         returnValue["schueler_abschlussmarkierungen"].Add(remoteAbschlussmarkierung);
                     }
