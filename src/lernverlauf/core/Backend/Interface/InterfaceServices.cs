@@ -116,9 +116,9 @@ namespace lernverlauf.core.Backend.Interface
 				server.Standards.RegisterStandard(rfc6455);
 				server.StartAsync();
 
-				var cancellationToken = new CancellationTokenSource();
+				var cancellation = new CancellationTokenSource();
 
-				Task.Run(() => AcceptWebSocketClientsAsync(server, cancellationToken.Token));
+				Task.Run(() => AcceptWebSocketClientsAsync(server, cancellation.Token));
 			}
 			catch (Exception)
 			{
@@ -176,8 +176,7 @@ namespace lernverlauf.core.Backend.Interface
 			// ToArray runs only after the GZipStream is disposed, because disposing flushes the
 			// final block and gzip footer. No Content-Encoding header is set on the returned
 			// content, so that is left to the caller.
-			var webcontent = new ByteArrayContent(memoryStream.ToArray());
-			return webcontent;
+			return new ByteArrayContent(memoryStream.ToArray());
 		}
 
         /**
@@ -233,13 +232,13 @@ namespace lernverlauf.core.Backend.Interface
                 }
 
                 var paramUrl = url;
-                var r = new HttpResponseMessage();
+                var httpResponse = new HttpResponseMessage();
 
                 switch (method)
                 {
                     case "post":
                         LoggingServices.Log(@"[InterfaceServices.SendInterfaceRequest] Sending request (method = post): " + paramUrl,  LoggingServices.LogLevel.Debug);
-                        r = client.PostAsync(new Uri(paramUrl), new FormUrlEncodedContent(parameter ?? new Dictionary<string, string>())).Result;
+                        httpResponse = client.PostAsync(new Uri(paramUrl), new FormUrlEncodedContent(parameter ?? new Dictionary<string, string>())).Result;
                         break;
                     case "put":
                     case "postbody":
@@ -249,11 +248,11 @@ namespace lernverlauf.core.Backend.Interface
                         // throws, the exception is caught below, and the method returns null.
                         message.Content = new StringContent(parameter["body"], Encoding.UTF8, "application/json");
                         LoggingServices.Log(@"[InterfaceServices.SendInterfaceRequest] Sending request (method = postbody): " + paramUrl,  LoggingServices.LogLevel.Debug);
-                        r = client.SendAsync(message).Result;
+                        httpResponse = client.SendAsync(message).Result;
                         break;
                     case "putform":
 	                    LoggingServices.Log(@"[InterfaceServices.SendInterfaceRequest] Sending request (method = putform): " + paramUrl,  LoggingServices.LogLevel.Debug);
-                        r = client.PutAsync(new Uri(paramUrl), new FormUrlEncodedContent(parameter ?? new Dictionary<string, string>())).Result;
+                        httpResponse = client.PutAsync(new Uri(paramUrl), new FormUrlEncodedContent(parameter ?? new Dictionary<string, string>())).Result;
                         break;
                     case "file":
 	                    var formData = new MultipartFormDataContent();
@@ -262,7 +261,7 @@ namespace lernverlauf.core.Backend.Interface
 	                    var fileContent = new ByteArrayContent(Convert.FromBase64String(parameter["content"]));
 	                    fileContent.Headers.ContentType = MediaTypeHeaderValue.Parse("application/pdf");
 	                    formData.Add(fileContent, parameter["parameter"], parameter["filename"]);
-	                    r = client.PutAsync(new Uri(paramUrl), formData).Result;
+	                    httpResponse = client.PutAsync(new Uri(paramUrl), formData).Result;
 	                    break;
                     default:
                         if (parameter != null)
@@ -279,62 +278,61 @@ namespace lernverlauf.core.Backend.Interface
 
                         LoggingServices.Log(@"[InterfaceServices.SendInterfaceRequest] Sending request (method = get): " + paramUrl, LoggingServices.LogLevel.Debug);
 
-                        r = client.GetAsync(new Uri(paramUrl)).Result;
+                        httpResponse = client.GetAsync(new Uri(paramUrl)).Result;
                         break;
                 }
 
                 //check for redirect code 401 which indicates that we need to reforward a post request
-                if (r.StatusCode == HttpStatusCode.Unauthorized)
+                if (httpResponse.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    var reUrl = r.RequestMessage.RequestUri;
+                    var reUrl = httpResponse.RequestMessage.RequestUri;
                     switch (method)
                     {
                         case "post":
-                            r = client.PostAsync(reUrl, new FormUrlEncodedContent(parameter ?? new Dictionary<string, string>())).Result;
+                            httpResponse = client.PostAsync(reUrl, new FormUrlEncodedContent(parameter ?? new Dictionary<string, string>())).Result;
                             break;
                         case "put":
                         case "postbody":
-                            r = client.SendAsync(new HttpRequestMessage(method == "put" ? HttpMethod.Put : HttpMethod.Post, reUrl) { Content = new StringContent(parameter["body"], Encoding.UTF8, "application/json") }).Result;
+                            httpResponse = client.SendAsync(new HttpRequestMessage(method == "put" ? HttpMethod.Put : HttpMethod.Post, reUrl) { Content = new StringContent(parameter["body"], Encoding.UTF8, "application/json") }).Result;
                             break;
                         case "putform":
-                            r = client.PutAsync(reUrl, new FormUrlEncodedContent(parameter ?? new Dictionary<string, string>())).Result;
+                            httpResponse = client.PutAsync(reUrl, new FormUrlEncodedContent(parameter ?? new Dictionary<string, string>())).Result;
                             break;
                         case "file":
                             var fileRetry = new MultipartFormDataContent();
                             var fileRetryContent = new ByteArrayContent(Convert.FromBase64String(parameter["content"]));
                             fileRetryContent.Headers.ContentType = MediaTypeHeaderValue.Parse("application/pdf");
                             fileRetry.Add(fileRetryContent, parameter["parameter"], parameter["filename"]);
-                            r = client.PutAsync(reUrl, fileRetry).Result;
+                            httpResponse = client.PutAsync(reUrl, fileRetry).Result;
                             break;
                         default:
-                            r = client.GetAsync(reUrl).Result;
+                            httpResponse = client.GetAsync(reUrl).Result;
                             break;
                     }
                 }
 
-                var res = r.Content.ReadAsStringAsync().Result;
-                if (r.StatusCode == HttpStatusCode.MovedPermanently)
+                var responseBody = httpResponse.Content.ReadAsStringAsync().Result;
+                if (httpResponse.StatusCode == HttpStatusCode.MovedPermanently)
                 {
                     // Takes the href value from the 301 body up to the first '?' or quote. The
                     // recursive call passes only url, method and parameter, so the token,
                     // credentials, ETag and custom handler are not carried over.
-                    var regex = Regex.Match(res, @"href[=][\""]+([^?\""]+)", RegexOptions.Singleline);
-                    if (regex.Success)
+                    var hrefMatch = Regex.Match(responseBody, @"href[=][\""]+([^?\""]+)", RegexOptions.Singleline);
+                    if (hrefMatch.Success)
                     {
-                        return SendInterfaceRequest(regex.Groups[1].Value, method, parameter);
+                        return SendInterfaceRequest(hrefMatch.Groups[1].Value, method, parameter);
                     }
                 }
               
                 var headers = new Dictionary<string, string>();
-                foreach (KeyValuePair<string, IEnumerable<string>> add in r.Headers)
+                foreach (KeyValuePair<string, IEnumerable<string>> header in httpResponse.Headers)
                 {
-                    // Repeated header values are joined with "\n". Only r.Headers is read, so
-                    // content headers such as Content-Type are not included.
-                    headers[add.Key] = string.Join("\n", add.Value);
+                    // Repeated header values are joined with "\n". Only httpResponse.Headers is
+                    // read, so content headers such as Content-Type are not included.
+                    headers[header.Key] = string.Join("\n", header.Value);
                 }
 
-                var response = new WebServiceResponse() { Body = res, HttpCode = (int)r.StatusCode, Header = headers };
-                return response;
+                return new WebServiceResponse() { Body = responseBody, HttpCode = (int)httpResponse.StatusCode, Header = headers };
             }
             catch (Exception e)
             {
@@ -362,7 +360,7 @@ namespace lernverlauf.core.Backend.Interface
 				{
 					// Only exactly 200 counts as reachable. Other status codes that do not raise a
 					// WebException return false.
-					if ((int)response.StatusCode == 200)
+					if (response.StatusCode == HttpStatusCode.OK)
 					{
 						return true;
 					}
