@@ -73,9 +73,9 @@ namespace lernverlauf.core.Backend.Interface
 
             if (!string.IsNullOrEmpty(Authentification.AuthentificationToken))
             {
-                var jsonObject = InterfaceServices.DecodeJwtToken(Authentification.AuthentificationToken);
+                var decodedToken = InterfaceServices.DecodeJwtToken(Authentification.AuthentificationToken);
 
-                switch (jsonObject.Payload["interface_type"])
+                switch (decodedToken.Payload["interface_type"])
                 {
                     case "rest":
                         InterfaceType = "rest";
@@ -96,7 +96,7 @@ namespace lernverlauf.core.Backend.Interface
 
                 PersistanceDbServices.StoreSetting("interfacetype", InterfaceType);
                 
-                InterfaceDbServices.StoreExaminer(new Examiner { Id = Convert.ToInt32(jsonObject.Payload["id"]), SurName = jsonObject.Payload["nachname"].ToString(), PreName = jsonObject.Payload["vorname"].ToString() });
+                InterfaceDbServices.StoreExaminer(new Examiner { Id = Convert.ToInt32(decodedToken.Payload["id"]), SurName = decodedToken.Payload["nachname"].ToString(), PreName = decodedToken.Payload["vorname"].ToString() });
             }
         }
 
@@ -162,9 +162,7 @@ namespace lernverlauf.core.Backend.Interface
                         LoadCandidateData();
                     }
 
-                    var candidates = CandidateDataLoadDbServices.LoadCandidateList(true);
-                    
-                    return new JsonResponse { Response = candidates };
+                    return new JsonResponse { Response = CandidateDataLoadDbServices.LoadCandidateList(true) };
 
                 case "candidatedetail":
                     if (InterfaceType == "rest")
@@ -172,8 +170,7 @@ namespace lernverlauf.core.Backend.Interface
                         LoadCandidateDetail(Convert.ToInt32(data.RequestParameter["id"]));
                     }
 
-                    var candidate = CandidateDataLoadDbServices.LoadCandidate(Convert.ToInt32(data.RequestParameter["id"]));
-                    return new JsonResponse { Response = candidate };
+                    return new JsonResponse { Response = CandidateDataLoadDbServices.LoadCandidate(Convert.ToInt32(data.RequestParameter["id"])) };
 
                 case "createcandidate":
                     return new JsonResponse { Response = CreateCandidate(data.RequestParameter["PreName"], data.RequestParameter["SurName"], DateTime.Parse(data.RequestParameter["Birthday"]).ToString("yyyy-MM-dd")) };
