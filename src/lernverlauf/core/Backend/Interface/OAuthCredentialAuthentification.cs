@@ -74,11 +74,11 @@ namespace lernverlauf.core.Backend.Interface
             // untouched.
             if (response?.HttpCode == 200)
             {
-                var deserializeObject =
+                var tokenResponse =
                     JsonConvert.DeserializeObject<Dictionary<string, string>>(response.Body);
 
                 // Throws KeyNotFoundException if a 200 body has no "access_token" field.
-                AuthentificationToken = deserializeObject["access_token"];
+                AuthentificationToken = tokenResponse["access_token"];
                 Database.PersistanceDbServices.StoreSetting("oauthtoken", AuthentificationToken);
             }
         }

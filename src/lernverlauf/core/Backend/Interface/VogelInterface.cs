@@ -30,10 +30,10 @@ namespace lernverlauf.core.Backend.Interface
                     LoggingServices.Log("call intent package = " + PackageName + " candidate = " + data.RequestParameter["id"]);
                     try
                     {
-                        var candidateObj = InterfaceDbServices.GetExportCandidate(data.RequestParameter["id"]);
+                        var exportCandidate = InterfaceDbServices.GetExportCandidate(data.RequestParameter["id"]);
                         ((AndroidSystemUtilities) WebserviceHost.Instance.SystemUtilities).Activity
                             .CallExportIntent(PackageName, data.RequestParameter["id"],
-                                JsonConvert.SerializeObject(candidateObj));
+                                JsonConvert.SerializeObject(exportCandidate));
                         ((AndroidSystemUtilities) WebserviceHost.Instance.SystemUtilities).Activity.Finish();
                         
                         LoggingServices.Log("intent call finished");
