@@ -54,11 +54,11 @@ namespace lernverlauf.core.Backend.Util
                 form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.clouduser")), "user");
                 form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.cloudpassword")), "pass");
                 form.Add(new StringContent(json), "data");
-                using HttpResponseMessage test = client.PostAsync(new Uri((string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.cloudurl")) ? "https://cloud.example/obvovik/" : ConfigurationServices.GetConfigSetting("interface.cloudurl")) + "cloudupload.php"), form).Result;
+                using HttpResponseMessage response = client.PostAsync(new Uri((string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.cloudurl")) ? "https://cloud.example/obvovik/" : ConfigurationServices.GetConfigSetting("interface.cloudurl")) + "cloudupload.php"), form).Result;
 
                 // Only a response body of exactly "ok" counts as success. Any other body,
                 // including an error page, marks the candidate with transfer state -1.
-                switch (test.Content.ReadAsStringAsync().Result)
+                switch (response.Content.ReadAsStringAsync().Result)
                 {
                     case "ok":
                         LoggingServices.Log("Daten hochgeladen");
@@ -127,9 +127,9 @@ namespace lernverlauf.core.Backend.Util
             CheckTimer = new Timer((object o) =>
             {
                 List<int> candidates = InterfaceDbServices.GetCandidateIdsToTransfer();
-                foreach (int i in candidates)
+                foreach (int candidateId in candidates)
                 {
-                    UploadData(i);
+                    UploadData(candidateId);
                 }
                 CheckTimer.Change(5000, Timeout.Infinite);
             },
