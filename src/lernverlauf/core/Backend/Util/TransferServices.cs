@@ -95,13 +95,13 @@ namespace lernverlauf.core.Backend.Util
                     form.Add(new StringContent(ConfigurationServices.GetConfigSetting("interface.uploadpassword")), "pass");
 
                     // Send Data to WS1
-                    var response1 = client.PostAsync(new Uri(string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.uploadurl")) ? "https://upload.example/obvovik/upload.php" : ConfigurationServices.GetConfigSetting("interface.uploadurl")), form).Result;
+                    var uploadResponse = client.PostAsync(new Uri(string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.uploadurl")) ? "https://upload.example/obvovik/upload.php" : ConfigurationServices.GetConfigSetting("interface.uploadurl")), form).Result;
 
                     // Delete Temp
                     System.IO.File.Delete(tempFile);
 
                     // Show message
-                    string response = response1.Content.ReadAsStringAsync().Result;
+                    string response = uploadResponse.Content.ReadAsStringAsync().Result;
                     if (response.Equals("ok"))
                     {
                         LoggingServices.Log("Service Upload: Daten hochgeladen " + fileName);
@@ -163,13 +163,13 @@ namespace lernverlauf.core.Backend.Util
 
 
                 // Send Data to WS1
-                var response1 = client.PostAsync(new Uri(string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.uploadurl")) ? "https://upload.example/obvovik/upload.php" : ConfigurationServices.GetConfigSetting("interface.uploadurl")), form).Result;
+                var uploadResponse = client.PostAsync(new Uri(string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.uploadurl")) ? "https://upload.example/obvovik/upload.php" : ConfigurationServices.GetConfigSetting("interface.uploadurl")), form).Result;
 
                 // Delete Temp
                 System.IO.File.Delete(tempFile);
 
                 // Show message
-                string response = response1.Content.ReadAsStringAsync().Result;
+                string response = uploadResponse.Content.ReadAsStringAsync().Result;
                 switch (response)
                 {
                     case "ok":
@@ -242,10 +242,10 @@ namespace lernverlauf.core.Backend.Util
                 return string.Empty;
             }
             MD5 md5 = new MD5CryptoServiceProvider();
-            byte[] b1 = Encoding.Default.GetBytes(value);
-            byte[] b2 = md5.ComputeHash(b1);
+            byte[] valueBytes = Encoding.Default.GetBytes(value);
+            byte[] hashBytes = md5.ComputeHash(valueBytes);
 
-            return BitConverter.ToString(b2);
+            return BitConverter.ToString(hashBytes);
         }
     }
 }
