@@ -102,7 +102,6 @@ namespace lernverlauf.core.Backend.Util
 
                     // Send class name
                     IPEndPoint bcastEndpoint = new IPEndPoint(string.IsNullOrEmpty(ConfigurationServices.GetConfigSetting("interface.broadcastaddress")) ? IPAddress.Broadcast : IPAddress.Parse(ConfigurationServices.GetConfigSetting("interface.broadcastaddress")), BroadcastPort);
-                    String classname = Dns.GetHostName();
                     Byte[] sendBuf = System.Text.Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(new BroadCastInformation()
                     {
                         ClientName = Dns.GetHostName(),
