@@ -43,8 +43,7 @@ namespace lernverlauf.core.Backend.Util
             {
                 JsonSerializerSettings settings = new JsonSerializerSettings {
                     DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ" };
-                var result = JsonConvert.DeserializeObject<Candidate>(json, settings);
-                return result;
+                return JsonConvert.DeserializeObject<Candidate>(json, settings);
             }
             catch (Exception)
             {
