@@ -245,7 +245,7 @@ namespace lernverlauf.android
                 // finishes.
                 intent = Android.App.Application.Context.PackageManager.GetLaunchIntentForPackage(intentPackage);
                 intent.SetAction("ACTION_SEND");
-                intent.PutExtra("EXTRA_STREAM", "de.evvino.lernverlauf.android.InterfaceContentProvider");
+                intent.PutExtra("EXTRA_STREAM", InterfaceContentProvider.AUTHORITYURL);
                 intent.PutExtra("DataId", dataId);
                 intent.SetDataAndType(Android.Net.Uri.Parse("content://" + InterfaceContentProvider.AUTHORITYURL), "text/json");
                 intent.AddFlags(ActivityFlags.GrantReadUriPermission);
