@@ -97,10 +97,10 @@ public class DatabaseServices {
             return;
         }
 
-        // oldVersion is read from the bundled database resource and newVersion from the installed
-        // database. Migration runs when the installed version is lower than the bundled one.
-        string oldVersion = "";
-        string newVersion = "";
+        // bundledVersion is read from the bundled database resource and installedVersion from the
+        // installed database. Migration runs when the installed version is lower than the bundled one.
+        string bundledVersion = "";
+        string installedVersion = "";
         // A temporary copy of the bundled database lets its version be read without touching the
         // installed file.
         var tempTestDatabasePath = Path.Combine(Path.GetTempPath(), "lernverlauf.s3db");
@@ -112,7 +112,7 @@ public class DatabaseServices {
             command.CommandText = "select * from metadata where key = 'dbversion'";
             var reader = command.ExecuteReader();
             if (reader.Read()) {
-                oldVersion = Convert.ToString(reader["value"]);
+                bundledVersion = Convert.ToString(reader["value"]);
             }
 
             command.Dispose();
@@ -123,7 +123,7 @@ public class DatabaseServices {
             command.CommandText = "select * from metadata where key = 'dbversion'";
             reader = command.ExecuteReader();
             if (reader.Read()) {
-                newVersion = Convert.ToString(reader["value"]);
+                installedVersion = Convert.ToString(reader["value"]);
             }
 
             command.Dispose();
@@ -133,7 +133,7 @@ public class DatabaseServices {
             // ("1" reads as "1.0", and "1.10" is newer than "1.9"). Any exception in this block,
             // including a parse failure on an empty version string, also leads to the migration
             // path below.
-            if (Version.Parse(newVersion.Contains(".") ? newVersion : newVersion + ".0") < Version.Parse(oldVersion.Contains(".") ? oldVersion : oldVersion + ".0")) {
+            if (Version.Parse(installedVersion.Contains(".") ? installedVersion : installedVersion + ".0") < Version.Parse(bundledVersion.Contains(".") ? bundledVersion : bundledVersion + ".0")) {
                 throw new Exception();
             }
         } catch (Exception) {
@@ -143,15 +143,15 @@ public class DatabaseServices {
             // The installed file is kept as a backup named after the bundled version. The fresh
             // bundled copy is then installed by GetDbConnection inside MigrateDatabase, because
             // the original path no longer exists.
-            File.Copy(GetDbPath(), GetDbPath() + "." + oldVersion, true);
+            File.Copy(GetDbPath(), GetDbPath() + "." + bundledVersion, true);
             File.Delete(GetDbPath());
 
-            LoggingServices.Log("updating database to version " + oldVersion, LoggingServices.LogLevel.AppCenter);
+            LoggingServices.Log("updating database to version " + bundledVersion, LoggingServices.LogLevel.AppCenter);
             IsCandidateMigrationUpload = true;
             // The installed version is passed as the oldVersion parameter and the bundled version
             // as newVersion. MigrateDatabase uses them only to decide whether to migrate custom
             // items.
-            MigrateDatabase(GetDbPath() + "." + oldVersion, newVersion, oldVersion);
+            MigrateDatabase(GetDbPath() + "." + bundledVersion, installedVersion, bundledVersion);
         }
         File.Delete(tempTestDatabasePath);
     }
