@@ -561,12 +561,11 @@ public class DatabaseServices {
     /// and then written back in one transaction.
     /// </summary>
     public static void ReInitDatabaseCandidateData() {
-        List<string> basicTables = new List<string> { "basisausbildungaufgabe", "fahraufgabe", "ausbildungsfahrt", "pruefungsvorbereitung", "testfahrtgetriebe" };
-        IList<string> evaluationTables = basicTables;
+        IList<string> evaluationTables = new List<string> { "basisausbildungaufgabe", "fahraufgabe", "ausbildungsfahrt", "pruefungsvorbereitung", "testfahrtgetriebe" };
         var candidates = 1;
         var lessons = 1;
         var evaluation = 1;
-        var ausbildungsfahrt_grundfahraufgabe = 1;
+        var firstRowId = 1;
         IDictionary<string, int> increment = new Dictionary<string, int>();
         foreach (var key in evaluationTables) {
             increment.Add(key + "beurteilung", evaluation);
@@ -816,7 +815,7 @@ public class DatabaseServices {
         var primaryKeyTables = newFakeCollectionMap.Where(k => !TablesWhereIdUsedAsReference(k.Key)).Select(k => k.Key).ToList();
         foreach (var table in primaryKeyTables) {
             var tableCollection = newFakeCollectionMap.First(k => k.Key.Equals(table)).Value;
-            var id = ausbildungsfahrt_grundfahraufgabe;
+            var id = firstRowId;
             foreach (var element in tableCollection) {
                 if (element.ContainsKey("id")) {
                     element["id"] = id.ToString();
