@@ -222,9 +222,8 @@ public class DatabaseServices {
         // instructor data and the table structure are kept.
         var tablesToRemove =
             DatabaseServices.GetTables().Where(x => x.StartsWith("schueler_") || x.Equals("schueler") ||
-                                                    x.Equals("einstellungen") == true
-                                                    || x.Equals("eigeneelemente") == true || x.Equals("bemerkungen")
-                                                    == true).ToList();
+                                                    x.Equals("einstellungen")
+                                                    || x.Equals("eigeneelemente") || x.Equals("bemerkungen")).ToList();
 
         var connection = DatabaseServices.GetDbConnection();
         var command = connection.CreateCommand();
