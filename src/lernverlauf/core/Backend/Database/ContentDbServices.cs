@@ -193,8 +193,8 @@ namespace lernverlauf.core.Backend.Database
 				// value, drops the element.
 				if (value is int forClassId)
 				{
-					bool b = (classId == 18 && forClassId == 5) || (classId == 5 && forClassId == 18);
-					return forClassId == classId || forClassId == 0 || b;
+					bool isPairedClass = (classId == 18 && forClassId == 5) || (classId == 5 && forClassId == 18);
+					return forClassId == classId || forClassId == 0 || isPairedClass;
 				}
 				return false;
 			}).ToList();

@@ -28,15 +28,15 @@ namespace lernverlauf.core.Backend.Database
             DbCommand cmd = connection.CreateCommand();
             cmd.CommandText = "select * from schueler where id = @id";
             AddParameter(cmd, "@id", candidateId);
-            DbDataReader dataSet = cmd.ExecuteReader();
-            if (dataSet.Read())
+            DbDataReader reader = cmd.ExecuteReader();
+            if (reader.Read())
             {
                 // Returns the Base64 text exactly as cached, not decoded bytes. A DBNull column
                 // converts to an empty string, so null means only that no row has this id.
-                result = Convert.ToString(dataSet["uebersichtdokument"]);
+                result = Convert.ToString(reader["uebersichtdokument"]);
             }
 
-            dataSet.Close();
+            reader.Close();
 
             return result;
         }
