@@ -995,7 +995,7 @@ namespace lernverlauf.core.Backend.Database
                 try
                 {
                     FaultElement faultElement = null;
-                    var searchableFault = new CandidateFault
+                    var fault = new CandidateFault
                     {
                         CandidateId = Convert.ToInt32(reader["schueler_id"]),
                         Id = Convert.ToInt32(reader["id"]),
@@ -1016,42 +1016,42 @@ namespace lernverlauf.core.Backend.Database
                             var elementFahraufgabenfehler =
                                 JsonConvert.DeserializeObject<DrivingTaskFault>(
                                     Convert.ToString(reader["inhalt"]));
-                            searchableFault.DataId = elementFahraufgabenfehler.DrivingTaskId;
-                            searchableFault.DataSubId = elementFahraufgabenfehler.DrivingSubTaskId;
+                            fault.DataId = elementFahraufgabenfehler.DrivingTaskId;
+                            fault.DataSubId = elementFahraufgabenfehler.DrivingSubTaskId;
                             faultElement = elementFahraufgabenfehler;
                             break;
                         case "basisausbildungaufgabe":
                             var elementBasisausbildungaufgabefehler =
                                 JsonConvert.DeserializeObject<BaseEducationFault>(
                                     Convert.ToString(reader["inhalt"]));
-                            searchableFault.DataId = elementBasisausbildungaufgabefehler.BaseEducationTaskId;
+                            fault.DataId = elementBasisausbildungaufgabefehler.BaseEducationTaskId;
                             // Base-education faults have a single task id, so DataId and DataSubId
                             // both get BaseEducationTaskId.
-                            searchableFault.DataSubId = elementBasisausbildungaufgabefehler.BaseEducationTaskId;
+                            fault.DataSubId = elementBasisausbildungaufgabefehler.BaseEducationTaskId;
                             faultElement = elementBasisausbildungaufgabefehler;
                             break;
                         case "ausbildungsfahrt":
                             var elementAusbildungsfahrtfehler =
                                 JsonConvert.DeserializeObject<EducationDriveFault>(
                                     Convert.ToString(reader["inhalt"]));
-                            searchableFault.DataId = elementAusbildungsfahrtfehler.EducationDriveId;
-                            searchableFault.DataSubId = elementAusbildungsfahrtfehler.EducationDrivePartId;
+                            fault.DataId = elementAusbildungsfahrtfehler.EducationDriveId;
+                            fault.DataSubId = elementAusbildungsfahrtfehler.EducationDrivePartId;
                             faultElement = elementAusbildungsfahrtfehler;
                             break;
                         case "pruefungsvorbereitung":
                             var elementPruefungsvorbereitungfehler =
                                 JsonConvert.DeserializeObject<ExaminationPreparationFault>(
                                     Convert.ToString(reader["inhalt"]));
-                            searchableFault.DataId = elementPruefungsvorbereitungfehler.DrivingTaskId;
-                            searchableFault.DataSubId = elementPruefungsvorbereitungfehler.DrivingSubTaskId;
+                            fault.DataId = elementPruefungsvorbereitungfehler.DrivingTaskId;
+                            fault.DataSubId = elementPruefungsvorbereitungfehler.DrivingSubTaskId;
                             faultElement = elementPruefungsvorbereitungfehler;
                             break;
                         case "testfahrtgetriebe":
                             var elementTestfahrfehler =
                                 JsonConvert.DeserializeObject<TestDriveTransmissionFault>(
                                     Convert.ToString(reader["inhalt"]));
-                            searchableFault.DataId = elementTestfahrfehler.DrivingTaskId;
-                            searchableFault.DataSubId = elementTestfahrfehler.DrivingSubTaskId;
+                            fault.DataId = elementTestfahrfehler.DrivingTaskId;
+                            fault.DataSubId = elementTestfahrfehler.DrivingSubTaskId;
                             faultElement = elementTestfahrfehler;
                             break;
                     }
@@ -1060,10 +1060,10 @@ namespace lernverlauf.core.Backend.Database
                     // have no catalogue row.
                     if (faultElement != null)
                     {
-                        searchableFault.CustomElementId = Convert.ToString(reader["element_id"]);
-                        searchableFault.ColumnId = faultElement.ObservationCategoryId;
-                        searchableFault.TypeId = faultElement.TypeId;
-                        faults.Add(searchableFault);
+                        fault.CustomElementId = Convert.ToString(reader["element_id"]);
+                        fault.ColumnId = faultElement.ObservationCategoryId;
+                        fault.TypeId = faultElement.TypeId;
+                        faults.Add(fault);
                     }
                 }
                 catch (Exception)
@@ -1089,7 +1089,6 @@ namespace lernverlauf.core.Backend.Database
             string dataIdField = null;
             string groupIdField = null;
             string ratingDataIdField = null;
-            var hasRatingIdOnly = false;
             
             var sqlRating = "";
             var sqlJoin = "";
@@ -1338,13 +1337,13 @@ namespace lernverlauf.core.Backend.Database
 
             // Every area has these two rating sub-tables, named
             // schueler_<dataKey>beurteilung_<key>, and their id column is "<key>_id".
-            var tableMultiplier = new List<string>
+            var ratingTableKeys = new List<string>
             {
                 "fahrtechnischerabschluss",
                 "fahrtechnischevorbereitung"
             };
             
-            foreach (var key in tableMultiplier)
+            foreach (var key in ratingTableKeys)
             {
                 ratings[key] = new List<CandidateRating>();
         
@@ -1407,7 +1406,7 @@ namespace lernverlauf.core.Backend.Database
 
             while (reader.Read())
             {
-                var searchableSolution = new CandidateSolution
+                var solution = new CandidateSolution
                 {
                     DataId  = Convert.ToInt32(reader[dataIdField]),
                     SolutionId = Convert.ToInt32(reader["loesung_id"]),
@@ -1416,12 +1415,12 @@ namespace lernverlauf.core.Backend.Database
 
                 // The list for a task id is created on its first solution, and later solutions for
                 // the same id are appended in row order.
-                if (!solutions.ContainsKey(searchableSolution.DataId))
+                if (!solutions.ContainsKey(solution.DataId))
                 {
-                    solutions[searchableSolution.DataId] = new List<CandidateSolution>();
+                    solutions[solution.DataId] = new List<CandidateSolution>();
                 }
                 
-                solutions[searchableSolution.DataId].Add(searchableSolution);
+                solutions[solution.DataId].Add(solution);
             }
                         
             reader.Close();
