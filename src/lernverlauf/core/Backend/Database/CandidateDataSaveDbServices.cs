@@ -1251,9 +1251,9 @@ namespace lernverlauf.core.Backend.Database
                 values.Add("id", existingId.ToString());
                 values.Add("klasse_id", currentClassId.ToString());
 
-                var command2 = DatabaseServices.GetDbConnection().CreateCommand();
-                command2.CommandText = "insert into " + tableName + "(" + string.Join(",", values.Keys) + ") values(" + string.Join(",", values.Values) + ")";
-                command2.ExecuteNonQuery();
+                var insertCommand = DatabaseServices.GetDbConnection().CreateCommand();
+                insertCommand.CommandText = "insert into " + tableName + "(" + string.Join(",", values.Keys) + ") values(" + string.Join(",", values.Values) + ")";
+                insertCommand.ExecuteNonQuery();
             }
 
             reader.Close();
