@@ -427,7 +427,7 @@ namespace lernverlauf.core.Backend.Database
         /// <returns></returns>
         public static string GetCandidateDataAsJson(int candidateId)
         {
-            var dic = new Dictionary<string, Object>();
+            var dataByTable = new Dictionary<string, Object>();
             var dbConnection = DatabaseServices.GetDbConnection();
             var dbCommand = dbConnection.CreateCommand();
             // Collects every table named schueler_%. In LIKE, the underscore is a single-character
@@ -453,12 +453,12 @@ namespace lernverlauf.core.Backend.Database
             {
                 var candidateTableData = new List<Dictionary<string, string>>();
 
-                var ccCommand = DatabaseServices.GetDbConnection().CreateCommand();
+                var tableCommand = DatabaseServices.GetDbConnection().CreateCommand();
                 // Every table collected here is assumed to have a schueler_id column. A table
                 // without one makes the query throw, and the exception is not caught.
-                ccCommand.CommandText = "select * from " + tableName + " where schueler_id = " + candidateId.ToString();
+                tableCommand.CommandText = "select * from " + tableName + " where schueler_id = " + candidateId.ToString();
 
-                dbReader = ccCommand.ExecuteReader();
+                dbReader = tableCommand.ExecuteReader();
                 while (dbReader.Read())
                 {
                     var dataRow = new Dictionary<string, string>();
@@ -470,24 +470,24 @@ namespace lernverlauf.core.Backend.Database
                     }
                     candidateTableData.Add(dataRow);
                 }
-                dic[tableName] = candidateTableData;
+                dataByTable[tableName] = candidateTableData;
 
                 dbReader.Close();
             }
             //eigene Elemente des Kandidaten komplett übertragen
-            var dbCommand2 = DatabaseServices.GetDbConnection().CreateCommand();
-            dbCommand2.CommandText = "select element_id from schueler_eigeneelemente where schueler_id = " + candidateId.ToString();
-            var dbReader2 = dbCommand2.ExecuteReader();
+            var elementCommand = DatabaseServices.GetDbConnection().CreateCommand();
+            elementCommand.CommandText = "select element_id from schueler_eigeneelemente where schueler_id = " + candidateId.ToString();
+            var elementReader = elementCommand.ExecuteReader();
             var elementIdList = new HashSet<string>();
-            while (dbReader2.Read())
+            while (elementReader.Read())
             {
-                elementIdList.Add(Convert.ToString(dbReader2["element_id"]));
+                elementIdList.Add(Convert.ToString(elementReader["element_id"]));
             }
-            dbReader2.Close();
+            elementReader.Close();
             // Ids are quoted and doubled apostrophes escaped. With no linked elements the clause
             // becomes in (''), and the result is empty.
-            dbCommand2.CommandText = "select * from eigeneelemente WHERE id in ('"+string.Join("','",elementIdList.Select(x => x.Replace("'", "''")))+"')";
-            var dbData = dbCommand2.ExecuteReader();
+            elementCommand.CommandText = "select * from eigeneelemente WHERE id in ('"+string.Join("','",elementIdList.Select(x => x.Replace("'", "''")))+"')";
+            var dbData = elementCommand.ExecuteReader();
             var candidateTable = new List<Dictionary<string, string>>();
 
             while (dbData.Read())
@@ -503,9 +503,9 @@ namespace lernverlauf.core.Backend.Database
                 candidateTable.Add(dataRow);
             }
             dbData.Close();
-            dic["eigeneelemente"] = candidateTable;
+            dataByTable["eigeneelemente"] = candidateTable;
 
-            return JsonConvert.SerializeObject(dic);
+            return JsonConvert.SerializeObject(dataByTable);
         }
 
         /// <summary>
@@ -611,8 +611,8 @@ namespace lernverlauf.core.Backend.Database
                                     // _lernstand table. The name is built from the key up to its
                                     // last underscore plus "_lernstand". That table must be
                                     // present in the data, or the lookup throws.
-                                    var table2 = key.Substring(0, key.LastIndexOf("_")) + "_lernstand";
-                                    rowValues.Add((Convert.ToInt32(rowData[field]) + tableIdOffsets[table2]).ToString());
+                                    var educationLevelTable = key.Substring(0, key.LastIndexOf("_")) + "_lernstand";
+                                    rowValues.Add((Convert.ToInt32(rowData[field]) + tableIdOffsets[educationLevelTable]).ToString());
                                 }
                                 else if (field == "lernstand_id" && key == "schueler_eigeneelemente")
                                 {
@@ -626,8 +626,8 @@ namespace lernverlauf.core.Backend.Database
                                         // with "_fehler" removed. The element must be present in
                                         // eigeneelemente, or First throws.
                                         var element = candidateData["eigeneelemente"].First(x => x["id"].Equals(rowData["element_id"]));
-                                        string table2 = "schueler_" + element["art"].Replace("_fehler","") + "beurteilung_lernstand";
-                                        rowValues.Add((Convert.ToInt32(rowData[field]) + tableIdOffsets[table2]).ToString());
+                                        string educationLevelTable = "schueler_" + element["art"].Replace("_fehler","") + "beurteilung_lernstand";
+                                        rowValues.Add((Convert.ToInt32(rowData[field]) + tableIdOffsets[educationLevelTable]).ToString());
                                     }
                                     else
                                     {
