@@ -125,8 +125,7 @@ namespace lernverlauf.core.Backend.Database
                 // B data. This runs only when a new session is created.
                 if (classId == 5 || classId == 18)
                 {
-                    int rowsUpdated = 0;
-                    rowsUpdated = CandidateDataSaveDbServices.RewriteExaminationClassDataBtoB197OrB197ToB(candidateId, classId);
+                    int rowsUpdated = CandidateDataSaveDbServices.RewriteExaminationClassDataBtoB197OrB197ToB(candidateId, classId);
                     // A log entry is written only when rows actually changed.
                     if (rowsUpdated > 0)
                     {
@@ -282,37 +281,37 @@ namespace lernverlauf.core.Backend.Database
             // match the keys of the result.
             Dictionary<int,int> times = new Dictionary<int,int> { { 1, 0 }, { 2, 0 }, { 3, 0 } };
             Dictionary<int, int> numbers = new Dictionary<int,int> { { 1, 0 }, { 2, 0 }, { 3, 0 } };
-            int areaMinutesNeeded = 225;
+            int overlandMinutesNeeded = 225;
             int motorwayMinutesNeeded = 180;
             int nightMinutesNeeded = 135;
             // A candidate who already holds A1 or A2 and is training for A or A2 gets lower
             // totals: 135, 90 and 45 minutes instead of 225, 180 and 135.
             if (candidate.AdditionalData.ContainsKey("ClassesOwned") && (candidate.AdditionalData["ClassesOwned"]?.IndexOf("A1") >= 0 || candidate.AdditionalData["ClassesOwned"]?.IndexOf("A2") >= 0) && (candidate.ExaminationClass == "A" || candidate.ExaminationClass == "A2"))
             {
-                areaMinutesNeeded = 135;
+                overlandMinutesNeeded = 135;
                 motorwayMinutesNeeded = 90;
                 nightMinutesNeeded = 45;
             }
             while (reader.Read())
             {
                 // NULL durations count as 0 minutes and never as a qualifying single drive.
-                int area = reader["ueberlanddauer"] != DBNull.Value ? Convert.ToInt32(reader["ueberlanddauer"]) : 0;
+                int overland = reader["ueberlanddauer"] != DBNull.Value ? Convert.ToInt32(reader["ueberlanddauer"]) : 0;
                 int night = reader["nachtdauer"] != DBNull.Value ? Convert.ToInt32(reader["nachtdauer"]) : 0;
                 int motorway = reader["autobahndauer"] != DBNull.Value ? Convert.ToInt32(reader["autobahndauer"]) : 0;
-                times[1] += area;
+                times[1] += overland;
                 times[2] += motorway;
                 times[3] += night;
                 // A drive counts toward the single-drive rule only when it lasts at least 90
                 // minutes. For example, cross-country drives of 100, 60 and 70 minutes give a
                 // total of 230 (at least 225, so complete) and one qualifying drive.
-                numbers[1] += (area >= 90) ? 1 : 0;
+                numbers[1] += (overland >= 90) ? 1 : 0;
                 numbers[2] += (motorway >= 90) ? 1 : 0;
                 numbers[3] += (night >= 90) ? 1 : 0;
             }
             reader.Close();
 
             // The captions contain an HTML entity and are meant for HTML output.
-            result.Add(1, new List<CompletionData> { new CompletionData { Caption = "&sum; " + times[1] + " min", IsCompleted = times[1] >= areaMinutesNeeded }, new CompletionData { Caption = numbers[1] + " x 90 min", IsCompleted = numbers[1] >= 1 } });
+            result.Add(1, new List<CompletionData> { new CompletionData { Caption = "&sum; " + times[1] + " min", IsCompleted = times[1] >= overlandMinutesNeeded }, new CompletionData { Caption = numbers[1] + " x 90 min", IsCompleted = numbers[1] >= 1 } });
             result.Add(2, new List<CompletionData> { new CompletionData { Caption = "&sum; " + times[2] + " min", IsCompleted = times[2] >= motorwayMinutesNeeded }, new CompletionData { Caption = numbers[2] + " x 90 min", IsCompleted = numbers[2] >= 1 } });
             // Night drives are judged by total minutes only; there is no 90-minute single-drive
             // entry.
@@ -379,8 +378,8 @@ namespace lernverlauf.core.Backend.Database
             // argument.
             FrontendContentData contentData = ContentDbServices.GetFrontendContentData(false, CandidateDataLoadDbServices.LoadCandidateClassId(candidateId), candidateId);
 
-            // Step 1: any documentation marks its data, group and subgroup as Checked, and marks
-            // the level itself as started (-1).
+            // Any documentation marks its data, group and subgroup as Checked, and marks the
+            // level itself as started (-1).
             foreach(string key in data.Keys)
             {
                 if (key != "")
@@ -406,8 +405,9 @@ namespace lernverlauf.core.Backend.Database
                 }
             }
 
-            // Step 2 runs after step 1 so that explicit closing markers override the Checked
-            // values with Closed. Markers for keys not present in data create their own entry.
+            // The closing markers are read after the documentation so that they override the
+            // Checked values with Closed. Markers for keys not present in data create their own
+            // entry.
             var command = DatabaseServices.GetDbConnection().CreateCommand();
             command.CommandText = "select * from schueler_abschlussmarkierungen where schueler_id = " + candidateId + " and klasse_id = " + classId;
             var reader = command.ExecuteReader();
@@ -433,7 +433,7 @@ namespace lernverlauf.core.Backend.Database
             }
             reader.Close();
 
-            // Step 3 evaluates the end-rating history and then the per-level closing rules. It
+            // Then the end-rating history and the per-level closing rules are evaluated. This
             // relies on the numeric order of CompletionState, since values are compared with < and
             // >=.
             foreach (var key in data.Keys)
@@ -508,42 +508,42 @@ namespace lernverlauf.core.Backend.Database
                         }
                         break;
                     case "ausbildungsfahrt":
-                        bool allClosed2 = true;
+                        bool allAreasClosed = true;
                         foreach (EducationDriveArea area in contentData.EducationDriveAreas)
                         {
                             // Every area needs a group state of at least CheckedWithExaminerRating
                             // that is not the negative examiner rating.
-                            allClosed2 = allClosed2 && states[key]["GroupId"].ContainsKey(area.Id) && states[key]["GroupId"][area.Id] >=  (int)CompletionState.CheckedWithExaminerRating && states[key]["GroupId"][area.Id] != (int)CompletionState.CheckedWithNegativeExaminerRating;
+                            allAreasClosed = allAreasClosed && states[key]["GroupId"].ContainsKey(area.Id) && states[key]["GroupId"][area.Id] >=  (int)CompletionState.CheckedWithExaminerRating && states[key]["GroupId"][area.Id] != (int)CompletionState.CheckedWithNegativeExaminerRating;
                         }
-                        if (allClosed2)
+                        if (allAreasClosed)
                         {
                             states[key]["DataId"][-1] = (int)CompletionState.CheckedWithExaminerRating;
                         }
                         break;
                     case "grundfahraufgabe":
-                        bool allClosed3 = true;
+                        bool allBasicAreasClosed = true;
                         // Same rule as for training drives, applied to the basic driving task
                         // areas.
                         foreach (BasicDrivingTaskArea area in contentData.BasicDrivingTaskAreas)
                         {
                             if (!states[key]["GroupId"].ContainsKey(area.Id) || states[key]["GroupId"][area.Id] < (int)CompletionState.CheckedWithExaminerRating || states[key]["GroupId"][area.Id] == (int)CompletionState.CheckedWithNegativeExaminerRating)
                             {
-                                allClosed3 = false;
+                                allBasicAreasClosed = false;
                             }
                         }
-                        if (allClosed3)
+                        if (allBasicAreasClosed)
                         {
                             states[key]["DataId"][-1] = (int)CompletionState.CheckedWithExaminerRating;
                         }
                         break;
                     case "basisausbildungaufgabe":
-                        bool allClosed4 = true;
+                        bool allBaseTasksClosed = true;
                         // Same rule, applied to base education tasks.
                         foreach (BaseEducationTask task in contentData.BaseEducationTasks)
                         {
-                            allClosed4 = allClosed4 && states[key]["GroupId"].ContainsKey(task.Id) && states[key]["GroupId"][task.Id] >= (int)CompletionState.CheckedWithExaminerRating && states[key]["GroupId"][task.Id] != (int)CompletionState.CheckedWithNegativeExaminerRating;
+                            allBaseTasksClosed = allBaseTasksClosed && states[key]["GroupId"].ContainsKey(task.Id) && states[key]["GroupId"][task.Id] >= (int)CompletionState.CheckedWithExaminerRating && states[key]["GroupId"][task.Id] != (int)CompletionState.CheckedWithNegativeExaminerRating;
                         }
-                        if (allClosed4)
+                        if (allBaseTasksClosed)
                         {
                             states[key]["DataId"][-1] = (int)CompletionState.CheckedWithExaminerRating;
                         }
