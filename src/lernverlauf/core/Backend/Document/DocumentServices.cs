@@ -63,8 +63,7 @@ namespace lernverlauf.core.Backend.Document
 
         public static byte[] GenerateTestDriveTransmission(DecodedRequestData data)
         {
-            var output = TestDriveDocument.GenerateDocument(Convert.ToInt32(data.RequestParameter["candidateId"]), Convert.ToInt32(data.RequestParameter["driveId"]));
-            return output;
+            return TestDriveDocument.GenerateDocument(Convert.ToInt32(data.RequestParameter["candidateId"]), Convert.ToInt32(data.RequestParameter["driveId"]));
         }
 
         public static byte[] GenerateEducationLevelRating(DecodedRequestData data)
@@ -76,23 +75,23 @@ namespace lernverlauf.core.Backend.Document
         {
             List<byte[]> pdfList = new List<byte[]>();
             Dictionary<string, List<CandidateEducationLevelRating>> ratingList = PersistanceDbServices.LoadEducationLevelRatingHistory(candidateId, classId);
-            foreach (KeyValuePair<string, List<CandidateEducationLevelRating>> t in ratingList)
+            foreach (KeyValuePair<string, List<CandidateEducationLevelRating>> ratingGroup in ratingList)
             {
-                foreach (CandidateEducationLevelRating elt in t.Value)
+                foreach (CandidateEducationLevelRating rating in ratingGroup.Value)
                 {
                     // The rating group "testfahrtgetriebe" is rendered as a test drive document.
                     // All other groups are education level documents, and empty results are
                     // skipped.
-                    if (t.Key == "testfahrtgetriebe")
+                    if (ratingGroup.Key == "testfahrtgetriebe")
                     {
-                        pdfList.Add(TestDriveDocument.GenerateDocument(candidateId, elt.Id));
+                        pdfList.Add(TestDriveDocument.GenerateDocument(candidateId, rating.Id));
                     }
                     else
                     {
-                        byte[] tmp = EducationLevelDocument.GenerateDocument(t.Key, candidateId, elt.Id);
-                        if (tmp.Length != 0)
+                        byte[] pdf = EducationLevelDocument.GenerateDocument(ratingGroup.Key, candidateId, rating.Id);
+                        if (pdf.Length != 0)
                         {
-                            pdfList.Add(tmp);
+                            pdfList.Add(pdf);
                         }
                     }
                 }
@@ -299,12 +298,12 @@ namespace lernverlauf.core.Backend.Document
                 // caller.
                 try
                 {
-                    int tmpWidth = (int)(bitmap.Width * factor);
-                    int tmpHeight = (int)(bitmap.Height * factor);
+                    int scaledWidth = (int)(bitmap.Width * factor);
+                    int scaledHeight = (int)(bitmap.Height * factor);
                     SKImage image = null;
-                    using (var surface = SKSurface.Create(new SKImageInfo(tmpWidth, tmpHeight)))
+                    using (var surface = SKSurface.Create(new SKImageInfo(scaledWidth, scaledHeight)))
                     {
-                        surface.Canvas.DrawBitmap(bitmap, new SKRectI(0, 0, tmpWidth, tmpHeight));
+                        surface.Canvas.DrawBitmap(bitmap, new SKRectI(0, 0, scaledWidth, scaledHeight));
                         surface.Canvas.Flush();
                         image = surface.Snapshot();
                     }
