@@ -57,8 +57,7 @@ namespace lernverlauf.core.Backend.Document
 
         public static byte[] GenerateDocument(int candidateId, int driveId)
         {
-            var data = GetData(candidateId, driveId);
-            return GenerateDocument(data);
+            return GenerateDocument(GetData(candidateId, driveId));
         }
 
         /// <summary>
@@ -86,11 +85,11 @@ namespace lernverlauf.core.Backend.Document
             // length before writing or showing it.
             if (endRating == null) return new byte[0];
 
-            var m_memoryStream = new MemoryStream();
+            var memoryStream = new MemoryStream();
             // The margins are left 40, right 40, top 80 and bottom 40 points. The larger top
             // margin leaves room for whatever DocumentPageEvents draws in the header.
             iTextSharp.text.Document document = new iTextSharp.text.Document(PageSize.A4, 40, 40, 80, 40);
-            PdfWriter writer = PdfWriter.GetInstance(document, m_memoryStream);
+            PdfWriter writer = PdfWriter.GetInstance(document, memoryStream);
             writer.SetPdfVersion(PdfWriter.PdfVersion15);
             writer.PageEvent = new DocumentPageEvents();
             document.Open();
@@ -248,13 +247,13 @@ namespace lernverlauf.core.Backend.Document
             }
             foreach (var testDriveTransmissionTask in contentData)
             {
-                var warningAdded = false;
+                var hasMultipleSubtasks = false;
                 IList<Tuple<int, string>> subTaskList = new List<Tuple<int, string>>();
                 // Sub-task names are only put in front of entries when a task has more than one
                 // sub-task. With a single sub-task the name would add nothing.
                 if (testDriveTransmissionTask.SubTasks.Count > 1)
                 {
-                    warningAdded = true;
+                    hasMultipleSubtasks = true;
                     foreach (var s in testDriveTransmissionTask.SubTasks)
                     {
                         subTaskList.Add(new Tuple<int, string>(s.Id, s.Caption));
@@ -295,9 +294,9 @@ namespace lernverlauf.core.Backend.Document
                             });
                             // A repeat count is only appended when above one. For example, Count 3
                             // gives " (3x)" and Count 1 gives nothing.
-                            var count = ((faultElem.Count > 1) ? " (" + faultElem.Count.ToString() + "x)" : string.Empty);
+                            var countText = ((faultElem.Count > 1) ? " (" + faultElem.Count.ToString() + "x)" : string.Empty);
                             Paragraph p = new Paragraph();
-                            if (warningAdded)
+                            if (hasMultipleSubtasks)
                             {
                                 var subTask = subTaskList.FirstOrDefault(st => st.Item1 == faultElem.DataSubId);
                                 if (subTask != null) p.Add(new Chunk(subTask.Item2 + " ", fontChunk));
@@ -309,19 +308,19 @@ namespace lernverlauf.core.Backend.Document
                             // printed.
                             if (faultElem.CustomElementId == null)
                             {
-                                var elem1 = taskFaults.FirstOrDefault(x => x.Id == faultElem.FaultId);
+                                var element = taskFaults.FirstOrDefault(x => x.Id == faultElem.FaultId);
 
-                                if (elem1 != null)
+                                if (element != null)
                                 {
-                                    p.Add(new Chunk(" " + elem1.Caption + count, font));
+                                    p.Add(new Chunk(" " + element.Caption + countText, font));
                                 }
                             }
                             else
                             {
-                                var elem2 = taskFaults.FirstOrDefault(f => f.CustomElementId == faultElem.CustomElementId);
-                                if (elem2 != null)
+                                var element = taskFaults.FirstOrDefault(f => f.CustomElementId == faultElem.CustomElementId);
+                                if (element != null)
                                 {
-                                    p.Add(new Chunk(elem2.Caption + count, font));
+                                    p.Add(new Chunk(element.Caption + countText, font));
                                 }
                             }
                             subTable.AddCell(p);
@@ -335,9 +334,9 @@ namespace lernverlauf.core.Backend.Document
                             {
                                 BorderWidth = 0,
                             });
-                            var count = ((faultElem.Count > 1) ? " (" + faultElem.Count.ToString() + "x)" : string.Empty);
+                            var countText = ((faultElem.Count > 1) ? " (" + faultElem.Count.ToString() + "x)" : string.Empty);
                             Paragraph p = new Paragraph();
-                            if (warningAdded)
+                            if (hasMultipleSubtasks)
                             {
                                 var subTask = subTaskList.FirstOrDefault(st => st.Item1 == faultElem.DataSubId);
                                 if (subTask != null) p.Add(new Chunk(subTask.Item2 + " ", fontChunk));
@@ -345,19 +344,19 @@ namespace lernverlauf.core.Backend.Document
                             p.Add(new Chunk(observationCategories.First(x => x.Id == faultElem.ColumnId).Caption + ": ", fontChunk));
                             if (faultElem.CustomElementId == null)
                             {
-                                var elem1 = taskFaults.FirstOrDefault(x => x.Id == faultElem.FaultId);
+                                var element = taskFaults.FirstOrDefault(x => x.Id == faultElem.FaultId);
 
-                                if (elem1 != null)
+                                if (element != null)
                                 {
-                                    p.Add(new Chunk(" " + elem1.Caption + count, font));
+                                    p.Add(new Chunk(" " + element.Caption + countText, font));
                                 }
                             }
                             else
                             {
-                                var elem2 = taskFaults.FirstOrDefault(f => f.CustomElementId == faultElem.CustomElementId);
-                                if (elem2 != null)
+                                var element = taskFaults.FirstOrDefault(f => f.CustomElementId == faultElem.CustomElementId);
+                                if (element != null)
                                 {
-                                    p.Add(new Chunk(elem2.Caption + count, font));
+                                    p.Add(new Chunk(element.Caption + countText, font));
                                 }
                             }
                             subTable.AddCell(p);
@@ -453,7 +452,7 @@ namespace lernverlauf.core.Backend.Document
 
             LoggingServices.Log("finished generate testdrive document for " + candidateId.ToString() + " - " + driveId.ToString());
             // ToArray returns only the written PDF, without the stream's unused capacity.
-            return m_memoryStream.ToArray();
+            return memoryStream.ToArray();
         }
     }
 }
