@@ -63,9 +63,7 @@ namespace lernverlauf.core.Backend.Document
         public static byte[] GenerateDocument(string dataKey, int candidateId, int educationLevelId)
         {
 
-            EducationLevelDocumentData data = GetData(dataKey, candidateId, educationLevelId);
-
-            return GenerateDocument(data);
+            return GenerateDocument(GetData(dataKey, candidateId, educationLevelId));
         }
 
         /// <summary>
@@ -126,7 +124,7 @@ namespace lernverlauf.core.Backend.Document
 
 
             // document images
-            iTextSharp.text.Image imageOptionFirstTask = iTextSharp.text.Image.GetInstance(DocumentServices.GetAsset("Frontend/pics/schueler.png"));
+            iTextSharp.text.Image imageCandidate = iTextSharp.text.Image.GetInstance(DocumentServices.GetAsset("Frontend/pics/schueler.png"));
             iTextSharp.text.Image imageOptionFaultTask = iTextSharp.text.Image.GetInstance(DocumentServices.GetAsset("Frontend/pics/matrix/warnung.png"));
             iTextSharp.text.Image imageOptionPositiveTask = iTextSharp.text.Image.GetInstance(DocumentServices.GetAsset("Frontend/pics/matrix/positivleistung.png"));
 
@@ -251,7 +249,7 @@ namespace lernverlauf.core.Backend.Document
 
             // The picture fills the first column across the following rows, so the name and birth
             // date sit in the middle column and the empty strings fill the right column.
-            PdfPCell cell = new PdfPCell(imageOptionFirstTask, true);
+            PdfPCell cell = new PdfPCell(imageCandidate, true);
             cell.Rowspan = 4;
             cell.BorderWidth = 0;
             headerTable.AddCell(cell);
@@ -491,7 +489,7 @@ namespace lernverlauf.core.Backend.Document
 
                             // The count is shown only when it is above one. For example, Count 3
                             // appends " (3x)", and Count 1 appends nothing.
-                            string fc = faultElem.Count > 1 ? " (" + faultElem.Count.ToString() + "x)" : string.Empty;
+                            string countText = faultElem.Count > 1 ? " (" + faultElem.Count.ToString() + "x)" : string.Empty;
 
                             var taskParagraph = new iTextSharp.text.Paragraph();
                             if (hasMultipleSubtasks)
@@ -516,7 +514,7 @@ namespace lernverlauf.core.Backend.Document
                                 var element = taskFaults.FirstOrDefault(x => x.Id == faultElem.FaultId);
                                 if (element != null)
                                 {
-                                    taskParagraph.Add(new Chunk(" " + element.Caption + fc, documentFontSmall));
+                                    taskParagraph.Add(new Chunk(" " + element.Caption + countText, documentFontSmall));
                                 }
                             }
 
@@ -525,7 +523,7 @@ namespace lernverlauf.core.Backend.Document
                                 var element = taskFaults.FirstOrDefault(f => f.CustomElementId == faultElem.CustomElementId);
                                 if (element != null)
                                 {
-                                    taskParagraph.Add(new Chunk(element.Caption + fc, documentFontSmall));
+                                    taskParagraph.Add(new Chunk(element.Caption + countText, documentFontSmall));
                                 }
                             }
 
@@ -542,7 +540,7 @@ namespace lernverlauf.core.Backend.Document
 
                             taskFaultTable.AddCell(new PdfPCell(imageOptionFaultTask, true) { BorderWidth = 0 });
 
-                            string fc = faultElem.Count > 1 ? " (" + faultElem.Count.ToString() + "x)" : string.Empty;
+                            string countText = faultElem.Count > 1 ? " (" + faultElem.Count.ToString() + "x)" : string.Empty;
 
                             var taskParagraph = new iTextSharp.text.Paragraph();
                             if (hasMultipleSubtasks)
@@ -566,7 +564,7 @@ namespace lernverlauf.core.Backend.Document
                                     var element = taskFaults.FirstOrDefault(x => x.Id == faultElem.FaultId);
                                     if (element != null)
                                     {
-                                        taskParagraph.Add(new Chunk(" " + element.Caption + fc, documentFontSmall));
+                                        taskParagraph.Add(new Chunk(" " + element.Caption + countText, documentFontSmall));
                                     }
                                 }
 
@@ -575,7 +573,7 @@ namespace lernverlauf.core.Backend.Document
                                     var element = taskFaults.FirstOrDefault(f => f.CustomElementId == faultElem.CustomElementId);
                                     if (element != null)
                                     {
-                                        taskParagraph.Add(new Chunk(element.Caption + fc, documentFontSmall));
+                                        taskParagraph.Add(new Chunk(element.Caption + countText, documentFontSmall));
                                     }
                                 }
                                 taskFaultTable.AddCell(taskParagraph);
@@ -699,9 +697,7 @@ namespace lernverlauf.core.Backend.Document
             writer.Flush();
 
             protokoll.backend.Backend.Util.LoggingServices.Log("finished generate educationlevel document for " + candidateId.ToString() + " - " + educationLevelId.ToString());
-            byte[] ab = ms.ToArray();
-
-            return ab;
+            return ms.ToArray();
 
         }
 
