@@ -37,12 +37,12 @@ namespace lernverlauf.core.Backend.Document
             BaseFont baseFont = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, true);
 
             BaseColor headlineColor = new BaseColor(87, 98, 142);
-            Font defaultFontMedim = new Font(baseFont, 12, Font.BOLD);
+            Font defaultFontMedium = new Font(baseFont, 12, Font.BOLD);
             Font defaultFontSmallBold = new Font(baseFont, 10, Font.BOLD);
             Font defaultFontSmall = new Font(baseFont, 10, Font.NORMAL);
             Font defaultFontSmallHeadline = new Font(baseFont, 10, Font.BOLD);
-            Font defaultFontMedimBold = new Font(baseFont, 14, Font.BOLD, headlineColor);
-            Font defaultFontMedimBoldSmaller = new Font(baseFont, 12, Font.BOLD, headlineColor);
+            Font defaultFontMediumBold = new Font(baseFont, 14, Font.BOLD, headlineColor);
+            Font defaultFontMediumBoldSmaller = new Font(baseFont, 12, Font.BOLD, headlineColor);
 
             var defaultImage = Image.GetInstance(DocumentServices.GetAsset("Frontend/pics/schueler.png"));
             var imageByteData = DocumentServices.GetAsset("Frontend/pics/kalender.png");
@@ -59,18 +59,18 @@ namespace lernverlauf.core.Backend.Document
 
             headerTable.DefaultCell.Border = 0;
             headerTable.DefaultCell.BorderWidth = 0;
-            headerTable.DefaultCell.HorizontalAlignment = 0;
+            headerTable.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
             headerTable.DefaultCell.Padding = 10f;
             // Cells fill left to right, so their order matters. The picture spans rows 1 to 4 in
             // column one. Row 1 is name and blank, row 2 is birthday and blank, row 3 is class
             // caption and the calendar (which spans rows 3 and 4), and row 4 is the time only.
             headerTable.AddCell(new PdfPCell(defaultImage, true) { Rowspan = 4, BorderWidth = 0 });
-            headerTable.AddCell(new Paragraph(candidate.PreName + " " + candidate.SurName, defaultFontMedimBold));
+            headerTable.AddCell(new Paragraph(candidate.PreName + " " + candidate.SurName, defaultFontMediumBold));
             headerTable.AddCell("");
             // A missing birthday gives a paragraph with null text, which leaves that row empty.
             headerTable.AddCell(new Paragraph((candidate.Birthday == null ? null : ((DateTime)candidate.Birthday).ToString("dd.MM.yyyy")), defaultFontSmall));
             headerTable.AddCell("");
-            headerTable.AddCell(new Paragraph("Tagesübersicht Klasse " + examinationClass, defaultFontMedimBoldSmaller));
+            headerTable.AddCell(new Paragraph("Tagesübersicht Klasse " + examinationClass, defaultFontMediumBoldSmaller));
             headerTable.AddCell(new PdfPCell(calendarImage, true) { Rowspan = 2, BorderWidth = 0 });
             headerTable.AddCell(new Paragraph(session.CustomStartTime + " - " + session.CustomEndTime + " Uhr", defaultFontSmall));
             doc.Add(headerTable);
@@ -81,9 +81,9 @@ namespace lernverlauf.core.Backend.Document
             tableData.WidthPercentage = 100;
             tableData.SetWidths(new int[] { 100 });
             tableData.DefaultCell.BorderWidth = 0;
-            tableData.DefaultCell.HorizontalAlignment = 0;
+            tableData.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
             tableData.DefaultCell.Padding = 4f;
-            tableData.AddCell(new Paragraph("Art der Fahrstunde", defaultFontMedim));
+            tableData.AddCell(new Paragraph("Art der Fahrstunde", defaultFontMedium));
             // Each list has a fixed layout: [0] "1" if that drive type took place, [1] start, [2]
             // end, [3] "1" if it included basic driving tasks, [4] duration in minutes. The loop
             // below reads these slots by index.
@@ -184,13 +184,13 @@ namespace lernverlauf.core.Backend.Document
                 innerTableData.WidthPercentage = 100;
                 innerTableData.SetWidths(new int[] { 75, 25});
                 innerTableData.DefaultCell.BorderWidth = 0;
-                innerTableData.DefaultCell.HorizontalAlignment = 0;
+                innerTableData.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
                 innerTableData.DefaultCell.Padding = 0;
 
-                var leftColumn = new PdfPCell() { BorderWidth = 0, Padding = 0, HorizontalAlignment = 0 };
-                leftColumn.AddElement(new Paragraph(data.Key, defaultFontMedim));
+                var leftColumn = new PdfPCell() { BorderWidth = 0, Padding = 0, HorizontalAlignment = Element.ALIGN_LEFT };
+                leftColumn.AddElement(new Paragraph(data.Key, defaultFontMedium));
 
-                var prehadCaptionGroup = "";
+                var previousCaptionGroup = "";
                 var doneCaption = new Dictionary<string, bool>();
                 var currentKeyCategory = keyCategory[data.Key];
                 foreach (var candidateDocumentation in data.Value)
@@ -201,13 +201,13 @@ namespace lernverlauf.core.Backend.Document
                     {
                         if (!groupCells.ContainsKey(candidateDocumentation.GroupId))
                         {
-                            groupCells[candidateDocumentation.GroupId] = new PdfPCell() { BorderWidth = 0, Padding = 0, HorizontalAlignment = 0 };
+                            groupCells[candidateDocumentation.GroupId] = new PdfPCell() { BorderWidth = 0, Padding = 0, HorizontalAlignment = Element.ALIGN_LEFT };
                         }
 
                         // A group heading is written only when the group differs from the previous
                         // entry. Entries of one group therefore need to be adjacent, or the
                         // heading is printed again.
-                        if (prehadCaptionGroup != candidateDocumentation.CaptionGroup)
+                        if (previousCaptionGroup != candidateDocumentation.CaptionGroup)
                         {
                             groupCells[candidateDocumentation.GroupId].AddElement(new Paragraph(candidateDocumentation.CaptionGroup, defaultFontSmallBold));
                         }
@@ -226,7 +226,7 @@ namespace lernverlauf.core.Backend.Document
                             doneCaption.Add(candidateDocumentation.Caption, true);
                         }
 
-                        prehadCaptionGroup = candidateDocumentation.CaptionGroup;
+                        previousCaptionGroup = candidateDocumentation.CaptionGroup;
                     }
                 }
 
@@ -314,7 +314,7 @@ namespace lernverlauf.core.Backend.Document
                         }
                         else
                         {
-                            var innerLeftColumn = new PdfPCell() { BorderWidth = 0, Padding = 0, HorizontalAlignment = 0 };
+                            var innerLeftColumn = new PdfPCell() { BorderWidth = 0, Padding = 0, HorizontalAlignment = Element.ALIGN_LEFT };
                             innerLeftColumn.AddElement(new Paragraph(description, defaultFontSmallBold));
                             innerTableData.AddCell(innerLeftColumn);
                         }
@@ -346,13 +346,13 @@ namespace lernverlauf.core.Backend.Document
             doc.Add(tableData);
 
             PdfPTable signatureData = new PdfPTable(2);
-            signatureData.HorizontalAlignment = 0;
+            signatureData.HorizontalAlignment = Element.ALIGN_LEFT;
             signatureData.SpacingBefore = 5f;
             signatureData.SpacingAfter = 5f;
             signatureData.WidthPercentage = 75;
             signatureData.SetWidths(new int[] { 70, 30});
             signatureData.DefaultCell.BorderWidth = 0;
-            signatureData.DefaultCell.HorizontalAlignment = 0;
+            signatureData.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
             signatureData.DefaultCell.Padding = 4f;
             signatureData.AddCell(new Paragraph("Unterschrift " + candidate.PreName + " " + candidate.SurName + " (Fahrschüler):", defaultFontSmall));
 
@@ -407,13 +407,13 @@ namespace lernverlauf.core.Backend.Document
             BaseFont baseFont = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, true);
             Font defaultFontSmall = new Font(baseFont, 10, Font.NORMAL);
             PdfPTable headerTable = new PdfPTable(1);
-            headerTable.HorizontalAlignment = 0;
+            headerTable.HorizontalAlignment = Element.ALIGN_LEFT;
             headerTable.SpacingBefore = 0;
             headerTable.SpacingAfter = 0;
             headerTable.WidthPercentage = 100;
             headerTable.SetWidths(new int[] { 100 });
             headerTable.DefaultCell.BorderWidth = 0;
-            headerTable.DefaultCell.HorizontalAlignment = 0;
+            headerTable.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
             headerTable.DefaultCell.Padding = 4f;
             headerTable.AddCell(new PdfPCell(image, true) { BorderWidth = 0 });
             headerTable.AddCell(new Paragraph(text, defaultFontSmall));
