@@ -64,8 +64,7 @@ namespace lernverlauf.core.Backend.Document
 				{
 					// Direct cast: any entry that is not a CandidateTestDriveEndRating throws
 					// InvalidCastException and aborts the whole load.
-					CandidateTestDriveEndRating testDriveEnDRating = (CandidateTestDriveEndRating)endRating;
-					testDriveEndRating.Add(testDriveEnDRating);
+					testDriveEndRating.Add((CandidateTestDriveEndRating)endRating);
 				}
 			}
 
@@ -159,14 +158,14 @@ namespace lernverlauf.core.Backend.Document
 			document.Open();
 			document.NewPage();
 			// CP1252 covers the German umlauts and ß used in the captions.
-			BaseFont bfColor = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, BaseFont.EMBEDDED);
+			BaseFont baseFont = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, BaseFont.EMBEDDED);
 			BaseColor helperColor = new BaseColor(87, 98, 142);
-			Font fHeaderFooter = new Font(bfColor, 12, Font.BOLD);
-			Font fMessage = new Font(bfColor, 10, Font.BOLD);
-			Font fMessageNorm = new Font(bfColor, 10, Font.NORMAL);
-			Font fMessageBold = new Font(bfColor, 10, Font.BOLD);
-			Font fHeadline = new Font(bfColor, 14, Font.BOLD, helperColor);
-			Font fBlock = new Font(bfColor, 12, Font.BOLD, helperColor);
+			Font fHeaderFooter = new Font(baseFont, 12, Font.BOLD);
+			Font fMessage = new Font(baseFont, 10, Font.BOLD);
+			Font fMessageNorm = new Font(baseFont, 10, Font.NORMAL);
+			Font fMessageBold = new Font(baseFont, 10, Font.BOLD);
+			Font fHeadline = new Font(baseFont, 14, Font.BOLD, helperColor);
+			Font fBlock = new Font(baseFont, 12, Font.BOLD, helperColor);
 			Image camImg = Image.GetInstance(DocumentServices.GetAsset("Frontend/pics/schueler.png"));
 
 			PdfPTable table = new PdfPTable(3)
@@ -178,7 +177,7 @@ namespace lernverlauf.core.Backend.Document
 			table.SetWidths(new int[] { 25, 60, 15 });
 			table.DefaultCell.Border = Rectangle.NO_BORDER;
 			table.DefaultCell.BorderWidth = 0;
-			table.DefaultCell.HorizontalAlignment = 0;
+			table.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
 			table.DefaultCell.Padding = 10f;
 			// The photo spans four rows, so the name and birthday cells sit in the middle column
 			// to its right.
@@ -199,7 +198,7 @@ namespace lernverlauf.core.Backend.Document
 			};
 			docTable.SetWidths(new int[] { 5, 45, 50 });
 			docTable.DefaultCell.BorderWidth = 0;
-			docTable.DefaultCell.HorizontalAlignment = 0;
+			docTable.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
 			docTable.DefaultCell.Padding = 4f;
 
 			// The candidate's class list must contain data.ExaminationClassId. If FirstOrDefault
@@ -207,13 +206,13 @@ namespace lernverlauf.core.Backend.Document
 			string className = candidate.ExaminationClasses.FirstOrDefault(c => c.Id == data.ExaminationClassId).Caption ?? string.Empty;
 			document.Add(new Paragraph("Gesamtübersicht Klasse " + className, fHeaderFooter));
 
-			Dictionary<string, Dictionary<int, int>> pauses = new Dictionary<string, Dictionary<int, int>>();
+			Dictionary<string, Dictionary<int, int>> driveCounts = new Dictionary<string, Dictionary<int, int>>();
 			// Only sessions of the requested class are summarised.
 			List<CandidateSession> sessions = candidate.Sessions.Where(s => s.ExaminationClassId == data.ExaminationClassId).ToList();
 
 			foreach (CandidateSession session in sessions)
 			{
-				Dictionary<string, List<string>> set = new Dictionary<string, List<string>>
+				Dictionary<string, List<string>> drives = new Dictionary<string, List<string>>
 				{
 					{ "Übungsfahrt", new List<string> {
 							session.IsExhibition ? "1" : "",
@@ -249,7 +248,7 @@ namespace lernverlauf.core.Backend.Document
 					}
 				};
 
-				foreach (KeyValuePair<string, List<string>> item in set)
+				foreach (KeyValuePair<string, List<string>> item in drives)
 				{
 					// The "inkl. Grundfahraufgaben" flag is part of the key, so drives with and
 					// without basic driving tasks are counted in separate rows.
@@ -258,9 +257,9 @@ namespace lernverlauf.core.Backend.Document
 					// The key is created even when this drive type was not part of the session.
 					// Every type that appears in any session therefore gets a row, possibly with a
 					// count of 0.
-					if (!pauses.ContainsKey(key))
+					if (!driveCounts.ContainsKey(key))
 					{
-						pauses[key] = new Dictionary<int, int>();
+						driveCounts[key] = new Dictionary<int, int>();
 					}
 
 					// Only sessions that actually include this drive type are counted, grouped by
@@ -271,34 +270,34 @@ namespace lernverlauf.core.Backend.Document
 						// would make Convert.ToInt32 throw.
 						int duration = Convert.ToInt32(item.Value[4]);
 
-						if (!pauses[key].ContainsKey(duration))
+						if (!driveCounts[key].ContainsKey(duration))
 						{
-							pauses[key][duration] = 0;
+							driveCounts[key][duration] = 0;
 						}
 
-						pauses[key][duration]++;
+						driveCounts[key][duration]++;
 					}
 				}
 			}
 
 			// Each row shows the total count, the label and the breakdown per duration. For
 			// example, {45: 2, 90: 1} gives "3", "Übungsfahrten:" and "2 x 45 min,1 x 90 min".
-			foreach (KeyValuePair<string, Dictionary<int, int>> p in pauses)
+			foreach (KeyValuePair<string, Dictionary<int, int>> driveCount in driveCounts)
 			{
 				int count = 0;
 				List<string> tags = new List<string>();
 
-				foreach (KeyValuePair<int, int> dict in p.Value)
+				foreach (KeyValuePair<int, int> durationCount in driveCount.Value)
 				{
-					count += dict.Value;
-					tags.Add(dict.Value.ToString() + " x " + dict.Key.ToString() + " min");
+					count += durationCount.Value;
+					tags.Add(durationCount.Value.ToString() + " x " + durationCount.Key.ToString() + " min");
 				}
 
 				docTable.AddCell(new Paragraph(count.ToString(), fMessageNorm));
 				// The plural suffix is left off only when the count is exactly 1, so 0 and 2 both
 				// get "en". It goes after the drive's name, before a " (inkl. Grundfahraufgaben)" note.
-				int nameLength = p.Key.Contains(" (") ? p.Key.IndexOf(" (") : p.Key.Length;
-				docTable.AddCell(new Paragraph(p.Key.Insert(nameLength, count == 1 ? "" : "en") + ":", fMessageNorm));
+				int nameLength = driveCount.Key.Contains(" (") ? driveCount.Key.IndexOf(" (") : driveCount.Key.Length;
+				docTable.AddCell(new Paragraph(driveCount.Key.Insert(nameLength, count == 1 ? "" : "en") + ":", fMessageNorm));
 				docTable.AddCell(new Paragraph(string.Join(",", tags), fMessageNorm));
 			}
 
@@ -320,7 +319,7 @@ namespace lernverlauf.core.Backend.Document
 
 			baseTable.SetWidths(new int[] { 15, 35, 15, 35 });
 			baseTable.DefaultCell.BorderWidth = 0;
-			baseTable.DefaultCell.HorizontalAlignment = 0;
+			baseTable.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
 			baseTable.DefaultCell.Padding = 4f;
 
 			byte[] stateImage = WebserviceHost.Instance.RessourceLoader.ReadRessource("Frontend/pics/buttons/wertung_1_overlay.png");
@@ -340,7 +339,7 @@ namespace lernverlauf.core.Backend.Document
 			baseTable.AddCell(new PdfPCell(new Paragraph("Fahrtechnische Vorbereitung", fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
 			baseTable.AddCell(new PdfPCell(new Paragraph("Fahrtechnischer Abschluss", fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
 
-			List<string> tmpEndRatings = new List<string>();
+			List<string> pendingCaptions = new List<string>();
 
 			foreach (BaseEducationTask baseEducationTask in baseEducationTasks)
 			{
@@ -349,18 +348,18 @@ namespace lernverlauf.core.Backend.Document
 				Image taskImage = Image.GetInstance(DocumentServices.GetCombinedStateImage(DocumentServices.GetAsset("Frontend/pics/buttons/basisausbildung/" + (classPrefix == "" ? "" : classPrefix + "/") + baseEducationTask.Id + ".png"), baseEducationDocumentationRating.Where(x => x.DataId == baseEducationTask.Id).Select(x => x.Rating).LastOrDefault(), baseEducationCompleted.Contains(baseEducationTask.Id), baseEducationDocumentation.Where(x => x.GroupId == baseEducationTask.Id).Count()));
 				baseTable.AddCell(new PdfPCell(taskImage, true) { BorderWidth = 0, PaddingBottom = 2f, VerticalAlignment = PdfPCell.ALIGN_BOTTOM });
 				baseTable.AddCell(GetDocumentationDateTable(baseEducationDocumentation.Where(x => x.GroupId == baseEducationTask.Id).Select(x => x.Time.ToString("dd.MM.yy")).ToList(), true));
-				tmpEndRatings.Add(baseEducationTask.Caption);
+				pendingCaptions.Add(baseEducationTask.Caption);
 
 				// Each task adds its icon and date cells, which fill two of the four columns. Its
 				// caption is held back until a second task has filled the other half of the row,
 				// and then both captions go into a row beneath, each spanning two columns. With
 				// tasks A and B this gives the row [iconA, datesA, iconB, datesB] followed by
 				// [captionA, captionB].
-				if (tmpEndRatings.Count % 2 == 0)
+				if (pendingCaptions.Count % 2 == 0)
 				{
-					baseTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
-					baseTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[1], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
-					tmpEndRatings.Clear();
+					baseTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+					baseTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[1], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+					pendingCaptions.Clear();
 				}
 			}
 
@@ -372,27 +371,27 @@ namespace lernverlauf.core.Backend.Document
 			// Passing false keeps every end rating date, so repeated assessments on one day each
 			// get a tile.
 			baseTable.AddCell(GetDocumentationDateTable(baseEducationEndRating.Select(x => x.Time.ToString("dd.MM.yy")).ToList(), false));
-			tmpEndRatings.Add("Beurteilung 'Basisausbildung'");
+			pendingCaptions.Add("Beurteilung 'Basisausbildung'");
 
 			// A count of 1 means the end rating opens a new row with nothing pending. Two empty
 			// cells complete that icon row, and its caption starts the next one, which
 			// CompleteRow fills up, as a table drops an incomplete last row. A count of 2
 			// means one caption was still pending from an odd number of tasks, so both captions
 			// share the caption row.
-			if (tmpEndRatings.Count == 1)
+			if (pendingCaptions.Count == 1)
 			{
 				baseTable.AddCell("");
 				baseTable.AddCell("");
-				baseTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+				baseTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
 				baseTable.CompleteRow();
 			}
 			else
 			{
-				baseTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
-				baseTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[1], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+				baseTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+				baseTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[1], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
 			}
 
-			tmpEndRatings.Clear();
+			pendingCaptions.Clear();
 
 			document.Add(baseTable);
 
@@ -410,7 +409,7 @@ namespace lernverlauf.core.Backend.Document
 
 			drivingTable.SetWidths(new int[] { 15, 35, 15, 35 });
 			drivingTable.DefaultCell.BorderWidth = 0;
-			drivingTable.DefaultCell.HorizontalAlignment = 0;
+			drivingTable.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
 			drivingTable.DefaultCell.Padding = 4f;
 
 			foreach (DrivingTask drivingTask in drivingTasks)
@@ -418,17 +417,17 @@ namespace lernverlauf.core.Backend.Document
 				Image drivingTaskImage = Image.GetInstance(DocumentServices.GetCombinedStateImage(DocumentServices.GetAsset("Frontend/pics/buttons/fahraufgaben/" + (classPrefix == "" ? "" : classPrefix + "/") + drivingTask.Id + ".png"), drivingTaskDocumentationRating.Where(x => x.DataId == drivingTask.Id).Select(x => x.Rating).LastOrDefault(), drivingTaskCompleted.Contains(drivingTask.Id), drivingTaskDocumentation.Where(x => x.GroupId == drivingTask.Id).Count()));
 				drivingTable.AddCell(new PdfPCell(drivingTaskImage, true) { BorderWidth = 0, PaddingBottom = 2f, VerticalAlignment = PdfPCell.ALIGN_BOTTOM });
 				drivingTable.AddCell(GetDocumentationDateTable(drivingTaskDocumentation.Where(x => x.GroupId == drivingTask.Id).Select(x => x.Time.ToString("dd.MM.yy")).ToList(), true));
-				tmpEndRatings.Add(drivingTask.Caption);
+				pendingCaptions.Add(drivingTask.Caption);
 
-				if (tmpEndRatings.Count % 2 == 0)
+				if (pendingCaptions.Count % 2 == 0)
 				{
-					drivingTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
-					drivingTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[1], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
-					tmpEndRatings.Clear();
+					drivingTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+					drivingTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[1], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+					pendingCaptions.Clear();
 				}
 			}
 
-			// tmpEndRatings is not cleared between driving tasks and basic driving task areas.
+			// pendingCaptions is not cleared between driving tasks and basic driving task areas.
 			// Both lists share one table, so pairing runs on across them and an odd task leaves
 			// its caption for the first area.
 			foreach (BasicDrivingTaskArea basicDrivingTaskArea in basicDriveAreas)
@@ -436,37 +435,37 @@ namespace lernverlauf.core.Backend.Document
 				Image basicDriveImage = Image.GetInstance(DocumentServices.GetCombinedStateImage(DocumentServices.GetAsset("Frontend/pics/buttons/grundfahraufgaben/" + (classPrefix == "" ? "" : classPrefix + "/") + basicDrivingTaskArea.Id + ".png"), basicDrivingTaskDocumentationRating.Where(x => x.DataId == basicDrivingTaskArea.Id).Select(x => x.Rating).LastOrDefault(), basicDrivingTaskCompleted.Contains(basicDrivingTaskArea.Id), basicDrivingTaskDocumentation.Where(x => x.GroupId == basicDrivingTaskArea.Id).Count()));
 				drivingTable.AddCell(new PdfPCell(basicDriveImage, true) { BorderWidth = 0, PaddingBottom = 2f, VerticalAlignment = PdfPCell.ALIGN_BOTTOM });
 				drivingTable.AddCell(GetDocumentationDateTable(basicDrivingTaskDocumentation.Where(x => x.GroupId == basicDrivingTaskArea.Id).Select(x => x.Time.ToString("dd.MM.yy")).ToList(), true));
-				tmpEndRatings.Add(basicDrivingTaskArea.Caption);
+				pendingCaptions.Add(basicDrivingTaskArea.Caption);
 
-				if (tmpEndRatings.Count % 2 == 0)
+				if (pendingCaptions.Count % 2 == 0)
 				{
-					drivingTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
-					drivingTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[1], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
-					tmpEndRatings.Clear();
+					drivingTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+					drivingTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[1], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+					pendingCaptions.Clear();
 				}
 			}
 
 			Image drivingTaskEndRatingImg = Image.GetInstance(DocumentServices.GetCombinedStateImage(DocumentServices.GetAsset("Frontend/pics/buttons/fahraufgaben/" + (classPrefix == "" ? "" : classPrefix + "/") + "fahraufgaben_beurteilung.png"), 0, drivingTaskEndRating.DefaultIfEmpty(new CandidateEndRating()).Last().ExaminerRatingId == 1, drivingTaskEndRating.Count()));
 			drivingTable.AddCell(new PdfPCell(drivingTaskEndRatingImg, true) { BorderWidth = 0, PaddingBottom = 2f, VerticalAlignment = PdfPCell.ALIGN_BOTTOM });
 			drivingTable.AddCell(GetDocumentationDateTable(drivingTaskEndRating.Select(x => x.Time.ToString("dd.MM.yy")).ToList(), false));
-			tmpEndRatings.Add("Beurteilung 'Fahraufgaben und Grundfahraufgaben'");
+			pendingCaptions.Add("Beurteilung 'Fahraufgaben und Grundfahraufgaben'");
 
 			// Same completion logic as in the Basisausbildung table, using whatever caption the
 			// two loops above left pending.
-			if (tmpEndRatings.Count == 1)
+			if (pendingCaptions.Count == 1)
 			{
 				drivingTable.AddCell("");
 				drivingTable.AddCell("");
-				drivingTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+				drivingTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
 				drivingTable.CompleteRow();
 			}
 			else
 			{
-				drivingTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
-				drivingTable.AddCell(new PdfPCell(new Paragraph(tmpEndRatings[1], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+				drivingTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[0], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
+				drivingTable.AddCell(new PdfPCell(new Paragraph(pendingCaptions[1], fMessageNorm)) { BorderWidth = 0, Colspan = 2, PaddingBottom = 10, PaddingRight = 80 });
 			}
 
-			tmpEndRatings.Clear();
+			pendingCaptions.Clear();
 
 			document.Add(drivingTable);
 
@@ -488,7 +487,7 @@ namespace lernverlauf.core.Backend.Document
 
 			educationDriveTable.SetWidths(new int[] { 15, 35, 15, 35 });
 			educationDriveTable.DefaultCell.BorderWidth = 0;
-			educationDriveTable.DefaultCell.HorizontalAlignment = 0;
+			educationDriveTable.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
 			educationDriveTable.DefaultCell.Padding = 4f;
 
 			foreach (EducationDriveArea educationDriveArea in educationDriveAreas)
@@ -528,7 +527,7 @@ namespace lernverlauf.core.Backend.Document
 
 				testDriveTable.SetWidths(new int[] { 15, 35, 50 });
 				testDriveTable.DefaultCell.BorderWidth = 0;
-				testDriveTable.DefaultCell.HorizontalAlignment = 0;
+				testDriveTable.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
 				testDriveTable.DefaultCell.Padding = 4f;
 
 				// Test drive ratings use RatingId rather than ExaminerRatingId, and their dates
@@ -556,7 +555,7 @@ namespace lernverlauf.core.Backend.Document
 
 			endRatingTable.SetWidths(new int[] { 15, 35, 50 });
 			endRatingTable.DefaultCell.BorderWidth = 0;
-			endRatingTable.DefaultCell.HorizontalAlignment = 0;
+			endRatingTable.DefaultCell.HorizontalAlignment = Element.ALIGN_LEFT;
 			endRatingTable.DefaultCell.Padding = 4f;
 
 			// The exam-readiness icon name takes "_A" as a suffix rather than using a subfolder
